@@ -1,6 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
-using GI_Subtitles.Common.Logger;
+using static GI_Subtitles.Common.Logger;
 
 namespace GI_Subtitles.Services.Capture
 {

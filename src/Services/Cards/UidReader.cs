@@ -5,7 +5,7 @@ using System.Drawing;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
-using GI_Subtitles.Common.Logger;
+using static GI_Subtitles.Common.Logger;
 using GI_Subtitles.Services.Capture;
 using GI_Subtitles.Services.Detection;
 using OpenCvSharp;

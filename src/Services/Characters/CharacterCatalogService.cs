@@ -2,7 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.IO;
 using System.Threading.Tasks;
-using GI_Subtitles.Common.Logger;
+using static GI_Subtitles.Common.Logger;
 using GI_Subtitles.Services.Data;
 using GI_Subtitles.Services.Detection;
 using GI_Subtitles.Services.Security;

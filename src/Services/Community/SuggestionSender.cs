@@ -1,4 +1,4 @@
-using GI_Subtitles.Common.Logger;
+using static GI_Subtitles.Common.Logger;
 using GI_Subtitles.Services.Data;
 using GI_Subtitles.Services.Network;
 

@@ -152,7 +152,7 @@ public sealed class HintState
 				}
 			return new HintState(since.GetString()!, welcomeLimit, welcomeDays, keysUsed, tips);
 		}
-		catch (Exception ex) when (ex is JsonException or InvalidOperationException or NotSupportedException) { Log.Warning($"Hint state: bad, using none. {ex.Message}"); return null; }
+		catch (Exception ex) when (ex is JsonException or InvalidOperationException or NotSupportedException) { Log.Warn($"Hint state: bad, using none. {ex.Message}"); return null; }
 	}
 
 	/// <summary>Whether the JSON value is a day this file would have written.</summary>

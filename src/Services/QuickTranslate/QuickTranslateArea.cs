@@ -2,7 +2,7 @@ using System;
 using System.Drawing;
 using System.Globalization;
 using System.Linq;
-using GI_Subtitles.Common.Logger;
+using static GI_Subtitles.Common.Logger;
 using GI_Subtitles.Core.Config;
 
 namespace GI_Subtitles.Services.QuickTranslate

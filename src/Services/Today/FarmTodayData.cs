@@ -4,7 +4,7 @@ using System.Net.Http;
 using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
-using GI_Subtitles.Common.Logger;
+using static GI_Subtitles.Common.Logger;
 using GI_Subtitles.Core.Config;
 using GI_Subtitles.Services.Data;
 

@@ -2,7 +2,7 @@ using System.IO;
 using System.Security.Cryptography;
 using System.Text.Json;
 using GI_Subtitles.Common;
-using GI_Subtitles.Common.Logger;
+using static GI_Subtitles.Common.Logger;
 
 namespace GI_Subtitles.Services.Translation;
 

@@ -1,5 +1,5 @@
 using System.Windows;
-using GI_Subtitles.Common.Logger;
+using static GI_Subtitles.Common.Logger;
 using GI_Subtitles.Core.Config;
 
 namespace GI_Subtitles.Views.Shell;

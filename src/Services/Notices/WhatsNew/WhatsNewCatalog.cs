@@ -2,7 +2,7 @@ using System.IO;
 using System.Reflection;
 using System.Text.Json;
 using System.Text.RegularExpressions;
-using GI_Subtitles.Common.Logger;
+using static GI_Subtitles.Common.Logger;
 
 namespace GI_Subtitles.Services.Notices.WhatsNew;
 
