@@ -106,7 +106,7 @@ namespace GI_Subtitles.Views
             // Detailed cards win over the plain name list; the two are never shown together.
             TeammateCards = model.TeammateCards.Count > 0
                 ? model.TeammateCards.Select(t => new TeammateChip(t.Name, t.IconPath)).ToList()
-                : model.Teammates.Select(n => new TeammateChip(n)).ToList();
+                : model.Teammates.Select(n => new TeammateChip(n, null)).ToList();
             // Built last because the section flags read Skills, Progression, Facts, Teams, Tips
             // and the other lists assigned above.
             Sections = BuildSections();

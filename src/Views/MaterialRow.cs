@@ -14,7 +14,7 @@ namespace GI_Subtitles.Views
             // The English name is preferred, falling back to the localised one when it is blank.
             Name = string.IsNullOrWhiteSpace(m.EnglishName) ? m.Name : m.EnglishName;
             // The gloss comes from comparing the shown name with the localised name.
-            Gloss = CharacterOverviewViewModel.GlossOf(new[] { Name }, new[] { m.Name });
+            Gloss = CharacterOverviewViewModel.GlossOf(new[] { Name }, new[] { m.Name }, "");
             // "N0" groups digits by the user's culture with no decimals; 12345 shows as "×12,345"
             // in English.
             CountText = "×" + m.Count.ToString("N0", CultureInfo.CurrentCulture);

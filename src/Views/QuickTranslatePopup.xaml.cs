@@ -237,7 +237,7 @@ namespace GI_Subtitles.Views
             e.Handled = true;
 
             // With no context, this is null, so Escape closes the popup.
-            if (_context?.Escape() == EscapeOutcome.CollapsedToTranslation)
+            if (_context?.Escape() == PopupEscape.Collapse)
             {
                 ApplyMode();
                 OpenCardButton.Focus();

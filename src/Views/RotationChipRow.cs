@@ -24,8 +24,8 @@ namespace GI_Subtitles.Views
             Label = RotationNotation.Label(a.Action, a.Count, IsIcon, alt);
             // Letter and AltLetter always use a count of 1 and keep icons, so they name the
             // ability without the quantity.
-            Letter = RotationNotation.Label(a.Action, 1, keepIcons: true);
-            AltLetter = IsChoice ? RotationNotation.Label(alt, 1, keepIcons: true) : "";
+            Letter = RotationNotation.Label(a.Action, 1, hasIcon: true);
+            AltLetter = IsChoice ? RotationNotation.Label(alt, 1, hasIcon: true) : "";
             Count = RotationNotation.Count(a.Action, a.Count, IsIcon, alt);
             // Icon chips drop the marker; only letter chips show it.
             Marker = IsIcon ? "" : (a.Marker ?? "");

@@ -20,7 +20,7 @@ namespace GI_Subtitles.Views
             // The English name is preferred; the localised name is used when the English one is
             // blank.
             Name = string.IsNullOrWhiteSpace(set.EnglishName) ? set.Name : set.EnglishName;
-            Gloss = CharacterOverviewViewModel.GlossOf(new[] { Name }, new[] { set.Name });
+            Gloss = CharacterOverviewViewModel.GlossOf(new[] { Name }, new[] { set.Name }, "");
             IconPath = set.IconPath;
             Initial = CharacterOverviewViewModel.InitialOf(Name);
             // Only one joiner shows: "or" between alternatives, "+" in a combined group, and none

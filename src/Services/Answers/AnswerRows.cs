@@ -71,9 +71,7 @@ namespace GI_Subtitles.Services.Answers
                 {
                     string text = CleanText(b.Text);
                     if (text.Length == 0 || b.Bounds.Height <= 0) continue;
-                    var cleaned = b;
-                    cleaned.Text = text;
-                    sorted.Add(cleaned);
+                    sorted.Add(b with { Text = text });
                 }
             }
 

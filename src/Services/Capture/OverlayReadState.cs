@@ -2,6 +2,11 @@ using System.Collections.Generic;
 
 namespace GI_Subtitles.Services.Capture;
 
+/// <summary>The final state of one overlay read, as <see cref="OverlayReadResult"/> reports it.</summary>
+public enum OverlayReadState
+{
+}
+
 /// <summary>The budget and the gates: how long overlay mode waits for its replacement band.</summary>
 public sealed class OverlayReadLimits
 {

@@ -48,7 +48,7 @@ namespace GI_Subtitles.Services.Community
                 // taken it has to reach RunClaimedAsync, whose finally ends it.
                 if (string.IsNullOrEmpty(sessionJwt) || !Offered(layers)
                     || !layers.TryBeginOverlayFetch(DateTime.UtcNow,
-                            activationBound: true, RefreshInterval))
+                            force: true, RefreshInterval))
                     return;
 
                 // A failed download is retried later.
@@ -75,7 +75,7 @@ namespace GI_Subtitles.Services.Community
             // session is current by then.
             string? jwt = session?.Invoke();
             if (string.IsNullOrEmpty(jwt)
-                || !layers.TryBeginOverlayFetch(DateTime.UtcNow, activationBound: false, RefreshInterval))
+                || !layers.TryBeginOverlayFetch(DateTime.UtcNow, force: false, RefreshInterval))
                 return;
             // Nothing awaits this task. The catch keeps an exception from being left unobserved on
             // it.
@@ -104,8 +104,8 @@ namespace GI_Subtitles.Services.Community
             // timestamp claimed.
             if (api == null || layers == null || string.IsNullOrEmpty(sessionJwt) || !Offered(layers))
                 return 0;
-            // This also returns 0 when a fetch is already running or the set is not yet stale.
-            if (!layers.TryBeginOverlayFetch(DateTime.UtcNow, activationBound: true, RefreshInterval))
+            // Forced past the rest, this still returns 0 when a fetch is already running.
+            if (!layers.TryBeginOverlayFetch(DateTime.UtcNow, force: true, RefreshInterval))
                 return 0;
             // Item2 is the changed-line count. NotOffered and Failed both carry 0.
             return (await RunClaimedAsync(api, sessionJwt, layers,

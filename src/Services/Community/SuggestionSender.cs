@@ -1,3 +1,4 @@
+using System.IO;
 using static GI_Subtitles.Common.Logger;
 using GI_Subtitles.Services.Data;
 using GI_Subtitles.Services.Network;

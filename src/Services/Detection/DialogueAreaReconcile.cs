@@ -42,7 +42,7 @@ namespace GI_Subtitles.Services.Detection
                 return new AreaDecision(AreaAction.Wait, area, AreaVerdict.NoWindow);
 
             // A zoned area follows the block exactly, and any difference, however small, moves it.
-            if (mode == DialogueAreaMode.Zoned)
+            if (mode == DialogueAreaMode.Auto)
                 if (area != block)
                     return new AreaDecision(AreaAction.Place, block, AreaVerdict.Moved);
                 else
@@ -66,7 +66,7 @@ namespace GI_Subtitles.Services.Detection
                 // An area away from the block is kept; the verdict says whether
                 // it is still on the game's client at all.
                 : new AreaDecision(AreaAction.Keep, area,
-                    area.IntersectsWith(c) ? AreaVerdict.EmptyText : AreaVerdict.OffGame);
+                    area.IntersectsWith(c) ? AreaVerdict.Elsewhere : AreaVerdict.OutsideGame);
         }
 
         /// <summary>

@@ -1,6 +1,5 @@
 using System;
 using System.Drawing;
-using GI_Subtitles.Core.Analytics;
 using GI_Subtitles.Core.Config;
 
 namespace GI_Subtitles.Services.Detection
@@ -83,7 +82,7 @@ namespace GI_Subtitles.Services.Detection
             Config.Set(RegionKey, region);
             Config.Set(ModeKey, DialogueArea.Name(mode));
             // Only zoned commits record the filled region, which Mode reads back.
-            if (mode == DialogueAreaMode.Zoned) Config.Set(FilledKey, region);
+            if (mode == DialogueAreaMode.Auto) Config.Set(FilledKey, region);
 
             // Counting is skipped when Counters is null; a default client counts as 0 by 0.
             Counters?.CountArea(Config.Get("Game", "Genshin"), origin, client.Width, client.Height);
@@ -128,7 +127,7 @@ namespace GI_Subtitles.Services.Detection
                 // Widened and Previous stay stored, but exact mode makes IsWidened false.
                 if (widened) region = Config.Get<string>(PreviousKey);
                 Commit(region, DialogueAreaMode.Exact,
-                    widened ? AreaOrigin.Restored : AreaOrigin.Widened, false);
+                    widened ? AreaOrigin.Undone : AreaOrigin.Chosen, false);
                 return true;
             }
 

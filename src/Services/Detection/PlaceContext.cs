@@ -1,5 +1,3 @@
-using GI_Subtitles.Services.Placement;
-
 namespace GI_Subtitles.Services.Detection
 {
     /// <summary>

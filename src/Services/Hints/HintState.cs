@@ -1,6 +1,7 @@
 using System.Globalization;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using static GI_Subtitles.Common.Logger;
 namespace GI_Subtitles.Services.Hints;
 /// <summary>
 /// What the hints remember: the first run, the welcome days, the keys used, and every tip with how often and when

@@ -1,5 +1,4 @@
 using GI_Subtitles.Core.Config;
-using GI_Subtitles.Properties;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -89,7 +89,7 @@ public static class DayNoticeContent
         var series = farm.Books.Select(b => b.Series).Where(s => !string.IsNullOrWhiteSpace(s)).Distinct(StringComparer.Ordinal).ToList();
         if (series.Count == 0) return null;
         var open = string.Format(culture, l("DayNotice_Books_Open", "Talent books open today: {0}."), string.Join(", ", series));
-        return farm.Player == FarmPlayerState.Empty
+        return farm.Player == FarmPlayerState.NoUid
             ? open + " " + l("DayNotice_Books_AddUid", "Save your UID in Kaption to see who they are for.")
             : open;
     }

@@ -1,5 +1,6 @@
 /// Prepares and delivers one notice off capture snapshots: build on a worker, then drop the
 /// result if the day moved while it was built.
+using GI_Subtitles.Services.Games;
 using GI_Subtitles.Services.Today;
 
 namespace GI_Subtitles.Services.Notices;

@@ -1,5 +1,4 @@
 using GI_Subtitles.Core.Config;
-using GI_Subtitles.Properties;
 using GI_Subtitles.Services.Guess;
 using System;
 using System.Collections.Generic;

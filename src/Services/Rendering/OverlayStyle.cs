@@ -1,7 +1,6 @@
 using System;
 using System.Windows;
 using GI_Subtitles.Core.Config;
-using GI_Subtitles.Core.Utils;
 
 namespace GI_Subtitles.Services.Rendering;
 

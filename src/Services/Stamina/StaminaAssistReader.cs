@@ -85,7 +85,7 @@ public sealed class StaminaAssistReader : IAssistReader, IDisposable
         => StaminaLocator.SearchArea(client, _spec);
 
     /// <inheritdoc />
-    public AssistReading Look(AssistPixels pixels, Size client, DateTimeOffset capturedAt, AssistLineReader read)
+    public AssistReading Look(AssistPixels pixels, System.Drawing.Size client, DateTimeOffset capturedAt, AssistLineReader? read)
     {
         // The picture is disposed when the look ends, after both the read and any save have used
         // it.
@@ -102,7 +102,7 @@ public sealed class StaminaAssistReader : IAssistReader, IDisposable
         });
 
         // One line a look, and none while the number is not on screen.
-        if (Logger.IsDebugEnabled && sample.Outcome != StaminaSampleOutcome.NotShown)
+        if (Logger.IsDebugEnabled && sample.Outcome != StaminaSampleOutcome.NoIcon)
             Logger.Log.Debug($"Stamina look: {sample.Outcome}, icon {sample.IconScore:0.00}, text {sample.TextScore:0.00}"
                 + (sample.KnownPlace ? " (known place)" : "") + (sample.Reused ? " (unchanged picture)" : ""));
 
@@ -136,9 +136,6 @@ public sealed class StaminaAssistReader : IAssistReader, IDisposable
             // The recognition engine was busy: nothing was read this time.
             StaminaSampleOutcome.ReaderBusy => AssistReading.Nothing(
                 _game.Id, Id, AssistOutcome.Busy, capturedAt),
-
-            StaminaSampleOutcome.NoNumber => AssistReading.Nothing(
-                _game.Id, Id, AssistOutcome.Refused, capturedAt, AssistRefusal.NothingBeside),
 
             StaminaSampleOutcome.Refused => AssistReading.Nothing(
                 _game.Id, Id, AssistOutcome.Refused, capturedAt, AssistRefusal.NotTheShape),

@@ -1,4 +1,5 @@
 using System.Globalization;
+using System.IO;
 using GI_Subtitles.Services.Assist;
 using GI_Subtitles.Services.Data;
 using OpenCvSharp;

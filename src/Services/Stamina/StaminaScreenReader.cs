@@ -257,7 +257,7 @@ public sealed class StaminaScreenReader : IDisposable
         // One channel, so MinMaxLoc sees every channel value and the largest single-channel
         // difference decides.
         using var flat = diff.Reshape(1);
-        Cv2.MinMaxLoc(flat, out _, out var max);
+        Cv2.MinMaxLoc(flat, out _, out double max);
         return max <= SamePictureTolerance;
     }
 

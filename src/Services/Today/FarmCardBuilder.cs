@@ -39,12 +39,12 @@ public static class FarmCardBuilder
         else
         {
             IReadOnlyList<TalentEntry> entries = TalentFarmPlanner.Catalog(
-                catalog.Characters, live, included: c => IsReleased(c, now));
+                catalog.Characters, live, isReleased: c => IsReleased(c, now));
             // Only the domains open today are passed as the set, so the planned rows hold only
             // talents farmable on this weekday.
             rows = TalentFarmPlanner.Plan(roster.Kept(), entries,
                 new HashSet<string>(open.Select(d => d.Name), StringComparer.Ordinal));
-            player = rows.Count > 0 ? FarmPlayerState.Ok : FarmPlayerState.AllDone;
+            player = rows.Count > 0 ? FarmPlayerState.Rows : FarmPlayerState.NothingToday;
         }
 
         // ToDictionary throws on a duplicate name, so the live domains must have distinct names.

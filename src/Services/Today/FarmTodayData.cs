@@ -106,7 +106,7 @@ public static class FarmTodayData
             ShowcaseRoster? cached = ShowcaseRoster.FromCache(ReadText(ShowcaseFile), uid);
             if (cached != null && cached.Day == key)
             {
-                return new ShowcaseRead(cached, Stale: false);
+                return new ShowcaseRead(cached, UnknownUid: false);
             }
             try
             {
@@ -119,7 +119,7 @@ public static class FarmTodayData
                     {
                         WriteAtomic(ShowcaseFile, fresh.ToCacheJson());
                         Log.Info($"Farm card: showcase read ({fresh.Characters.Count} characters).");
-                        return new ShowcaseRead(fresh, Stale: false);
+                        return new ShowcaseRead(fresh, UnknownUid: false);
                     }
                     Log.Warn("Farm card: the showcase answer is not readable.");
                 }
@@ -141,7 +141,7 @@ public static class FarmTodayData
             }
             // On failure the cached roster, which may be from an earlier day, is returned; it is
             // null when none is cached.
-            return new ShowcaseRead(cached, Stale: false);
+            return new ShowcaseRead(cached, UnknownUid: false);
         }
         finally { Gate.Release(); }
     }

@@ -133,11 +133,11 @@ public static class TodayCardBuilder
         // At the cap, a sighting older than a whole refill from zero judges the value differently.
         var bonus = TimeSpan.FromSeconds((double)cfg.Max * cfg.RegenSeconds);
         // Below the cap the stat is regenerating. At the cap, if it was last seen at least Max ×
-        // RegenSeconds ago (for example 200 × 480 s ≈ 26.7 h), the state is Standard, otherwise
-        // Promotional.
-        var state = live < cfg.Max ? TodayStaminaState.Regenerating
-            : now - seen >= bonus ? TodayStaminaState.Standard
-            : TodayStaminaState.Promotional;
+        // RegenSeconds ago (for example 200 × 480 s ≈ 26.7 h), the state is FullLongAgo, otherwise
+        // Full.
+        var state = live < cfg.Max ? TodayStaminaState.Filling
+            : now - seen >= bonus ? TodayStaminaState.FullLongAgo
+            : TodayStaminaState.Full;
 
         // At the cap a reserve pool, if the game has one, fills from the moment the stat was full.
         TodayReserve? reserve = null;

@@ -61,7 +61,7 @@ public class SubtitlePreview : Border
     /// </summary>
     public const double FrameWidth = 640;
 
-    private readonly Services.Rendering.SubtitleCard _card;
+    private readonly SubtitleCard _card;
     private readonly Image _art;
     private readonly Canvas _stage;
     private readonly Border _area;
@@ -125,7 +125,7 @@ public class SubtitlePreview : Border
     public event Action<int, int>? PositionChanged;
 
     /// <summary>The rendered card, for measurement.</summary>
-    public Services.Rendering.SubtitleCard Card => _card;
+    public SubtitleCard Card => _card;
 
     /// <summary>Where the panel sits inside the frame, in the control's pixels.</summary>
     public Rect PanelInFrame { get; private set; }
@@ -380,7 +380,7 @@ public class SubtitleTrueSize : Border
         set => SetValue(TextWidthProperty, value);
     }
 
-    public Services.Rendering.SubtitleCard Card { get; }
+    public SubtitleCard Card { get; }
 
     public SubtitleTrueSize()
     {
@@ -399,7 +399,7 @@ public class SubtitleTrueSize : Border
         // A flat scrim at about 55% ink keeps the card readable on any art.
         stack.Children.Add(new Border { Background = OverlayTokens.Brush(Color.FromArgb(0x8C, ink.R, ink.G, ink.B)), CornerRadius = new CornerRadius(9) });
 
-        Card = new Services.Rendering.SubtitleCard
+        Card = new SubtitleCard
         {
             SmoothResize = false,
             BackdropLuminance = 0.15,
