@@ -6,4 +6,6 @@ public enum FrameCopy
     Copied,
     /// <summary>A region lies outside the captured output.</summary>
     OutsideOutput,
+    /// <summary>The screen could not be read this time.</summary>
+    Failed,
 }
