@@ -46,7 +46,12 @@ namespace GI_Subtitles.Services.Community
                 TranslationLayers layers = TranslationLayerRegistry.For(game, language);
                 // The claim is taken last, only after the session and offer checks pass. Once
                 // taken it has to reach RunClaimedAsync, whose finally ends it.
-                if (string.IsNullOrEmpty(sessionJwt) || !Offered(layers)
+                if (string.IsNullOrEmpty(sessionJwt))
+                {
+                    Logger.Log.Info("Community fixes: no activation, nothing downloaded.");
+                    return;
+                }
+                if (!Offered(layers)
                     || !layers.TryBeginOverlayFetch(DateTime.UtcNow,
                             force: true, RefreshInterval))
                     return;

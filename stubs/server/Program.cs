@@ -1,0 +1,73 @@
+// Stands in for the program's web back end, the server that the settings ApiUrl and AppUrl point at.
+// Only the routes the program calls, on 127.0.0.1, working on files in its data folder (--data, default
+// "data" beside the built server):
+//   GET  /api/community/overlay               accepted fixes from overlay/<game>.<lang>.json, paged by since
+//   POST /api/community/suggestions           kept in suggestions.json; a repeat answers 409
+//   GET  /api/device/file-protection-key      always refused: no device key is issued here
+//   POST /api/license/activate                always refused: no licence, session or key is issued here
+// Start: dotnet run --project stubs/server -- --urls http://127.0.0.1:5080
+using System.Globalization;
+using System.Text.Json;
+
+var builder = WebApplication.CreateBuilder(args);
+if (builder.Configuration["urls"] is null) builder.WebHost.UseUrls("http://127.0.0.1:5080");
+var app = builder.Build();
+var data = Path.GetFullPath(app.Configuration["data"] ?? Path.Combine(AppContext.BaseDirectory, "data"));
+Directory.CreateDirectory(Path.Combine(data, "overlay"));
+var suggestionsFile = Path.Combine(data, "suggestions.json");
+var gate = new object();
+app.Logger.LogInformation("Data folder: {Data}", data);
+
+// The program sends its device session as a bearer token on every community call.
+static bool HasSession(HttpRequest r) => r.Headers.Authorization.ToString() is { Length: > 7 } a && a.StartsWith("Bearer ");
+static IResult Refuse(int status, string error, string message) => Results.Json(new { error, message }, statusCode: status);
+static bool IsName(string s) => s.Length > 0 && s.All(c => char.IsAsciiLetterOrDigit(c) || c == '-');
+
+app.MapGet("/api/community/overlay", (HttpRequest req, string game, string lang, string? since) =>
+{
+    if (!HasSession(req)) return Refuse(401, "unauthorized", "No session.");
+    if (!IsName(game) || !IsName(lang)) return Refuse(400, "bad_request", "Unknown game or language.");
+    DateTimeOffset from = DateTimeOffset.MinValue;
+    if (since is not null && !DateTimeOffset.TryParse(since, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out from))
+        return Refuse(400, "bad_request", "since is not a time.");
+    var file = Path.Combine(data, "overlay", $"{game}.{lang}.json");
+    if (!File.Exists(file)) return Refuse(404, "not_offered", $"No community fixes for {game}/{lang}.");
+    var entries = JsonSerializer.Deserialize<List<Entry>>(File.ReadAllText(file), JsonSerializerOptions.Web) ?? [];
+    return Results.Json(new
+    {
+        entries = entries.Where(e => e.AcceptedAt > from),
+        until = entries.Count == 0 ? null : entries.Max(e => e.AcceptedAt).ToString("o", CultureInfo.InvariantCulture),
+        // Without since the whole set is sent, and the program replaces what it holds.
+        full = since is null,
+    });
+});
+
+app.MapPost("/api/community/suggestions", (HttpRequest req, Suggestion s) =>
+{
+    if (!HasSession(req)) return Refuse(401, "unauthorized", "No session.");
+    if (new[] { s.Game, s.Lang, s.EnText, s.SuggestedText }.Any(string.IsNullOrWhiteSpace))
+        return Refuse(422, "incomplete", "game, lang, enText and suggestedText are needed.");
+    lock (gate)
+    {
+        var kept = File.Exists(suggestionsFile)
+            ? JsonSerializer.Deserialize<List<Suggestion>>(File.ReadAllText(suggestionsFile), JsonSerializerOptions.Web) ?? []
+            : [];
+        if (kept.Any(k => k.Game == s.Game && k.Lang == s.Lang && k.EnText == s.EnText && k.SuggestedText == s.SuggestedText))
+            return Refuse(409, "duplicate", "This suggestion is already held.");
+        kept.Add(s);
+        File.WriteAllText(suggestionsFile, JsonSerializer.Serialize(kept, new JsonSerializerOptions(JsonSerializerOptions.Web) { WriteIndented = true }));
+    }
+    return Results.Created();
+});
+
+app.MapGet("/api/device/file-protection-key", () => Refuse(403, "no_device_key", "This stand-in issues no device key."));
+app.MapPost("/api/license/activate", () => Refuse(403, "no_licence", "This stand-in issues no licence."));
+
+app.Run();
+
+/// <summary>One accepted fix, as the overlay file holds it and the program reads it.</summary>
+record Entry(string En, string Target, DateTimeOffset AcceptedAt);
+
+/// <summary>A suggestion as the program sends it.</summary>
+record Suggestion(string Game, string Lang, string EnText, string CurrentText, string SuggestedText,
+    string? Speaker, string? ContextPrev, string? Note);
