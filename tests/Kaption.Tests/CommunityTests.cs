@@ -1,4 +1,4 @@
-using GI_Subtitles;
+using GI_Subtitles.Services.Security;
 using GI_Subtitles.Core.Config;
 using GI_Subtitles.Services.Community;
 using GI_Subtitles.Services.Network;
@@ -54,8 +54,10 @@ public class CommunityTests
     {
         using var server = new Loopback();
         var queue = new SuggestionQueue(Path.Combine(TestData.Root, Guid.NewGuid().ToString("N"), "community-queue.json"));
+        // App.LicenseService is this holder; App itself is a WPF type that doesn't load on Linux.
+        var licence = new LicenseService();
         var submitter = new SuggestionSubmitter(queue,
-            new ApiSuggestionSender(new BelvarexApiClient(), () => App.LicenseService.CurrentActivation?.DeviceSessionJwt),
+            new ApiSuggestionSender(new BelvarexApiClient(), () => licence.CurrentActivation?.DeviceSessionJwt),
             scheduleRetries: false);
         queue.Enqueue(Item);
 
