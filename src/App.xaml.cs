@@ -57,6 +57,7 @@ public partial class App : Application
         _hotkeys.Register();
 
         _tray = new TrayIcon(() => OpenSettings(SettingsNavigation.Home), Shutdown);
+        Codes.Start();
 
         // The Windows start entry passes --tray: start quietly, with only the tray icon.
         if (!StartupArguments.IsTrayStart(e.Args))
@@ -67,6 +68,7 @@ public partial class App : Application
     {
         _hotkeys?.Dispose();
         _tray?.Dispose();
+        Codes.Dispose();
         base.OnExit(e);
     }
 

@@ -3,6 +3,7 @@
 // "data" beside the built server):
 //   GET  /api/community/overlay               accepted fixes from overlay/<game>.<lang>.json, paged by since
 //   POST /api/community/suggestions           kept in suggestions.json; a repeat answers 409
+//   GET  /api/codes                           the game's redeem codes list, codes/<game>.json as it is
 //   GET  /api/device/file-protection-key      always refused: no device key is issued here
 //   POST /api/license/activate                always refused: no licence, session or key is issued here
 // Start: dotnet run --project stubs/server -- --urls http://127.0.0.1:5080
@@ -14,6 +15,7 @@ if (builder.Configuration["urls"] is null) builder.WebHost.UseUrls("http://127.0
 var app = builder.Build();
 var data = Path.GetFullPath(app.Configuration["data"] ?? Path.Combine(AppContext.BaseDirectory, "data"));
 Directory.CreateDirectory(Path.Combine(data, "overlay"));
+Directory.CreateDirectory(Path.Combine(data, "codes"));
 var suggestionsFile = Path.Combine(data, "suggestions.json");
 var gate = new object();
 app.Logger.LogInformation("Data folder: {Data}", data);
@@ -58,6 +60,16 @@ app.MapPost("/api/community/suggestions", (HttpRequest req, Suggestion s) =>
         File.WriteAllText(suggestionsFile, JsonSerializer.Serialize(kept, new JsonSerializerOptions(JsonSerializerOptions.Web) { WriteIndented = true }));
     }
     return Results.Created();
+});
+
+// Anonymous: the file is the answer the program parses ({"game", "checkedAt", "active": [...], "expired": [...]}).
+app.MapGet("/api/codes", (string game) =>
+{
+    if (!IsName(game)) return Refuse(400, "bad_request", "Unknown game.");
+    var file = Path.Combine(data, "codes", game + ".json");
+    return File.Exists(file)
+        ? Results.Text(File.ReadAllText(file), "application/json")
+        : Refuse(404, "not_offered", $"No codes list for {game}.");
 });
 
 app.MapGet("/api/device/file-protection-key", () => Refuse(403, "no_device_key", "This stand-in issues no device key."));

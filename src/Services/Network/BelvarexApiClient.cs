@@ -7,13 +7,14 @@ using System.Net.Http.Json;
 using System.Text.Json;
 using GI_Subtitles.Common;
 using GI_Subtitles.Core.Config;
+using GI_Subtitles.Services.Codes;
 using GI_Subtitles.Services.Community;
 using GI_Subtitles.Services.Security;
 
 namespace GI_Subtitles.Services.Network;
 
 /// <summary>
-/// The program's web back end at the setting <c>ApiUrl</c>: community fixes, suggestions, the device key
+/// The program's web back end at the setting <c>ApiUrl</c>: community fixes, suggestions, redeem codes, the device key
 /// and the licence route. The session goes as a bearer token; every failure comes out as one of the
 /// <see cref="ApiException"/> types, so callers sort it without reading the message.
 /// </summary>
@@ -47,6 +48,11 @@ public sealed class BelvarexApiClient : ICommunityApi
     public async Task<LicenseActivation?> ActivateAsync(string email, string password, CancellationToken ct)
         => Read<LicenseActivation>(await SendAsync(HttpMethod.Post, "/api/license/activate", null,
             new { email, password }, ct).ConfigureAwait(false));
+
+    /// <summary>A game's redeem codes (no session needed); an answer that can't be read throws <see cref="CodesFormatException"/>.</summary>
+    public async Task<RedeemCodeList> GetRedeemCodesAsync(string game, CancellationToken ct)
+        => RedeemCodeList.Parse(await SendAsync(HttpMethod.Get, "/api/codes?game=" + Uri.EscapeDataString(game), null, null, ct)
+            .ConfigureAwait(false), game);
 
     /// <summary>The server sends secrets base64url-encoded, padding optional.</summary>
     public static byte[] DecodeBase64Url(string value) => Base64Url.DecodeFromChars(value);

@@ -30,6 +30,7 @@ public partial class SettingsWindow : Window
         InitializeComponent();
         foreach (var id in SettingsNavigation.Pages)
             Rail.Items.Add(new TabItem { Tag = id, Content = new Grid() });
+        AddCodesCard();
         NameTabs();
         NavRail.UseGameAccent(Rail, Config.Get<string>("Game"));
         UiLanguage.Changed += OnLanguageChanged;
