@@ -75,6 +75,34 @@ app.MapGet("/api/codes", (string game) =>
 app.MapGet("/api/device/file-protection-key", () => Refuse(403, "no_device_key", "This stand-in issues no device key."));
 app.MapPost("/api/license/activate", () => Refuse(403, "no_licence", "This stand-in issues no licence."));
 
+// Pack files, from packs/<game>/<lang>/ (the files the program puts in its game folder; version.txt there
+// names the pack's version and is not served itself):
+//   GET  /api/packs/{game}/{lang}             those files by name: version, sha256, size
+//   GET  /api/packs/{game}/{lang}/{name}      one of them as it is
+string? PackFile(string game, string lang, string name) =>
+    IsName(game) && IsName(lang) && Path.GetFileName(name) == name && name != "version.txt"
+        ? Path.Combine(data, "packs", game, lang, name) : null;
+
+app.MapGet("/api/packs/{game}/{lang}", (HttpRequest req, string game, string lang) =>
+{
+    if (!HasSession(req)) return Refuse(401, "unauthorized", "No session.");
+    if (PackFile(game, lang, "") is not { } dir || !Directory.Exists(dir))
+        return Refuse(404, "not_offered", $"No pack for {game}/{lang}.");
+    var versionFile = Path.Combine(dir, "version.txt");
+    var version = File.Exists(versionFile) ? File.ReadAllText(versionFile).Trim() : "";
+    return Results.Json(Directory.EnumerateFiles(dir).Where(f => f != versionFile).ToDictionary(f => Path.GetFileName(f),
+        f => new { version, sha256 = Convert.ToHexStringLower(System.Security.Cryptography.SHA256.HashData(File.ReadAllBytes(f))),
+                   size = new FileInfo(f).Length }));
+});
+
+app.MapGet("/api/packs/{game}/{lang}/{name}", (HttpRequest req, string game, string lang, string name) =>
+{
+    if (!HasSession(req)) return Refuse(401, "unauthorized", "No session.");
+    return PackFile(game, lang, name) is { } file && File.Exists(file)
+        ? Results.File(file, "application/octet-stream")
+        : Refuse(404, "not_found", $"No file {name} in the {game}/{lang} pack.");
+});
+
 app.Run();
 
 /// <summary>One accepted fix, as the overlay file holds it and the program reads it.</summary>

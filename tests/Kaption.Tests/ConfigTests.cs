@@ -4,7 +4,6 @@ using GI_Subtitles.Core.Config;
 
 namespace Kaption.Tests;
 
-[Collection("config")]
 public class ConfigTests
 {
     [Fact]

@@ -8,7 +8,8 @@ namespace Kaption.Tests;
 
 /// <summary>
 /// The test's own server on 127.0.0.1 with a free port: answers every request with <see cref="Status"/>,
-/// <see cref="Body"/> and <see cref="RetryAfter"/>, keeps what it got, and points ApiUrl at itself.
+/// <see cref="Body"/> (or the path's own in <see cref="Bodies"/>) and <see cref="RetryAfter"/>, keeps what it
+/// got, and points ApiUrl at itself.
 /// </summary>
 internal sealed class Loopback : IDisposable
 {
@@ -16,6 +17,7 @@ internal sealed class Loopback : IDisposable
     public readonly ConcurrentQueue<(string Method, string Path, string? Auth, string Body)> Got = new();
     public int Status = 200;
     public string Body = "";
+    public readonly ConcurrentDictionary<string, string> Bodies = new();
     public string? RetryAfter;
 
     public Loopback()
@@ -47,8 +49,10 @@ internal sealed class Loopback : IDisposable
             using (var reader = new StreamReader(c.Request.InputStream))
                 Got.Enqueue((c.Request.HttpMethod, c.Request.Url!.PathAndQuery, c.Request.Headers["Authorization"], await reader.ReadToEndAsync()));
             c.Response.StatusCode = Status;
+            // No kept-alive connection: a later test's listener may get this port again.
+            c.Response.KeepAlive = false;
             if (RetryAfter != null) c.Response.AddHeader("Retry-After", RetryAfter);
-            var bytes = Encoding.UTF8.GetBytes(Body);
+            var bytes = Encoding.UTF8.GetBytes(Bodies.GetValueOrDefault(c.Request.Url!.AbsolutePath, Body));
             await c.Response.OutputStream.WriteAsync(bytes);
             c.Response.Close();
         }

@@ -4,6 +4,7 @@ using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
+using System.Text;
 using System.Text.Json;
 using GI_Subtitles.Common;
 using GI_Subtitles.Core.Config;
@@ -14,8 +15,8 @@ using GI_Subtitles.Services.Security;
 namespace GI_Subtitles.Services.Network;
 
 /// <summary>
-/// The program's web back end at the setting <c>ApiUrl</c>: community fixes, suggestions, redeem codes, the device key
-/// and the licence route. The session goes as a bearer token; every failure comes out as one of the
+/// The program's web back end at the setting <c>ApiUrl</c>: community fixes, suggestions, pack files, redeem codes,
+/// the device key and the licence route. The session goes as a bearer token; every failure comes out as one of the
 /// <see cref="ApiException"/> types, so callers sort it without reading the message.
 /// </summary>
 public sealed class BelvarexApiClient : ICommunityApi
@@ -54,14 +55,30 @@ public sealed class BelvarexApiClient : ICommunityApi
         => RedeemCodeList.Parse(await SendAsync(HttpMethod.Get, "/api/codes?game=" + Uri.EscapeDataString(game), null, null, ct)
             .ConfigureAwait(false), game);
 
+    /// <summary>The pack files the server publishes for a game and language, by file name.</summary>
+    public async Task<Dictionary<string, FileMetadata>> ListPackFilesAsync(string jwt, string wireGame, string lang,
+        CancellationToken ct)
+        => Read<Dictionary<string, FileMetadata>>(await SendAsync(HttpMethod.Get, PackPath(wireGame, lang), jwt, null, ct)
+            .ConfigureAwait(false)) ?? new();
+
+    /// <summary>One listed file as published: bytes, so what is written is what the listing's hash names.</summary>
+    public Task<byte[]> DownloadPackFileAsync(string jwt, string wireGame, string lang, string name, CancellationToken ct)
+        => SendForBytesAsync(HttpMethod.Get, PackPath(wireGame, lang) + "/" + Uri.EscapeDataString(name), jwt, null, ct);
+
+    private static string PackPath(string wireGame, string lang)
+        => "/api/packs/" + Uri.EscapeDataString(wireGame) + "/" + Uri.EscapeDataString(lang);
+
     /// <summary>The server sends secrets base64url-encoded, padding optional.</summary>
     public static byte[] DecodeBase64Url(string value) => Base64Url.DecodeFromChars(value);
 
     private static T? Read<T>(string body) where T : class
         => string.IsNullOrWhiteSpace(body) ? null : JsonSerializer.Deserialize<T>(body, JsonDefaults.Options);
 
-    /// <summary>The answer's body on success; otherwise the failure as its exception type.</summary>
     private async Task<string> SendAsync(HttpMethod method, string path, string? jwt, object? body, CancellationToken ct)
+        => Encoding.UTF8.GetString(await SendForBytesAsync(method, path, jwt, body, ct).ConfigureAwait(false));
+
+    /// <summary>The answer's body on success; otherwise the failure as its exception type.</summary>
+    private async Task<byte[]> SendForBytesAsync(HttpMethod method, string path, string? jwt, object? body, CancellationToken ct)
     {
         var baseUrl = Base;
         using var request = new HttpRequestMessage(method, baseUrl + path);
@@ -69,13 +86,13 @@ public sealed class BelvarexApiClient : ICommunityApi
         if (body is not null) request.Content = JsonContent.Create(body, body.GetType(), options: JsonDefaults.Options);
         HttpStatusCode status;
         RetryConditionHeaderValue? retryAfter;
-        string text;
+        byte[] bytes;
         try
         {
             using var response = await Http.SendAsync(request, ct).ConfigureAwait(false);
             (status, retryAfter) = (response.StatusCode, response.Headers.RetryAfter);
-            text = await response.Content.ReadAsStringAsync(ct).ConfigureAwait(false);
-            if (response.IsSuccessStatusCode) return text;
+            bytes = await response.Content.ReadAsByteArrayAsync(ct).ConfigureAwait(false);
+            if (response.IsSuccessStatusCode) return bytes;
         }
         catch (OperationCanceledException) when (ct.IsCancellationRequested)
         {
@@ -87,7 +104,7 @@ public sealed class BelvarexApiClient : ICommunityApi
             throw new ApiUnavailableException($"No answer from {baseUrl}: {ex.Message}", ex);
         }
 
-        var error = ReadError(text);
+        var error = ReadError(Encoding.UTF8.GetString(bytes));
         var said = error?.Describe() ?? $"HTTP {(int)status}";
         throw (int)status switch
         {
