@@ -38,6 +38,10 @@ public class MainWindow : Window
     /// </summary>
     public SubtitleCard Card { get; } = new() { Visibility = Visibility.Collapsed };
 
+    /// <summary>TEMPORARY (w8, to compile in its copy; w7's live loop defines these): the loaded matcher and the OCR engine.</summary>
+    public GI_Subtitles.Services.Translation.OptimizedMatcher? Matcher { get; private set; }
+    public PaddleOCRSharp.PaddleOCREngine? OcrEngine { get; private set; }
+
     /// <summary>True while the user has hidden the subtitles with their shortcut.</summary>
     public bool SubtitlesHidden { get; private set; }
 

@@ -27,8 +27,9 @@ namespace GI_Subtitles.Views
             Model = model ?? throw new ArgumentNullException(nameof(model));
 
             // An empty game string triggers inference from skill kinds and slots, which can still
-            // return empty.
-            Game = model.Game.Length > 0 ? model.Game : InferGame(model);
+            // return empty. Lower-cased like the manifest ids, since the catalog may write the
+            // game capitalised and the zoom and the per-game keys are lower-case.
+            Game = (model.Game.Length > 0 ? model.Game : InferGame(model)).ToLowerInvariant();
             _hue = ElementPalette.For(Game, model.ElementKey);
             ElementFill = ElementPalette.Brush(_hue);
             ElementInk = ElementPalette.Brush(ElementPalette.InkOn(_hue));
@@ -59,7 +60,7 @@ namespace GI_Subtitles.Views
                 // The English name is preferred per index when present and non-empty; otherwise
                 // the translated name stands in, so shorts keeps one entry per stat. Rows with no
                 // stats were filtered out above, so shorts[0] always exists.
-                var shorts = m.Stats.Select((s, i) => ShortStatName(i < m.EnglishStats.Count && m.EnglishStats[i].Length > 0 ? m.EnglishStats[i] : s)).ToList();
+                var shorts = m.Stats.Select((s, i) => CharacterOverviewBuilder.ShortStatName(i < m.EnglishStats.Count && m.EnglishStats[i].Length > 0 ? m.EnglishStats[i] : s)).ToList();
                 return new MainStatRow
                 {
                     SlotKey = m.SlotKey,
@@ -73,7 +74,7 @@ namespace GI_Subtitles.Views
             {
                 // SubStatsEnglish is matched by position; a shorter or blank English list falls
                 // back to the translated name.
-                var name = ShortStatName(i < model.SubStatsEnglish.Count && model.SubStatsEnglish[i].Length > 0 ? model.SubStatsEnglish[i] : s);
+                var name = CharacterOverviewBuilder.ShortStatName(i < model.SubStatsEnglish.Count && model.SubStatsEnglish[i].Length > 0 ? model.SubStatsEnglish[i] : s);
                 return new RankedStat { Rank = i + 1, Name = name, Gloss = GlossOf([name], GlossInputs([name], [s]), "") };
             }).ToList();
             Weapons = model.Weapons.Select(w => new WeaponRow(w, Game)).ToList();
@@ -455,16 +456,6 @@ namespace GI_Subtitles.Views
                 sb.Append(lead ? ": " : " ");
             }
             return sb.ToString();
-        }
-
-        /// Shortens the percentage stat names to ATK%, DEF% and HP%.
-        internal static string ShortStatName(string? english)
-        {
-            var s = english?.Trim() ?? "";
-            return string.Equals(s, "ATK Percentage", StringComparison.OrdinalIgnoreCase) ? "ATK%"
-                : string.Equals(s, "DEF Percentage", StringComparison.OrdinalIgnoreCase) ? "DEF%"
-                : string.Equals(s, "HP Percentage", StringComparison.OrdinalIgnoreCase) ? "HP%"
-                : english;
         }
 
         /// Whether a name is one of the short percentage stats.

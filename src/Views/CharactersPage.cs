@@ -341,7 +341,7 @@ namespace GI_Subtitles.Views
                 // Synchronous: icons already on disk show on first paint.
                 IconPath = icons.CachedPathOrNull(iconUrl),
                 // Fold once (#289): ApplyFilter runs on every keystroke.
-                SearchKey = FoldForSearch(c.Name + " " + gloss),
+                SearchKey = CharacterNames.FoldForSearch(c.Name + " " + gloss),
             };
         }
 
@@ -397,7 +397,7 @@ namespace GI_Subtitles.Views
 
         private void ApplyFilter()
         {
-            var q = FoldForSearch(SearchBox.Text ?? "");
+            var q = CharacterNames.FoldForSearch(SearchBox.Text ?? "");
             var element = (ElementFilter.SelectedItem as CharacterElementFilterItem)?.Key;
             FilterClear.Visibility = element == null ? Visibility.Collapsed : Visibility.Visible;
             var shown = _items.Where(i =>
@@ -657,25 +657,6 @@ namespace GI_Subtitles.Views
             CharacterList.SelectedItem = target;
             CharacterList.ScrollIntoView(target);
             return true;
-        }
-
-        /// <summary>
-        /// Trim, lower-case, Polish ł→l, NFD and strip combining marks, so accented
-        /// and plain spellings meet (#274): "Café" → "cafe", "Łódź" → "lodz".
-        /// </summary>
-        internal static string FoldForSearch(string s)
-        {
-            if (string.IsNullOrWhiteSpace(s)) return "";
-            // Lower-casing happens before the ł replacement, so Ł also becomes l. ł has no
-            // decomposition, so NFD alone would not strip it.
-            var folded = s.Trim().ToLowerInvariant().Replace('ł', 'l').Normalize(NormalizationForm.FormD);
-            var sb = new StringBuilder(folded.Length);
-            foreach (var ch in folded)
-                if (char.GetUnicodeCategory(ch) != UnicodeCategory.NonSpacingMark)
-                    sb.Append(ch);
-            // Recomposed to FormC so query and key compare in the same form; both go through this
-            // same function.
-            return sb.ToString().Normalize(NormalizationForm.FormC);
         }
 
         // ---- colours (#292) ---------------------------------------------------

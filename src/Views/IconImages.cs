@@ -260,4 +260,17 @@ namespace GI_Subtitles.Views
                 : 32;
         }
     }
+
+    /// <summary>
+    /// Binds an icon path to its cached decode, so the overview's rows share the images
+    /// PrepareVisuals already decoded; the parameter is the size in DIPs.
+    /// </summary>
+    public sealed class IconImageConverter : System.Windows.Data.IValueConverter
+    {
+        public object Convert(object value, Type targetType, object parameter, CultureInfo culture) =>
+            IconImages.Load(value as string, IconImages.SizeFrom(parameter));
+
+        public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture) =>
+            throw new NotSupportedException();
+    }
 }

@@ -32,6 +32,7 @@ namespace GI_Subtitles.Services.Characters
         public static Task<CharacterCatalog> GetAsync(string game)
         {
             if (string.IsNullOrWhiteSpace(game)) return Task.FromResult(CharacterCatalog.Empty);
+            Watch();
             // Lazy inside GetOrAdd ensures concurrent callers for the same game share one disk
             // load; the factory alone may run more than once under contention.
             return Cache.GetOrAdd(game, g => new Lazy<Task<CharacterCatalog>>(() =>
@@ -49,6 +50,40 @@ namespace GI_Subtitles.Services.Characters
             // A throwing subscriber is logged and swallowed so invalidation itself never fails.
             try { CatalogChanged?.Invoke(game); }
             catch (Exception ex) { Log.Warn("CatalogChanged handler failed: " + ex.Message); }
+        }
+
+        // Held so the watcher lives as long as the cache; tried once.
+        private static FileSystemWatcher? _watcher;
+        private static bool _watchTried;
+
+        /// <summary>
+        /// Watches every game's characters.json under the data folder, so a catalog rewritten on
+        /// disk is dropped from the cache and CatalogChanged reloads whoever shows it.
+        /// </summary>
+        private static void Watch()
+        {
+            lock (Cache)
+            {
+                if (_watchTried) return;
+                _watchTried = true;
+                try
+                {
+                    string root = Directory.CreateDirectory(GameDataPaths.Root).FullName;
+                    var watcher = new FileSystemWatcher(root, "characters.json") { IncludeSubdirectories = true };
+                    // The game is the file's folder: <data root>/<game>/characters.json.
+                    void Changed(string path) => Invalidate(Path.GetFileName(Path.GetDirectoryName(path)));
+                    watcher.Changed += (s, e) => Changed(e.FullPath);
+                    watcher.Created += (s, e) => Changed(e.FullPath);
+                    watcher.Deleted += (s, e) => Changed(e.FullPath);
+                    watcher.Renamed += (s, e) => Changed(e.FullPath);
+                    watcher.EnableRaisingEvents = true;
+                    _watcher = watcher;
+                }
+                catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException)
+                {
+                    Log.Warn("Character data is not watched for changes: " + ex.Message);
+                }
+            }
         }
 
         /// <summary>

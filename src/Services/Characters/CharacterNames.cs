@@ -1,3 +1,6 @@
+using System.Globalization;
+using System.Text;
+
 namespace GI_Subtitles.Services.Characters;
 
 /// English nickname behind a page whose name is changeable.
@@ -26,5 +29,24 @@ public static class CharacterNames
         return !string.IsNullOrWhiteSpace(nickname)
             && !string.Equals(nickname.Trim(), title, StringComparison.OrdinalIgnoreCase)
             ? nickname.Trim() : "";
+    }
+
+    /// <summary>
+    /// The Characters page's search key and query: trim, lower-case, Polish ł→l, NFD and strip
+    /// combining marks, so accented and plain spellings meet (#274): "Café" → "cafe", "Łódź" → "lodz".
+    /// </summary>
+    public static string FoldForSearch(string s)
+    {
+        if (string.IsNullOrWhiteSpace(s)) return "";
+        // Lower-casing happens before the ł replacement, so Ł also becomes l. ł has no
+        // decomposition, so NFD alone would not strip it.
+        var folded = s.Trim().ToLowerInvariant().Replace('ł', 'l').Normalize(NormalizationForm.FormD);
+        var sb = new StringBuilder(folded.Length);
+        foreach (var ch in folded)
+            if (char.GetUnicodeCategory(ch) != UnicodeCategory.NonSpacingMark)
+                sb.Append(ch);
+        // Recomposed to FormC so query and key compare in the same form; both go through this
+        // same function.
+        return sb.ToString().Normalize(NormalizationForm.FormC);
     }
 }

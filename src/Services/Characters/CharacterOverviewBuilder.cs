@@ -1,6 +1,5 @@
 using System.Text.RegularExpressions;
 using GI_Subtitles.Services.Text;
-using GI_Subtitles.Views;
 
 namespace GI_Subtitles.Services.Characters;
 
@@ -287,7 +286,7 @@ public static class CharacterOverviewBuilder
             {
                 // The English stat is preferred for the short label, with the displayed name used
                 // when no English is recorded.
-                var pair = (Shown: CharacterOverviewViewModel.ShortStatName(
+                var pair = (Shown: ShortStatName(
                         stat.EnglishStats.Count > 0 ? stat.EnglishStats[0] : stat.Stats[0]),
                     Native: stat.Stats[0]);
                 // For the percentage stats, the short form serves as the native text too, so Gloss
@@ -432,6 +431,17 @@ public static class CharacterOverviewBuilder
                 Count = mc.Count,
                 IconUrl = catalog.IconUrl(IconKind.Material, mc.Icon),
             }).ToList();
+    }
+
+    /// Shortens the percentage stat names to ATK%, DEF% and HP%. Here rather than in the view
+    /// model, so building an overview needs no WPF type.
+    internal static string ShortStatName(string? english)
+    {
+        var s = english?.Trim() ?? "";
+        return string.Equals(s, "ATK Percentage", System.StringComparison.OrdinalIgnoreCase) ? "ATK%"
+            : string.Equals(s, "DEF Percentage", System.StringComparison.OrdinalIgnoreCase) ? "DEF%"
+            : string.Equals(s, "HP Percentage", System.StringComparison.OrdinalIgnoreCase) ? "HP%"
+            : english!;
     }
 
     private static string EnglishOr(string english, string translated) =>

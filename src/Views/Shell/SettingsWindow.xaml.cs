@@ -31,6 +31,7 @@ public partial class SettingsWindow : Window
         foreach (var id in SettingsNavigation.Pages)
             Rail.Items.Add(new TabItem { Tag = id, Content = new Grid() });
         AddCodesCard();
+        Page(SettingsNavigation.Characters).Children.Add(new CharactersPage());
         NameTabs();
         NavRail.UseGameAccent(Rail, Config.Get<string>("Game"));
         UiLanguage.Changed += OnLanguageChanged;
