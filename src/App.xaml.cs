@@ -52,11 +52,13 @@ public partial class App : Application
         overlay.Show();
 
         _hotkeys = new HotkeyManager(overlay);
+        _hotkeys.Actions[HintCatalog.KeyToggleTranslation] = overlay.ToggleTranslation;
         _hotkeys.Actions[HintCatalog.KeyHideSubtitles] = overlay.ToggleSubtitles;
-        // The other shortcuts (9000, 9003, 9005, 9007) get their actions with their features.
+        _hotkeys.Actions[HintCatalog.KeyShowDialogueFrame] = overlay.ToggleDialogueFrame;
+        // The other shortcuts (9005, 9007) get their actions with their features.
         _hotkeys.Register();
 
-        _tray = new TrayIcon(() => OpenSettings(SettingsNavigation.Home), Shutdown);
+        _tray = new TrayIcon(() => OpenSettings(SettingsNavigation.Home), overlay.ToggleTranslation, Shutdown);
         Codes.Start();
 
         // The Windows start entry passes --tray: start quietly, with only the tray icon.

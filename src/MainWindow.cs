@@ -1,20 +1,38 @@
+using System.Diagnostics;
 using System.Runtime.InteropServices;
 using System.Windows;
+using System.Windows.Controls;
 using System.Windows.Interop;
 using System.Windows.Media;
+using System.Windows.Threading;
+using GI_Subtitles.Core.Config;
+using GI_Subtitles.Services.Automation;
 using GI_Subtitles.Services.Capture;
+using GI_Subtitles.Services.Community;
+using GI_Subtitles.Services.Detection;
+using GI_Subtitles.Services.Games;
 using GI_Subtitles.Services.Rendering;
+using GI_Subtitles.Services.Translation;
 using GI_Subtitles.Views;
+using GI_Subtitles.Views.Shell;
+using Rectangle = System.Drawing.Rectangle;
 
 namespace GI_Subtitles;
 
 /// <summary>
 /// The overlay: a topmost, borderless, transparent window over the game that shows the translated
 /// line on a <see cref="SubtitleCard"/>. Clicks pass through it and it never takes focus, so the
-/// game keeps the keyboard and mouse.
+/// game keeps the keyboard and mouse. It hosts the <see cref="TranslationLoop"/> and is the auto-start
+/// controller's host: the tray, the 9000 shortcut and the game coming to the front start and stop it.
 /// </summary>
-public class MainWindow : Window
+public class MainWindow : Window, IAutoStartHost
 {
+    /// <summary>Whether translation starts by itself when the game comes to the front.</summary>
+    public const string AutoStartKey = "Translation.AutoStart";
+
+    /// <summary>The player's in-game name, put in place of the game's player-name tokens.</summary>
+    public const string PlayerNameKey = "PlayerName";
+
     private const int GWL_EXSTYLE = -20;
     private const int WS_EX_TRANSPARENT = 0x20;
     private const int WS_EX_TOOLWINDOW = 0x80;
@@ -29,21 +47,38 @@ public class MainWindow : Window
     [DllImport("user32.dll")] private static extern bool SetWindowDisplayAffinity(IntPtr hWnd, uint affinity);
     [DllImport("user32.dll")] private static extern IntPtr MonitorFromPoint(POINT pt, uint flags);
     [DllImport("shcore.dll")] private static extern int GetDpiForMonitor(IntPtr monitor, int dpiType, out uint dpiX, out uint dpiY);
+    [DllImport("user32.dll")] private static extern IntPtr GetForegroundWindow();
+    [DllImport("user32.dll")] private static extern uint GetWindowThreadProcessId(IntPtr hWnd, out uint processId);
 
     private struct POINT { public int X, Y; }
 
-    /// <summary>
-    /// The card the line is shown on. It stays collapsed until the translation loop (a later
-    /// issue) fills it, places the window and shows it.
-    /// </summary>
+    private readonly string _game = Config.Get("Game", "Genshin");
+    private readonly GameRegionProfile _profile;
+    private readonly TranslationLoop _loop;
+    private readonly AutoStartController _autoStart;
+    private readonly GateRecheck _gates;
+    private Window? _frame;
+
+    /// <summary>The card the line is shown on; collapsed while there is nothing to show.</summary>
     public SubtitleCard Card { get; } = new() { Visibility = Visibility.Collapsed };
 
-    /// <summary>TEMPORARY (w8, to compile in its copy; w7's live loop defines these): the loaded matcher and the OCR engine.</summary>
-    public GI_Subtitles.Services.Translation.OptimizedMatcher? Matcher { get; private set; }
-    public PaddleOCRSharp.PaddleOCREngine? OcrEngine { get; private set; }
+    /// <summary>The loop's OCR engine once it has started; the build card reads the UID with it.</summary>
+    public PaddleOCRSharp.PaddleOCREngine? OcrEngine => _loop.Engine;
 
     /// <summary>True while the user has hidden the subtitles with their shortcut.</summary>
     public bool SubtitlesHidden { get; private set; }
+
+    /// <summary>The loaded matcher for the selected game and language; null until it is loaded.</summary>
+    public OptimizedMatcher? Matcher { get; private set; }
+
+    /// <summary>The last line put on screen, what a report is made out against.</summary>
+    public LastShownLineTracker LastShown { get; } = new();
+
+    /// <summary>What Windows said when asked to keep the overlay out of screen capture.</summary>
+    public WindowsHideAnswer HideAnswer { get; private set; }
+
+    /// <summary>The scale (DPI / 96) of the monitor the card was last placed on.</summary>
+    internal double Scale { get; set; } = 1;
 
     public MainWindow()
     {
@@ -61,14 +96,122 @@ public class MainWindow : Window
         Content = Card;
         SourceInitialized += (_, _) =>
         {
-            var hwnd = new WindowInteropHelper(this).Handle;
-            // Click-through (transparent + layered), never activated, and out of Alt+Tab.
-            SetWindowLong(hwnd, GWL_EXSTYLE, GetWindowLong(hwnd, GWL_EXSTYLE)
-                | WS_EX_TRANSPARENT | WS_EX_LAYERED | WS_EX_NOACTIVATE | WS_EX_TOOLWINDOW);
-            if (CaptureVisibility.AsksWindowsToHide(CaptureVisibility.ShowInRecordings))
-                TryExcludeFromCapture(hwnd);
+            HideAnswer = OverGame(this);
+            if (CaptureVisibility.LeavesOutOfDuplication(CaptureVisibility.Placement, CaptureVisibility.ShowInRecordings))
+                CaptureExclusion.TrySetOutOfDesktopDuplication(new WindowInteropHelper(this).Handle, true);
         };
+
+        _profile = GameRegionProfile.Get(_game);
+        string lang = GameRegistry.Current.Find(_game)?.Translation?.Targets?.FirstOrDefault() ?? "pl";
+        var pack = Task.Run(() =>
+        {
+            var english = GameText.Read(GameText.TextFile(_game, "en"));
+            var translations = GameText.Read(GameText.TextFile(_game, lang));
+            var loaded = new GamePack(new OptimizedMatcher(english, translations),
+                GameDialogueContext.Load(GameText.GraphFile(_game), english), translations);
+            Matcher = loaded.Matcher;
+            return loaded;
+        });
+        _loop = new TranslationLoop(this, _game, lang, pack, () => _autoStart!.OnTranslationStoppedExternally());
+        _autoStart = new AutoStartController(this, Config.Get(AutoStartKey, true));
+        _gates = new GateRecheck(_autoStart.OnGatesChanged, post => Dispatcher.BeginInvoke(post));
+        // The saved area is a gate; it may be committed from any thread.
+        DialogueAreaStore.Changed += _ => Dispatcher.BeginInvoke(_gates.Request);
+        // Started by its constructor; the dispatcher holds it.
+        new DispatcherTimer(TimeSpan.FromSeconds(1), DispatcherPriority.Background, (_, _) => WatchGame(), Dispatcher);
+        Closed += (_, _) => _loop.Stop();
     }
+
+    /// <summary>Click-through (transparent + layered), never activated, out of Alt+Tab, and out of capture unless the player asks.</summary>
+    private static WindowsHideAnswer OverGame(Window window)
+    {
+        var hwnd = new WindowInteropHelper(window).Handle;
+        SetWindowLong(hwnd, GWL_EXSTYLE, GetWindowLong(hwnd, GWL_EXSTYLE)
+            | WS_EX_TRANSPARENT | WS_EX_LAYERED | WS_EX_NOACTIVATE | WS_EX_TOOLWINDOW);
+        if (!CaptureVisibility.AsksWindowsToHide(CaptureVisibility.ShowInRecordings))
+            return WindowsHideAnswer.NotAsked;
+        return TryExcludeFromCapture(hwnd) ? WindowsHideAnswer.Hidden : WindowsHideAnswer.Refused;
+    }
+
+    /// <summary>Tells the auto-start controller whether the game runs and is in front, and whether the setting allows it.</summary>
+    private void WatchGame()
+    {
+        bool switchPending = GameSwitchHold.AwaitsRestart(_game, Config.Get("Game", "Genshin"));
+        _autoStart.SetEnabled(GameSwitchHold.AutoStartEnabled(Config.Get(AutoStartKey, true), switchPending));
+        var processes = Process.GetProcesses();
+        var byName = processes.Where(p => GameProcessMatch.NameMatches(_profile, p.ProcessName)).Select(p => (uint)p.Id).ToList();
+        foreach (var p in processes) p.Dispose();
+        var game = GameProcessMatch.GameProcesses(_profile, byName);
+        if (game.Count > 0 != _autoStart.IsGameRunning)
+            _autoStart.OnGameRunningChanged(game.Count > 0);
+        GetWindowThreadProcessId(GetForegroundWindow(), out uint front);
+        _autoStart.OnGameForeground(game.Contains(front));
+        // A closed gate opens without telling anyone; the re-check finds it.
+        if (_autoStart.State == AutoStartState.Blocked)
+            _gates.Request();
+    }
+
+    public bool IsTranslationRunning => _loop.IsRunning;
+
+    public StartGate FirstClosedGate() => _loop.FirstClosedGate();
+
+    public bool StartThroughGates()
+    {
+        if (FirstClosedGate() != StartGate.None) return false;
+        _loop.Start();
+        return true;
+    }
+
+    public void StopTranslation() => _loop.Stop();
+
+    /// <summary>Starts or stops translating by the player's hand (the tray and the 9000 shortcut).</summary>
+    public void ToggleTranslation()
+    {
+        if (_loop.IsRunning)
+        {
+            _loop.Stop();
+            _autoStart.OnUserStopped();
+        }
+        else
+        {
+            _loop.Start();
+            _autoStart.OnUserStarted();
+        }
+    }
+
+    /// <summary>Shows or hides a frame around the dialogue area being read (the 9003 shortcut).</summary>
+    public void ToggleDialogueFrame()
+    {
+        if (_frame is { IsVisible: true })
+        {
+            _frame.Hide();
+            return;
+        }
+        if ((_loop.Area ?? DialogueArea.Parse(DialogueAreaStore.Region)) is not { } area) return;
+        double scale = GetScaleForScreen(System.Windows.Forms.Screen.FromRectangle(area));
+        if (_frame == null)
+        {
+            _frame = new Window
+            {
+                WindowStyle = WindowStyle.None, AllowsTransparency = true, Background = Brushes.Transparent,
+                ResizeMode = ResizeMode.NoResize, Topmost = true, ShowInTaskbar = false, ShowActivated = false,
+                Content = new Border { BorderThickness = new Thickness(2), BorderBrush = OverlayTokens.Brush(OverlayTokens.Answer) },
+            };
+            _frame.SourceInitialized += (_, _) => OverGame(_frame);
+        }
+        // Drawn just outside the area, so the frame never shows in what is read.
+        _frame.Left = area.X / scale - 2;
+        _frame.Top = area.Y / scale - 2;
+        _frame.Width = area.Width / scale + 4;
+        _frame.Height = area.Height / scale + 4;
+        _frame.Show();
+    }
+
+    /// <summary>Where the card shows on screen, in pixels; empty while nothing of it is on screen.</summary>
+    internal IReadOnlyList<Rectangle> OwnAreas() =>
+        IsVisible && !SubtitlesHidden && Card.Visibility == Visibility.Visible
+            ? [new Rectangle((int)(Left * Scale), (int)(Top * Scale), (int)Math.Ceiling(ActualWidth * Scale), (int)Math.Ceiling(ActualHeight * Scale))]
+            : [];
 
     /// <summary>Hides or shows the subtitles (the 9002 shortcut); the card keeps its line meanwhile.</summary>
     public void ToggleSubtitles()

@@ -2,15 +2,16 @@ using System.Windows.Forms;
 
 namespace GI_Subtitles;
 
-/// <summary>The icon by the clock, where the program lives: its menu opens the settings or quits.</summary>
+/// <summary>The icon by the clock, where the program lives: its menu opens the settings, starts or stops translating, or quits.</summary>
 public sealed class TrayIcon : IDisposable
 {
     private readonly NotifyIcon _icon;
 
-    public TrayIcon(Action openSettings, Action quit)
+    public TrayIcon(Action openSettings, Action toggleTranslation, Action quit)
     {
         var menu = new ContextMenuStrip();
         menu.Items.Add(L("shell_Tray_Open", "Open Kaption"), null, (_, _) => openSettings());
+        menu.Items.Add(L("shell_Tray_Toggle", "Start or stop translating"), null, (_, _) => toggleTranslation());
         // Later features add their items above this line.
         menu.Items.Add(L("shell_Tray_Quit", "Quit"), null, (_, _) => quit());
         _icon = new NotifyIcon

@@ -5,6 +5,14 @@ namespace GI_Subtitles.Services.Capture;
 /// <summary>The final state of one overlay read, as <see cref="OverlayReadResult"/> reports it.</summary>
 public enum OverlayReadState
 {
+    /// <summary>The strip looked clear for the frames asked: what lies under the band is read.</summary>
+    Read,
+    /// <summary>The restarts ran out with the band still in the capture.</summary>
+    Rejected,
+    /// <summary>The restarts ran out with nothing read under the band.</summary>
+    Unread,
+    /// <summary>The total budget was spent.</summary>
+    OutOfTime,
 }
 
 /// <summary>The budget and the gates: how long overlay mode waits for its replacement band.</summary>
