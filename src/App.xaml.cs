@@ -23,12 +23,18 @@ public partial class App : Application
     private HotkeyManager? _hotkeys;
     private TrayIcon? _tray;
 
+    /// <summary>The shortcuts, re-registered by the shortcuts page after a change.</summary>
+    internal HotkeyManager? Hotkeys => _hotkeys;
+
+    /// <summary>The game this run started with: translation keeps it until a restart (<see cref="GameSwitchHold"/>).</summary>
+    public static string LoadedGame { get; private set; } = "Genshin";
+
     /// <summary>Our own entry point, so that Velopack's hook runs before anything else in the process.</summary>
     [STAThread]
     public static void Main()
     {
         // An install, update or uninstall hook may end the process here.
-        var velopack = VelopackApp.Build();
+        var velopack = VelopackApp.Build().OnBeforeUninstallFastCallback(_ => WindowsStartup.RemoveForUninstall());
         if (VelopackStartup.LocatorFor(E2EMode.IsActive) is { } locator)
             velopack.SetLocator(locator);
         velopack.Run();
@@ -46,6 +52,8 @@ public partial class App : Application
         // The Windows display language is read before Apply changes the thread cultures.
         UiLanguage.Apply(Config.Get<string>("UILang") ?? UiLanguage.FromWindows(CultureInfo.CurrentUICulture.Name));
         Log.Info($"Games: {GameRegistry.Current.Listed.Count} listed.");
+        LoadedGame = Config.Get("Game", "Genshin");
+        WindowsStartup.ApplySetting(Config.Get(WindowsStartup.SettingKey, false));
 
         var overlay = new MainWindow();
         MainWindow = overlay;

@@ -41,7 +41,7 @@ public sealed class HotkeyManager : IDisposable
     }
 
     /// <summary>The bindings a fresh install starts with, until the user records their own.</summary>
-    private static List<HotkeyData> Defaults() =>
+    internal static List<HotkeyData> Defaults() =>
     [
         new() { Id = HintCatalog.KeyToggleTranslation, IsAlt = true, IsShift = true, SelectedKey = 'T' },
         new() { Id = HintCatalog.KeyHideSubtitles, IsAlt = true, IsShift = true, SelectedKey = 'H' },

@@ -27,9 +27,6 @@ namespace GI_Subtitles;
 /// </summary>
 public class MainWindow : Window, IAutoStartHost
 {
-    /// <summary>Whether translation starts by itself when the game comes to the front.</summary>
-    public const string AutoStartKey = "Translation.AutoStart";
-
     /// <summary>The player's in-game name, put in place of the game's player-name tokens.</summary>
     public const string PlayerNameKey = "PlayerName";
 
@@ -38,7 +35,7 @@ public class MainWindow : Window, IAutoStartHost
     private const int WS_EX_TOOLWINDOW = 0x80;
     private const int WS_EX_LAYERED = 0x80000;
     private const int WS_EX_NOACTIVATE = 0x08000000;
-    private const uint WDA_EXCLUDEFROMCAPTURE = 0x11;
+    private const uint WDA_NONE = 0, WDA_EXCLUDEFROMCAPTURE = 0x11;
     private const uint MONITOR_DEFAULTTONEAREST = 2;
     private const int MDT_EFFECTIVE_DPI = 0;
 
@@ -102,7 +99,8 @@ public class MainWindow : Window, IAutoStartHost
         };
 
         _profile = GameRegionProfile.Get(_game);
-        string lang = GameRegistry.Current.Find(_game)?.Translation?.Targets?.FirstOrDefault() ?? "pl";
+        string lang = Config.Get<string>(GamePage.LanguageKey)
+                      ?? GameRegistry.Current.Find(_game)?.Translation?.Targets?.FirstOrDefault() ?? "pl";
         var pack = Task.Run(() =>
         {
             var english = GameText.Read(GameText.TextFile(_game, "en"));
@@ -113,7 +111,7 @@ public class MainWindow : Window, IAutoStartHost
             return loaded;
         });
         _loop = new TranslationLoop(this, _game, lang, pack, () => _autoStart!.OnTranslationStoppedExternally());
-        _autoStart = new AutoStartController(this, Config.Get(AutoStartKey, true));
+        _autoStart = new AutoStartController(this, Config.Get(GamePage.AutoStartTranslationKey, GamePage.AutoStartTranslationDefault));
         _gates = new GateRecheck(_autoStart.OnGatesChanged, post => Dispatcher.BeginInvoke(post));
         // The saved area is a gate; it may be committed from any thread.
         DialogueAreaStore.Changed += _ => Dispatcher.BeginInvoke(_gates.Request);
@@ -137,7 +135,7 @@ public class MainWindow : Window, IAutoStartHost
     private void WatchGame()
     {
         bool switchPending = GameSwitchHold.AwaitsRestart(_game, Config.Get("Game", "Genshin"));
-        _autoStart.SetEnabled(GameSwitchHold.AutoStartEnabled(Config.Get(AutoStartKey, true), switchPending));
+        _autoStart.SetEnabled(GameSwitchHold.AutoStartEnabled(Config.Get(GamePage.AutoStartTranslationKey, GamePage.AutoStartTranslationDefault), switchPending));
         var processes = Process.GetProcesses();
         var byName = processes.Where(p => GameProcessMatch.NameMatches(_profile, p.ProcessName)).Select(p => (uint)p.Id).ToList();
         foreach (var p in processes) p.Dispose();
@@ -231,4 +229,8 @@ public class MainWindow : Window, IAutoStartHost
     /// <summary>Asks Windows to leave a window out of screenshots, recordings and screen capture; false when it refuses.</summary>
     public static bool TryExcludeFromCapture(IntPtr hwnd) =>
         hwnd != IntPtr.Zero && SetWindowDisplayAffinity(hwnd, WDA_EXCLUDEFROMCAPTURE);
+
+    /// <summary>Lets a window back into screenshots, recordings and screen capture; false when Windows refuses.</summary>
+    public static bool TryIncludeInCapture(IntPtr hwnd) =>
+        hwnd != IntPtr.Zero && SetWindowDisplayAffinity(hwnd, WDA_NONE);
 }

@@ -124,6 +124,61 @@ public class SubtitlePreview : Border
 
     public event Action<int, int>? PositionChanged;
 
+    /// <summary>
+    /// Layers, back to front: the art, the scrim, the stage holding the area and the card, and the label.
+    /// Focusable, so the arrow keys reach it once clicked.
+    /// </summary>
+    public SubtitlePreview()
+    {
+        Width = FrameWidth;
+        CornerRadius = new CornerRadius(10);
+        BorderThickness = new Thickness(1);
+        SetResourceReference(BorderBrushProperty, "HairlineBrush");
+        Background = OverlayTokens.Brush(OverlayTokens.Get("Ink950", Color.FromRgb(0x0B, 0x0D, 0x17)));
+        ClipToBounds = true;
+        SnapsToDevicePixels = true;
+        Focusable = true;
+        Cursor = System.Windows.Input.Cursors.SizeAll;
+
+        _art = new Image { Stretch = Stretch.UniformToFill };
+        // Two bars stand for the game's own lines inside its dialogue area; Tag is each one's share of the width.
+        var bars = new StackPanel { VerticalAlignment = VerticalAlignment.Center, HorizontalAlignment = HorizontalAlignment.Center };
+        foreach (var share in new[] { 0.7, 0.45 })
+            bars.Children.Add(new Border { Tag = share, Height = 4, Margin = new Thickness(0, 3, 0, 3), CornerRadius = new CornerRadius(2), Background = OverlayTokens.Brush(OverlayTokens.PreviewBandLine) });
+        _area = new Border
+        {
+            Background = OverlayTokens.Brush(OverlayTokens.PreviewBand),
+            BorderBrush = OverlayTokens.Brush(OverlayTokens.PreviewBandLine),
+            BorderThickness = new Thickness(1),
+            Child = bars,
+        };
+        _card = new SubtitleCard { SmoothResize = false, IsHitTestVisible = false };
+        _stage = new Canvas { Children = { _area, _card } };
+
+        _label = new TextBlock { FontSize = 11, FontWeight = FontWeights.SemiBold };
+        _label.SetResourceReference(TextBlock.ForegroundProperty, "BandDetailBrush");
+        var ink = OverlayTokens.Get("Ink950", Color.FromRgb(0x0B, 0x0D, 0x17));
+        var label = new Border
+        {
+            Margin = new Thickness(8),
+            Padding = new Thickness(8, 2, 8, 3),
+            CornerRadius = new CornerRadius(9),
+            Background = OverlayTokens.Brush(Color.FromArgb(0xB3, ink.R, ink.G, ink.B)),
+            HorizontalAlignment = HorizontalAlignment.Left,
+            VerticalAlignment = VerticalAlignment.Top,
+            IsHitTestVisible = false,
+            Child = _label,
+        };
+
+        Child = new Grid { Children = { _art, new Border { Background = Scrim() }, _stage, label } };
+        AutomationProperties.SetAutomationId(this, "SubtitlePreview");
+        // Property callbacks do not run for default values, so the scene, the look and the sample are
+        // applied once here.
+        ApplyScene();
+        ApplyLook();
+        ApplySample();
+    }
+
     /// <summary>The rendered card, for measurement.</summary>
     public SubtitleCard Card => _card;
 

@@ -1,5 +1,7 @@
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Media;
+using System.Windows.Threading;
 using GI_Subtitles.Core.Config;
 
 namespace GI_Subtitles.Views.Shell;
@@ -33,6 +35,9 @@ public partial class SettingsWindow : Window
         AddCodesCard();
         Page(SettingsNavigation.Characters).Children.Add(new CharactersPage());
         NameTabs();
+        Page(SettingsNavigation.Game).Children.Add(new GamePage(this));
+        Page(SettingsNavigation.Look).Children.Add(new LookPage());
+        Page(SettingsNavigation.Hotkeys).Children.Add(new HotkeysPage());
         NavRail.UseGameAccent(Rail, Config.Get<string>("Game"));
         UiLanguage.Changed += OnLanguageChanged;
         Closed += (_, _) => UiLanguage.Changed -= OnLanguageChanged;
@@ -60,6 +65,35 @@ public partial class SettingsWindow : Window
     {
         if (target.Page is null) return;
         Rail.SelectedItem = Rail.Items.OfType<TabItem>().First(t => (string)t.Tag == target.Page);
-        // The page's own controls (later issues) bring target.Section into view.
+        // A section is the page's part named for it; it is brought into view once the page is laid out.
+        if (target.Section is not null && LogicalTreeHelper.FindLogicalNode(Page(target.Page), target.Section) is FrameworkElement section)
+            Dispatcher.BeginInvoke(section.BringIntoView, DispatcherPriority.Loaded);
+    }
+
+    /// <summary>
+    /// What the region preview captures: the region with room around it (a quarter of its width each side,
+    /// half its height above and below), kept on its monitor; empty when the region lies off the monitor.
+    /// </summary>
+    public static System.Drawing.Rectangle PreviewArea(System.Drawing.Rectangle region, System.Drawing.Rectangle monitor)
+    {
+        var area = region;
+        area.Inflate(region.Width / 4, region.Height / 2);
+        return System.Drawing.Rectangle.Intersect(area, monitor);
+    }
+
+    /// <summary>
+    /// The captured area with the region outlined in the accent, and the rest dimmed so the region stands out;
+    /// <paramref name="region"/> is in the capture's pixels.
+    /// </summary>
+    public static ImageSource ComposeRegionPreview(System.Windows.Media.Imaging.BitmapSource capture, Rect region, Brush accent)
+    {
+        var whole = new Rect(0, 0, capture.PixelWidth, capture.PixelHeight);
+        var picture = new DrawingGroup();
+        picture.Children.Add(new ImageDrawing(capture, whole));
+        picture.Children.Add(new GeometryDrawing(new SolidColorBrush(Color.FromArgb(0x73, 0, 0, 0)), null,
+            new CombinedGeometry(GeometryCombineMode.Exclude, new RectangleGeometry(whole), new RectangleGeometry(region))));
+        // The picture is shown scaled down, so the outline grows with it.
+        picture.Children.Add(new GeometryDrawing(null, new Pen(accent, Math.Max(2, capture.PixelWidth / 300.0)), new RectangleGeometry(region)));
+        return new DrawingImage(picture);
     }
 }
