@@ -72,6 +72,10 @@ public partial class App : Application
         // The Windows start entry passes --tray: start quietly, with only the tray icon.
         if (!StartupArguments.IsTrayStart(e.Args))
             OpenSettings(SettingsNavigation.Home);
+        // A first start walks the onboarding, over the settings.
+        if (OnboardingFlow.IsFirstRunNeeded())
+            new OnboardingWindow(OnboardingMode.FirstRun).Show();
+        _ = UpdateService.CheckAsync();
     }
 
     protected override void OnExit(ExitEventArgs e)

@@ -25,7 +25,7 @@ namespace GI_Subtitles;
 /// game keeps the keyboard and mouse. It hosts the <see cref="TranslationLoop"/> and is the auto-start
 /// controller's host: the tray, the 9000 shortcut and the game coming to the front start and stop it.
 /// </summary>
-public class MainWindow : Window, IAutoStartHost
+public partial class MainWindow : Window, IAutoStartHost
 {
     /// <summary>The player's in-game name, put in place of the game's player-name tokens.</summary>
     public const string PlayerNameKey = "PlayerName";
@@ -172,8 +172,7 @@ public class MainWindow : Window, IAutoStartHost
         }
         else
         {
-            _loop.Start();
-            _autoStart.OnUserStarted();
+            StartTranslation();
         }
     }
 

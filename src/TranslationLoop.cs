@@ -70,6 +70,28 @@ internal sealed class TranslationLoop
 
     public bool IsRunning => _session != null;
 
+    /// <summary>What the running session saw, for the session check; an empty record while none runs.</summary>
+    public SessionEvidence Evidence => _session is { IsCompletedSuccessfully: true } started ? started.Result.Evidence : _idle;
+
+    private readonly SessionEvidence _idle = new();
+
+    /// <summary>How far the engine got starting: Unavailable when its runtime won't load.</summary>
+    public ReaderState Reader => _engine switch
+    {
+        { IsCompletedSuccessfully: true } => ReaderState.Ready,
+        { IsFaulted: true } failed => failed.Exception!.GetBaseException() is OcrRuntimeUnavailableException
+            ? ReaderState.Unavailable : ReaderState.Failed,
+        _ => ReaderState.Unknown,
+    };
+
+    /// <summary>Tries a failed engine again, starting translation with it.</summary>
+    public void RetryReader()
+    {
+        if (_engine is not { IsFaulted: true }) return;
+        _engine = null;
+        Start();
+    }
+
     /// <summary>The dialogue area read last, in screen pixels; null before the first read.</summary>
     public Rectangle? Area { get; private set; }
 

@@ -4,11 +4,14 @@
 //   GET  /api/community/overlay               accepted fixes from overlay/<game>.<lang>.json, paged by since
 //   POST /api/community/suggestions           kept in suggestions.json; a repeat answers 409
 //   GET  /api/codes                           the game's redeem codes list, codes/<game>.json as it is
+//   GET  /api/app/supported-versions          the newest pack per game and language, from app/supported-versions.json
+//   GET  /api/app/release-notes               the release bundles of app/release-notes.json in one language, newest first
 //   GET  /api/device/file-protection-key      always refused: no device key is issued here
 //   POST /api/license/activate                always refused: no licence, session or key is issued here
 // Start: dotnet run --project stubs/server -- --urls http://127.0.0.1:5080
 using System.Globalization;
 using System.Text.Json;
+using System.Text.Json.Nodes;
 
 var builder = WebApplication.CreateBuilder(args);
 if (builder.Configuration["urls"] is null) builder.WebHost.UseUrls("http://127.0.0.1:5080");
@@ -71,6 +74,24 @@ app.MapGet("/api/codes", (string game) =>
         ? Results.Text(File.ReadAllText(file), "application/json")
         : Refuse(404, "not_offered", $"No codes list for {game}.");
 });
+
+// Anonymous, for the dashboard. Both files are JSON arrays: supported-versions.json of {"game", "language",
+// "pack_version", "game_version"}, release-notes.json of bundles ({"release_id", "language", "game", "game_version",
+// "kind", "published_at" in Unix seconds, "facts": {"new_lines"}, "content": {"tagline"}, ...}). Answers are {"items": [...]}.
+Directory.CreateDirectory(Path.Combine(data, "app"));
+JsonArray Items(string file)
+{
+    var path = Path.Combine(data, "app", file);
+    return File.Exists(path) ? JsonNode.Parse(File.ReadAllText(path))?.AsArray() ?? [] : [];
+}
+app.MapGet("/api/app/supported-versions", () => Results.Json(new { items = Items("supported-versions.json") }));
+app.MapGet("/api/app/release-notes", (string language, int? limit) => Results.Json(new
+{
+    items = Items("release-notes.json")
+        .Where(n => string.Equals((string?)n?["language"], language, StringComparison.OrdinalIgnoreCase))
+        .OrderByDescending(n => (long?)n?["published_at"] ?? 0)
+        .Take(Math.Max(1, limit ?? 20)),
+}));
 
 app.MapGet("/api/device/file-protection-key", () => Refuse(403, "no_device_key", "This stand-in issues no device key."));
 app.MapPost("/api/license/activate", () => Refuse(403, "no_licence", "This stand-in issues no licence."));

@@ -2,12 +2,15 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Data;
+using System.Windows.Documents;
+using System.Windows.Media;
 
 namespace GI_Subtitles.Views.Shell;
 
 /// <summary>
 /// The few pieces the settings pages are built from. Texts follow their Strings key through a resource
-/// reference, and colours follow the palette, so a language or theme switch repaints a page in place.
+/// reference, and colours follow the palette, so a language or theme switch repaints a page in place. The dashboard,
+/// help and onboarding take texts already looked up (Column, Heading, Para, Row, Act).
 /// </summary>
 internal static class PageParts
 {
@@ -102,5 +105,43 @@ internal static class PageParts
         var line = new WrapPanel();
         foreach (var part in parts) line.Children.Add(part);
         return line;
+    }
+
+    public static StackPanel Column() => new() { Margin = new Thickness(24, 16, 24, 24), MaxWidth = 760, HorizontalAlignment = HorizontalAlignment.Left };
+
+    public static ScrollViewer Scroll(UIElement content)
+    {
+        var scroll = new ScrollViewer { Content = content, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
+        scroll.SetResourceReference(Control.ForegroundProperty, "TextBrush");
+        return scroll;
+    }
+
+    public static TextBlock Heading(string text) =>
+        new() { Text = text, FontSize = 16, FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 18, 0, 6), TextWrapping = TextWrapping.Wrap };
+
+    public static TextBlock Para(string text, bool muted = false, double size = 13)
+    {
+        var block = new TextBlock { Text = text, FontSize = size, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 2, 12, 2), VerticalAlignment = VerticalAlignment.Center };
+        if (muted) block.SetResourceReference(TextElement.ForegroundProperty, "TextMutedBrush");
+        return block;
+    }
+
+    public static WrapPanel Row(params UIElement[] children)
+    {
+        var row = Line(children);
+        row.Margin = new Thickness(0, 6, 0, 0);
+        return row;
+    }
+
+    /// <summary>A button; Start and Stop carry the accent gradient.</summary>
+    public static Button Act(string text, Action click, bool gradient = false)
+    {
+        var button = new Button { Content = text, Margin = new Thickness(0, 4, 8, 4), HorizontalAlignment = HorizontalAlignment.Left };
+        button.SetResourceReference(FrameworkElement.StyleProperty, "SecondaryButton");
+        var app = Application.Current;
+        if (gradient && app?.TryFindResource("AccentBrush") is SolidColorBrush from && app.TryFindResource("AccentTextBrush") is SolidColorBrush to)
+            button.Background = new LinearGradientBrush(from.Color, to.Color, 0);
+        button.Click += (_, _) => click();
+        return button;
     }
 }

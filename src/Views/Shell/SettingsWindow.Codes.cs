@@ -22,7 +22,7 @@ public partial class SettingsWindow
 
     private void AddCodesCard()
     {
-        Page(SettingsNavigation.Home).Children.Add(_codesCard);
+        Dashboard.Children.Add(_codesCard);
         _codesCard.OpenUrl += OpenInBrowser;
         _codesCard.FoldChanged += folded => Config.Set(CodesFoldedKey, folded);
         _codesTimer.Tick += (_, _) => ShowCodes();

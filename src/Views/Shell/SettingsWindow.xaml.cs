@@ -32,8 +32,10 @@ public partial class SettingsWindow : Window
         InitializeComponent();
         foreach (var id in SettingsNavigation.Pages)
             Rail.Items.Add(new TabItem { Tag = id, Content = new Grid() });
+        AddDashboard();
         AddCodesCard();
         Page(SettingsNavigation.Characters).Children.Add(new CharactersPage());
+        AddHelp();
         NameTabs();
         Page(SettingsNavigation.Game).Children.Add(new GamePage(this));
         Page(SettingsNavigation.Look).Children.Add(new LookPage());
