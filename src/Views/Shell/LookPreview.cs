@@ -156,19 +156,7 @@ public class SubtitlePreview : Border
         _stage = new Canvas { Children = { _area, _card } };
 
         _label = new TextBlock { FontSize = 11, FontWeight = FontWeights.SemiBold };
-        _label.SetResourceReference(TextBlock.ForegroundProperty, "BandDetailBrush");
-        var ink = OverlayTokens.Get("Ink950", Color.FromRgb(0x0B, 0x0D, 0x17));
-        var label = new Border
-        {
-            Margin = new Thickness(8),
-            Padding = new Thickness(8, 2, 8, 3),
-            CornerRadius = new CornerRadius(9),
-            Background = OverlayTokens.Brush(Color.FromArgb(0xB3, ink.R, ink.G, ink.B)),
-            HorizontalAlignment = HorizontalAlignment.Left,
-            VerticalAlignment = VerticalAlignment.Top,
-            IsHitTestVisible = false,
-            Child = _label,
-        };
+        var label = SubtitleTrueSize.Badge(_label);
 
         Child = new Grid { Children = { _art, new Border { Background = Scrim() }, _stage, label } };
         AutomationProperties.SetAutomationId(this, "SubtitlePreview");
@@ -464,8 +452,21 @@ public class SubtitleTrueSize : Border
         stack.Children.Add(Card);
 
         _label = new TextBlock { FontSize = 11, FontWeight = FontWeights.SemiBold, Text = "1:1" };
-        _label.SetResourceReference(TextBlock.ForegroundProperty, "BandDetailBrush");
-        stack.Children.Add(new Border
+        stack.Children.Add(Badge(_label));
+
+        Child = stack;
+        AutomationProperties.SetAutomationId(this, "SubtitleTrueSize");
+        // Property callbacks do not run for default values, so the card is styled and filled once
+        // here.
+        Apply();
+    }
+
+    /// <summary>The small label in a preview's corner, on a translucent ink pill.</summary>
+    internal static Border Badge(TextBlock text)
+    {
+        text.SetResourceReference(TextBlock.ForegroundProperty, "BandDetailBrush");
+        var ink = OverlayTokens.Get("Ink950", Color.FromRgb(0x0B, 0x0D, 0x17));
+        return new Border
         {
             Margin = new Thickness(8),
             Padding = new Thickness(8, 2, 8, 3),
@@ -474,14 +475,8 @@ public class SubtitleTrueSize : Border
             HorizontalAlignment = HorizontalAlignment.Left,
             VerticalAlignment = VerticalAlignment.Top,
             IsHitTestVisible = false,
-            Child = _label,
-        });
-
-        Child = stack;
-        AutomationProperties.SetAutomationId(this, "SubtitleTrueSize");
-        // Property callbacks do not run for default values, so the card is styled and filled once
-        // here.
-        Apply();
+            Child = text,
+        };
     }
 
     private void Apply()
