@@ -63,11 +63,13 @@ public partial class App : Application
         _hotkeys.Actions[HintCatalog.KeyToggleTranslation] = overlay.ToggleTranslation;
         _hotkeys.Actions[HintCatalog.KeyHideSubtitles] = overlay.ToggleSubtitles;
         _hotkeys.Actions[HintCatalog.KeyShowDialogueFrame] = overlay.ToggleDialogueFrame;
-        // The other shortcuts (9005, 9007) get their actions with their features.
+        _hotkeys.Actions[HintCatalog.KeyQuickTranslate] = overlay.QuickTranslate;
+        _hotkeys.Actions[HintCatalog.KeyFixLine] = overlay.FixLastLine;
         _hotkeys.Register();
 
         _tray = new TrayIcon(() => OpenSettings(SettingsNavigation.Home), overlay.ToggleTranslation, Shutdown);
         Codes.Start();
+        overlay.SyncCommunity();
 
         // The Windows start entry passes --tray: start quietly, with only the tray icon.
         if (!StartupArguments.IsTrayStart(e.Args))

@@ -95,12 +95,22 @@ internal sealed class TranslationLoop
     /// <summary>The dialogue area read last, in screen pixels; null before the first read.</summary>
     public Rectangle? Area { get; private set; }
 
+    /// <summary>The player's and the community's fixes over the pack, as the loop shows them.</summary>
+    public TranslationLayers Layers => TranslationLayerRegistry.For(_game, _lang);
+
+    /// <summary>The engine, started as translation starts it when it hasn't been: quick translate reads with it too.</summary>
+    public Task<PaddleOCREngine> EnsureEngine()
+    {
+        var region = DialogueArea.Parse(DialogueAreaStore.Region);
+        return _engine ??= Task.Run(() => StartEngine(region is { } r ? new OpenCvSharp.Size(r.Width, r.Height) : null));
+    }
+
     public void Start()
     {
         if (IsRunning) return;
         _overText = CaptureVisibility.Placement == SubtitlePlacement.OverText;
-        var region = DialogueArea.Parse(DialogueAreaStore.Region);
-        var engine = _engine ??= Task.Run(() => StartEngine(region is { } r ? new OpenCvSharp.Size(r.Width, r.Height) : null));
+        var engine = EnsureEngine();
+        CommunitySync.RefreshIfStale(Layers, () => App.LicenseService.CurrentActivation?.DeviceSessionJwt);
         _session = Task.Run(async () =>
         {
             var pack = await _pack;
@@ -255,6 +265,7 @@ internal sealed class TranslationLoop
     private void Show(ComposedSubtitle? line, AnswerMatch[]? answers, Rectangle area, Rectangle client)
     {
         if (line == null && answers == null) return;
+        _window.CloseFixForNewerLine();
         var card = _window.Card;
         if (line is { } l)
         {
