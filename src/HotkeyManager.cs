@@ -33,6 +33,9 @@ public sealed class HotkeyManager : IDisposable
     /// <summary>What each shortcut id does; an id with no action is registered and does nothing.</summary>
     public Dictionary<int, Action> Actions { get; } = new();
 
+    /// <summary>After a shortcut's action ran, with its id: the hints echo what it did.</summary>
+    public static event Action<int>? Ran;
+
     /// <summary>Presses arrive as messages to <paramref name="owner"/>'s window.</summary>
     public HotkeyManager(Window owner)
     {
@@ -77,6 +80,7 @@ public sealed class HotkeyManager : IDisposable
         if (msg == WM_HOTKEY && !IsRecording && Actions.TryGetValue(wParam.ToInt32(), out var action))
         {
             action();
+            Ran?.Invoke(wParam.ToInt32());
             handled = true;
         }
         return IntPtr.Zero;

@@ -117,6 +117,7 @@ public partial class MainWindow : Window, IAutoStartHost
         DialogueAreaStore.Changed += _ => Dispatcher.BeginInvoke(_gates.Request);
         // Started by its constructor; the dispatcher holds it.
         new DispatcherTimer(TimeSpan.FromSeconds(1), DispatcherPriority.Background, (_, _) => WatchGame(), Dispatcher);
+        StartHints();
         Closed += (_, _) => _loop.Stop();
     }
 

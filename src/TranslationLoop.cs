@@ -75,6 +75,9 @@ internal sealed class TranslationLoop
 
     private readonly SessionEvidence _idle = new();
 
+    /// <summary>What the session check finds now; None while translation is stopped.</summary>
+    public SessionCheckKind Check => _check.Kind;
+
     /// <summary>How far the engine got starting: Unavailable when its runtime won't load.</summary>
     public ReaderState Reader => _engine switch
     {
@@ -170,6 +173,7 @@ internal sealed class TranslationLoop
         var own = _window.OwnAreas();
         _ownAreas.NextTick();
         var before = _ownAreas.Observe(own, now);
+        var hints = _window.HintAreas();
         bool mask = CaptureVisibility.MasksOverlay(CaptureVisibility.ShowInRecordings, _window.HideAnswer, backendHonoursHiding: true);
         var answers = GameRegistry.Current.Find(_game)?.Desktop?.Answers;
         Rectangle? box = AnswerGeometry.TryPlace(answers!, client, out var placed, out var scale) ? placed : null;
@@ -177,9 +181,9 @@ internal sealed class TranslationLoop
         _busy = true;
         Task.Run(() =>
         {
-            using var frame = Grab(area, mask, own, before);
+            using var frame = Grab(area, mask, own, before, hints);
             var line = frame == null ? null : session.Read(frame, now);
-            using var boxFrame = box is { } b ? Grab(b, mask, own, before) : null;
+            using var boxFrame = box is { } b ? Grab(b, mask, own, before, hints) : null;
             return (Line: line, Answers: boxFrame == null ? null : session.ReadAnswers(boxFrame, box!.Value, scale, own));
         }).ContinueWith(t =>
         {
@@ -197,12 +201,13 @@ internal sealed class TranslationLoop
         }, TaskScheduler.FromCurrentSynchronizationContext());
     }
 
-    /// <summary>One region of the screen as a BGR frame, the overlay painted out where capture sees it; null when GDI could not copy it.</summary>
-    private OpenCvSharp.Mat? Grab(Rectangle region, bool mask, IReadOnlyList<Rectangle> own, IReadOnlyList<Rectangle> before)
+    /// <summary>One region of the screen as a BGR frame, the overlay (and the hints) painted out where capture sees them; null when GDI could not copy it.</summary>
+    private OpenCvSharp.Mat? Grab(Rectangle region, bool mask, IReadOnlyList<Rectangle> own, IReadOnlyList<Rectangle> before, IReadOnlyList<Rectangle> hints)
     {
         using var shot = _capture.CaptureRegion(region.X, region.Y, region.Width, region.Height);
         if (shot == null) return null;
         if (mask) OverlayMask.Apply(shot, region, own, before);
+        OverlayMask.Apply(shot, region, hints);
         return shot.ToMat();
     }
 

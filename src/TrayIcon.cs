@@ -28,6 +28,9 @@ public sealed class TrayIcon : IDisposable
     private static string L(string key, string fallback) =>
         System.Windows.Application.Current?.TryFindResource(key) as string ?? fallback;
 
+    /// <summary>A balloon by the clock, for what could not be said over the game.</summary>
+    public void Say(string title, string text) => _icon.ShowBalloonTip(10_000, title, text, ToolTipIcon.Info);
+
     /// <summary>Removes the icon at once, so none lingers by the clock after quitting.</summary>
     public void Dispose()
     {

@@ -36,6 +36,9 @@ namespace GI_Subtitles.Views
         {
             InitializeComponent();
             SourceInitialized += OnSourceInitialized;
+            NeverButton.SetResourceReference(ContentProperty, HintCatalog.StripNever.Key);
+            MoveButton.SetResourceReference(ToolTipProperty, HintCatalog.StripMove.Key);
+            CloseButton.SetResourceReference(ToolTipProperty, HintCatalog.StripHide.Key);
         }
 
         public WindowsHideAnswer HideAnswer { get; private set; }

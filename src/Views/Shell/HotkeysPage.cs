@@ -54,7 +54,7 @@ public sealed class HotkeysPage : ScrollViewer
     }
 
     /// <summary>The keys as the player presses them, e.g. Ctrl+Alt+T.</summary>
-    private static string Keys(HotkeyData b) =>
+    internal static string Keys(HotkeyData b) =>
         (b.IsCtrl ? "Ctrl+" : "") + (b.IsAlt ? "Alt+" : "") + (b.IsShift ? "Shift+" : "") + b.SelectedKey;
 
     private void Record(Button keys, HotkeyData binding)
