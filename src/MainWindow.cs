@@ -119,6 +119,7 @@ public partial class MainWindow : Window, IAutoStartHost
         new DispatcherTimer(TimeSpan.FromSeconds(1), DispatcherPriority.Background, (_, _) => WatchGame(), Dispatcher);
         StartHints();
         Closed += (_, _) => _loop.Stop();
+        StartAssist();
     }
 
     /// <summary>Click-through (transparent + layered), never activated, out of Alt+Tab, and out of capture unless the player asks.</summary>
@@ -144,7 +145,8 @@ public partial class MainWindow : Window, IAutoStartHost
         if (game.Count > 0 != _autoStart.IsGameRunning)
             _autoStart.OnGameRunningChanged(game.Count > 0);
         GetWindowThreadProcessId(GetForegroundWindow(), out uint front);
-        _autoStart.OnGameForeground(game.Contains(front));
+        GameInFront = game.Contains(front);
+        _autoStart.OnGameForeground(GameInFront);
         // A closed gate opens without telling anyone; the re-check finds it.
         if (_autoStart.State == AutoStartState.Blocked)
             _gates.Request();

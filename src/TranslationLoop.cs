@@ -51,6 +51,10 @@ internal sealed class TranslationLoop
     private Task<SubtitleSession>? _session;
     /// <summary>Kept for the loop's life, like the engine: a read may still be using it when translation stops.</summary>
     private readonly GdiScreenCapture _capture = new();
+
+    /// <summary>The capture the in-game helper copies its regions with.</summary>
+    public IScreenCapture Capture => _capture;
+
     private bool _busy;
     private SessionCheckState _check;
     private bool _overText;
@@ -166,6 +170,7 @@ internal sealed class TranslationLoop
             return;
         }
         var client = Client(w);
+        _window.OnCaptureTick(client);
         if (AreaFor(client) is not { } area) return;
         Area = area;
 
@@ -178,13 +183,18 @@ internal sealed class TranslationLoop
         var answers = GameRegistry.Current.Find(_game)?.Desktop?.Answers;
         Rectangle? box = AnswerGeometry.TryPlace(answers!, client, out var placed, out var scale) ? placed : null;
         var session = start.Result;
+        var engine = Engine!;
         _busy = true;
         Task.Run(() =>
         {
-            using var frame = Grab(area, mask, own, before, hints);
-            var line = frame == null ? null : session.Read(frame, now);
-            using var boxFrame = box is { } b ? Grab(b, mask, own, before, hints) : null;
-            return (Line: line, Answers: boxFrame == null ? null : session.ReadAnswers(boxFrame, box!.Value, scale, own));
+            // The in-game helper reads lines with the same engine (AssistLineReaders): one at a time.
+            lock (engine)
+            {
+                using var frame = Grab(area, mask, own, before, hints);
+                var line = frame == null ? null : session.Read(frame, now);
+                using var boxFrame = box is { } b ? Grab(b, mask, own, before, hints) : null;
+                return (Line: line, Answers: boxFrame == null ? null : session.ReadAnswers(boxFrame, box!.Value, scale, own));
+            }
         }).ContinueWith(t =>
         {
             _busy = false;

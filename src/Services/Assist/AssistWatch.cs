@@ -820,6 +820,10 @@ public sealed class AssistWatch : IThreadPoolWorkItem, IDisposable
     public void Dispose()
     {
         _on = false;
+        // A look in flight still uses the readers, so they are let go once it has ended.
+        SpinWait.SpinUntil(() => Volatile.Read(ref _busy) == 0, 1000);
+        _session?.Dispose();
+        _session = null;
     }
     
     private struct Item

@@ -130,18 +130,18 @@ public sealed class StaminaAssistReader : IAssistReader, IDisposable
         return sample.Outcome switch
         {
             StaminaSampleOutcome.Read => new AssistReading(
-                _game.Id, Id, AssistOutcome.Read, AssistRefusal.None,
+                _game.GameId, Id, AssistOutcome.Read, AssistRefusal.None,
                 sample.Value, sample.Text, capturedAt),
 
             // The recognition engine was busy: nothing was read this time.
             StaminaSampleOutcome.ReaderBusy => AssistReading.Nothing(
-                _game.Id, Id, AssistOutcome.Busy, capturedAt),
+                _game.GameId, Id, AssistOutcome.Busy, capturedAt),
 
             StaminaSampleOutcome.Refused => AssistReading.Nothing(
-                _game.Id, Id, AssistOutcome.Refused, capturedAt, AssistRefusal.NotTheShape),
+                _game.GameId, Id, AssistOutcome.Refused, capturedAt, AssistRefusal.NotTheShape),
 
             // The number was not on screen.
-            _ => AssistReading.Nothing(_game.Id, Id, AssistOutcome.NotShown, capturedAt),
+            _ => AssistReading.Nothing(_game.GameId, Id, AssistOutcome.NotShown, capturedAt),
         };
     }
 

@@ -27,7 +27,7 @@ public sealed class StaminaLocator : IDisposable
     /// </summary>
     public const int ReferenceWidth = 1920;
     public const int ReferenceHeight = 1080;
-    public const string ResourcePrefix = "Belvarex.Stamina.";
+    public const string ResourcePrefix = "Kaption.Stamina.";
 
     /// <summary>
     /// This is the minimum gray-level range in the digit area, out of 255; below it there is no ink
@@ -90,7 +90,7 @@ public sealed class StaminaLocator : IDisposable
         return dst;
     }
 
-    /// <summary>Locator for the game's configured energy icon, or null if the resource is missing.</summary>
+    /// <summary>Locator for the game's configured energy icon, or null if the resource is missing or blank.</summary>
     public static StaminaLocator ForSpec(GameStaminaScreen spec)
     {
         if (spec?.Icon is not { Length: > 0 } icon)
@@ -102,7 +102,12 @@ public sealed class StaminaLocator : IDisposable
         stream.CopyTo(ms);
         using Mat decoded = Cv2.ImDecode(ms.ToArray(), ImreadModes.Color);
         // If the resource does not decode to an image, null is returned in place of a locator.
-        return decoded.Empty() ? null : new StaminaLocator(spec, decoded);
+        if (decoded.Empty())
+            return null;
+        // A picture of one colour (the blank placeholder shipped until the game's art is cut) scores 1
+        // everywhere in MatchTemplate, so it makes no locator either.
+        Cv2.MeanStdDev(decoded, out _, out Scalar spread);
+        return spread.Val0 + spread.Val1 + spread.Val2 == 0 ? null : new StaminaLocator(spec, decoded);
     }
 
     /// <summary>

@@ -34,6 +34,7 @@ public partial class SettingsWindow : Window
             Rail.Items.Add(new TabItem { Tag = id, Content = new Grid() });
         AddDashboard();
         AddCodesCard();
+        AddAssistCard();
         Page(SettingsNavigation.Characters).Children.Add(new CharactersPage());
         AddHelp();
         NameTabs();
