@@ -4,5 +4,5 @@ namespace GI_Subtitles;
 public partial class App
 {
     /// <summary>Says in a balloon by the tray icon what the overlay could not say over the game.</summary>
-    internal void SayInTray(string title, string text) => _tray?.Say(title, text);
+    internal void SayInTray(string title, string text) => _tray?.ShowBalloon(title, text, null);
 }

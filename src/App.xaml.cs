@@ -71,6 +71,7 @@ public partial class App : Application
         Codes.Start();
         overlay.SyncCommunity();
 
+        StartNotices(!StartupArguments.IsTrayStart(e.Args));
         // The Windows start entry passes --tray: start quietly, with only the tray icon.
         if (!StartupArguments.IsTrayStart(e.Args))
             OpenSettings(SettingsNavigation.Home);
@@ -85,6 +86,7 @@ public partial class App : Application
         _hotkeys?.Dispose();
         _tray?.Dispose();
         Codes.Dispose();
+        StopNotices();
         base.OnExit(e);
     }
 

@@ -6,6 +6,7 @@ namespace GI_Subtitles;
 public sealed class TrayIcon : IDisposable
 {
     private readonly NotifyIcon _icon;
+    private Action? _balloonClicked;
 
     public TrayIcon(Action openSettings, Action toggleTranslation, Action quit)
     {
@@ -22,14 +23,19 @@ public sealed class TrayIcon : IDisposable
             Visible = true,
         };
         _icon.DoubleClick += (_, _) => openSettings();
+        _icon.BalloonTipClicked += (_, _) => _balloonClicked?.Invoke();
+    }
+
+    /// <summary>A notice as a balloon by the clock; clicking it opens what the notice is about.</summary>
+    public void ShowBalloon(string title, string text, Action? clicked)
+    {
+        _balloonClicked = clicked;
+        _icon.ShowBalloonTip(10000, title, text, ToolTipIcon.Info);
     }
 
     /// <summary>The application's resource string, or the English fallback.</summary>
     private static string L(string key, string fallback) =>
         System.Windows.Application.Current?.TryFindResource(key) as string ?? fallback;
-
-    /// <summary>A balloon by the clock, for what could not be said over the game.</summary>
-    public void Say(string title, string text) => _icon.ShowBalloonTip(10_000, title, text, ToolTipIcon.Info);
 
     /// <summary>Removes the icon at once, so none lingers by the clock after quitting.</summary>
     public void Dispose()

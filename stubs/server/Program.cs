@@ -8,6 +8,7 @@
 //   GET  /api/app/release-notes               the release bundles of app/release-notes.json in one language, newest first
 //   GET  /api/device/file-protection-key      always refused: no device key is issued here
 //   POST /api/license/activate                always refused: no licence, session or key is issued here
+//   GET  /api/guess/standing                  the player's guess-game standing, guess/standing.json as it is
 // Start: dotnet run --project stubs/server -- --urls http://127.0.0.1:5080
 using System.Globalization;
 using System.Text.Json;
@@ -122,6 +123,15 @@ app.MapGet("/api/packs/{game}/{lang}/{name}", (HttpRequest req, string game, str
     return PackFile(game, lang, name) is { } file && File.Exists(file)
         ? Results.File(file, "application/octet-stream")
         : Refuse(404, "not_found", $"No file {name} in the {game}/{lang} pack.");
+});
+
+// The guess game's standing, with a session: the file is the answer the program parses ({"period", "global",
+// "games", "today", "poll", ...}); without one the answer holds no standing.
+app.MapGet("/api/guess/standing", (HttpRequest req) =>
+{
+    if (!HasSession(req)) return Refuse(401, "unauthorized", "No session.");
+    var file = Path.Combine(data, "guess", "standing.json");
+    return Results.Text(File.Exists(file) ? File.ReadAllText(file) : "{}", "application/json");
 });
 
 app.Run();

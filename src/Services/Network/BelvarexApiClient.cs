@@ -10,6 +10,7 @@ using GI_Subtitles.Common;
 using GI_Subtitles.Core.Config;
 using GI_Subtitles.Services.Codes;
 using GI_Subtitles.Services.Community;
+using GI_Subtitles.Services.Guess;
 using GI_Subtitles.Services.Security;
 
 namespace GI_Subtitles.Services.Network;
@@ -64,6 +65,12 @@ public sealed class BelvarexApiClient : ICommunityApi
     /// <summary>One listed file as published: bytes, so what is written is what the listing's hash names.</summary>
     public Task<byte[]> DownloadPackFileAsync(string jwt, string wireGame, string lang, string name, CancellationToken ct)
         => SendForBytesAsync(HttpMethod.Get, PackPath(wireGame, lang) + "/" + Uri.EscapeDataString(name), jwt, null, ct);
+
+    /// <summary>The player's guess-game standing, with the watched boards' reference times (<c>since</c>); null when
+    /// the answer holds none.</summary>
+    public async Task<GuessStanding> GetGuessStandingAsync(string jwt, string board, string since, CancellationToken ct)
+        => GuessStanding.Parse(await SendAsync(HttpMethod.Get, "/api/guess/standing?game=" + Uri.EscapeDataString(board)
+            + "&since=" + Uri.EscapeDataString(since), jwt, null, ct).ConfigureAwait(false));
 
     private static string PackPath(string wireGame, string lang)
         => "/api/packs/" + Uri.EscapeDataString(wireGame) + "/" + Uri.EscapeDataString(lang);

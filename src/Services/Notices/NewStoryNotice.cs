@@ -1,7 +1,7 @@
 /// What a "new story" notice is about: one game's release crossed a game version.
 namespace GI_Subtitles.Services.Notices;
 
-/// <param name="Game">The game's title, into the notice's copy.</param>
+/// <param name="Game">The game's wire id, lower case; the copy looks its name up.</param>
 /// <param name="Version">The version the game crossed to — its major and minor only, never a
 /// patch.</param>
 /// <param name="RaisedAt">When the crossing was detected.</param>

@@ -305,7 +305,9 @@ public partial class SettingsWindow
         if (latest is not null && freshness is PackFreshness.NotInstalled or PackFreshness.UpdateAvailable)
             _dashPacks.Children.Add(Row(Act(Res("Dash_Pack_Download"), DownloadPacks)));
 
-        if (_note is { } note)
+        // A new story already told by its balloon is not told again.
+        if (_note is { } note
+            && !GI_Subtitles.Services.Notices.NewStoryNotices.Default.Acknowledges(note.Game ?? "", note.GameVersion ?? "", note.Kind ?? ""))
         {
             var title = ReleaseNoteTitle.Build(GameRegistry.Current.FindByWireId(note.Game ?? "")?.Name ?? note.Game ?? "",
                 note.GameVersion ?? "", note.Kind, note.Tagline,
@@ -332,6 +334,7 @@ public partial class SettingsWindow
         var result = await DictionarySyncService.SyncAsync(App.LicenseService.CurrentActivation?.DeviceSessionJwt,
             game.GameId, PackLanguage(game));
         _packDownload = result.Status;
+        GI_Subtitles.Services.Notices.NewStoryNotices.Default.Offer(result.VersionChanges, DateTimeOffset.Now);
         ShowPacks();
     }
 }

@@ -35,6 +35,7 @@ public partial class SettingsWindow : Window
         AddDashboard();
         AddCodesCard();
         AddAssistCard();
+        AddNewsCard();
         Page(SettingsNavigation.Characters).Children.Add(new CharactersPage());
         AddHelp();
         NameTabs();
