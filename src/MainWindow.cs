@@ -147,6 +147,7 @@ public partial class MainWindow : Window, IAutoStartHost
         GetWindowThreadProcessId(GetForegroundWindow(), out uint front);
         GameInFront = game.Contains(front);
         _autoStart.OnGameForeground(GameInFront);
+        WatchToday(GameInFront && !switchPending);
         // A closed gate opens without telling anyone; the re-check finds it.
         if (_autoStart.State == AutoStartState.Blocked)
             _gates.Request();

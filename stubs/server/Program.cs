@@ -133,6 +133,17 @@ app.MapGet("/api/guess/standing", (HttpRequest req) =>
     var file = Path.Combine(data, "guess", "standing.json");
     return Results.Text(File.Exists(file) ? File.ReadAllText(file) : "{}", "application/json");
 });
+// The today and farm cards (issue 9): the files the site serves at AppUrl, data/today/<name> as it is
+// (genshin.json, the domain schedule; week.json, the periods), and a player's showcase at ApiUrl from
+// cards/genshin/<uid>.json; a UID with no file gets the 404 unknown_uid answer the program sorts.
+app.MapGet("/data/today/{name}", (string name) =>
+    Path.GetFileName(name) == name && Path.Combine(data, "today", name) is var file && File.Exists(file)
+        ? Results.Text(File.ReadAllText(file), "application/json")
+        : Refuse(404, "not_found", $"No today file {name}."));
+app.MapGet("/api/cards/genshin/{uid}", (string uid) =>
+    IsName(uid) && Path.Combine(data, "cards", "genshin", uid + ".json") is var file && File.Exists(file)
+        ? Results.Text(File.ReadAllText(file), "application/json")
+        : Refuse(404, "unknown_uid", "No player has this UID."));
 
 app.Run();
 

@@ -18,8 +18,7 @@ public static class FarmTodayData
     public static string ScheduleFile => Path.Combine(Dir, "today.json");
     public static string ShowcaseFile => Path.Combine(Dir, "showcase.json");
 
-    private static string ScheduleUrl
-        => (Config.Get<string>("AppUrl", "https://subtitles.example") ?? "https://subtitles.example").TrimEnd('/') + "/data/today/genshin.json";
+    private static string ScheduleUrl => Network.AppSite.Url("/data/today/genshin.json");
     private static string ApiBase
         => (Config.Get<string>("ApiUrl", "https://api.subtitles.example") ?? "https://api.subtitles.example").TrimEnd('/');
 

@@ -36,11 +36,12 @@ public readonly record struct ServerDay(DayOfWeek Weekday, DateTimeOffset Start,
     public static int OffsetOf(FarmServer server) =>
         Farm?.Server(Id(server))?.UtcOffset ?? 0;
 
-    /// <summary>Whatever the setting holds, Europe on a miss. A mistyped config must not break todos.</summary>
+    /// <summary>Whatever the setting holds, Europe on a miss. A mistyped config must not break todos.
+    /// TW, HK and MO ("sar") reset with Asia, at UTC+8.</summary>
     public static FarmServer Parse(string value) => value?.Trim().ToLowerInvariant() switch
     {
         "america" => FarmServer.America,
-        "asia" => FarmServer.Asia,
+        "asia" or "sar" => FarmServer.Asia,
         _ => FarmServer.Europe
     };
 

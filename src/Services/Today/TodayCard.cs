@@ -184,7 +184,7 @@ public static class TodayCardBuilder
         var ending = periods
             .Where(p => p != null && string.Equals(p.Game, game, StringComparison.OrdinalIgnoreCase))
             .Where(p => (p.StartsAt is not {} starts || starts <= now) && p.EndsAt > now && p.EndsAt <= now + Week)
-            .Select(p => new TodayPeriod(p.Kind, p.Title, p.Label, p.EndsAt, "https://today.example" + p.Path))
+            .Select(p => new TodayPeriod(p.Kind, p.Title, p.Label, p.EndsAt, CharacterPageLink.Site + p.Path))
             // A period is listed only where its page exists on the site.
             .Where(p => CharacterPageLink.IsSitePage(p.Url))
             .OrderBy(p => p.EndsAt).ThenBy(p => p.Title, StringComparer.Ordinal)

@@ -13,11 +13,7 @@ public static class TodayWeekData
 
     public static string File => Path.Combine(GameDataPaths.Root, "today-week.json");
 
-    /// <summary>
-    /// Trimming the trailing slash keeps "site/" from producing "//data" in the URL.
-    /// </summary>
-    private static string Url =>
-        (Config.Get<string>("AppUrl", "https://belvarex.one") ?? "https://belvarex.one").TrimEnd('/') + "/data/today/week.json";
+    private static string Url => Network.AppSite.Url("/data/today/week.json");
 
     /// <summary>
     /// Serialises callers so only one fetch and one file write run at a time.

@@ -19,7 +19,7 @@ public static class UpdateService
     public static event Action<UpdateCheckResult>? Checked;
 
     private static UpdateManager Manager() =>
-        new((Config.Get<string>("AppUrl", "https://belvarex.one") ?? "https://belvarex.one").TrimEnd('/') + "/updates",
+        new(Network.AppSite.Url("/updates"),
             null, VelopackStartup.LocatorFor(E2EMode.IsActive));
 
     /// <summary>Never throws: a feed that can't be read comes back as Failed.</summary>

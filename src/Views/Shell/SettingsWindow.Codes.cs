@@ -74,7 +74,7 @@ public partial class SettingsWindow
 
     private string CodesText(string key, string fallback) => TryFindResource(key) as string ?? fallback;
 
-    private static void OpenInBrowser(string url)
+    internal static void OpenInBrowser(string url)
     {
         try
         {

@@ -186,8 +186,7 @@ public partial class SettingsWindow
     }
 
     /// <summary>A page of the program's site (the setting <c>AppUrl</c>).</summary>
-    private static string SiteUrl(string path) =>
-        (Config.Get<string>("AppUrl", "https://belvarex.one") ?? "https://belvarex.one").TrimEnd('/') + path;
+    private static string SiteUrl(string path) => Services.Network.AppSite.Url(path);
 
     private void AnswerRegionNote(RegionNoteAction answer)
     {

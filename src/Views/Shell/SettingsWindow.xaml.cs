@@ -36,6 +36,7 @@ public partial class SettingsWindow : Window
         AddCodesCard();
         AddAssistCard();
         AddNewsCard();
+        AddToday();
         Page(SettingsNavigation.Characters).Children.Add(new CharactersPage());
         AddHelp();
         NameTabs();
