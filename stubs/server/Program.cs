@@ -8,7 +8,10 @@
 //   GET  /api/app/release-notes               the release bundles of app/release-notes.json in one language, newest first
 //   GET  /api/device/file-protection-key      always refused: no device key is issued here
 //   POST /api/license/activate                always refused: no licence, session or key is issued here
+//   GET  /api/packs/<game>/<lang>[/<name>]    the translation pack files in packs/<game>/<lang>/, listed or one
 //   GET  /api/guess/standing                  the player's guess-game standing, guess/standing.json as it is
+//   GET  /data/today/<name>                   the today card's schedule and periods, today/<name> as it is
+//   GET  /api/cards/genshin/<uid>             a player's showcase, cards/genshin/<uid>.json; else 404 unknown_uid
 // Start: dotnet run --project stubs/server -- --urls http://127.0.0.1:5080
 using System.Globalization;
 using System.Text.Json;
