@@ -1,10 +1,11 @@
-namespace GI_Subtitles.Views;
-
-/// <summary>The badge family of a skill marker, each coloured its own way.</summary>
-public enum SkillChipKind
+namespace GI_Subtitles.Views
 {
-    Burst,
-    Skill,
-    Normal,
-    Other,
+    /// <summary>The badge family of a skill marker, each coloured its own way.</summary>
+    public enum SkillChipKind
+    {
+        Burst,
+        Skill,
+        Normal,
+        Other,
+    }
 }

@@ -1,12 +1,11 @@
-namespace GI_Subtitles.Services.Capture
+namespace GI_Subtitles.Services.Capture;
+
+/// <summary>What the "Show in recordings" status says, from the choice and Windows' answer.</summary>
+public enum CaptureStatus
 {
-    /// <summary>What the "Show in recordings" status says, from the choice and Windows' answer.</summary>
-    public enum CaptureStatus
-    {
-        Unknown,
-        Shown,
-        Hidden,
-        ShownWindowsRefused,
-        HiddenWindowsRefused,
-    }
+    Unknown,
+    Shown,
+    Hidden,
+    ShownWindowsRefused,
+    HiddenWindowsRefused,
 }

@@ -30,8 +30,4 @@ public static class GameText
         }
         return new();
     }
-
-    /// <summary>The matcher for one game and language, from the English text and that language's file.</summary>
-    public static OptimizedMatcher LoadMatcher(string game, string lang) =>
-        new(Read(TextFile(game, "en")), Read(TextFile(game, lang)));
 }

@@ -1,11 +1,10 @@
-namespace GI_Subtitles.Views.Shell
+namespace GI_Subtitles.Views.Shell;
+
+/// <summary>The installed pack against the newest one published.</summary>
+public enum PackFreshness
 {
-    /// <summary>The installed pack against the newest one published.</summary>
-    public enum PackFreshness
-    {
-        Unknown,
-        NotInstalled,
-        UpToDate,
-        UpdateAvailable
-    }
+    Unknown,
+    NotInstalled,
+    UpToDate,
+    UpdateAvailable
 }

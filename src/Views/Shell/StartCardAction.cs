@@ -1,20 +1,19 @@
-namespace GI_Subtitles.Views.Shell
+namespace GI_Subtitles.Views.Shell;
+
+/// <summary>The start card's button; None when the card offers no action.</summary>
+public enum StartCardAction
 {
-    /// <summary>The start card's button; None when the card offers no action.</summary>
-    public enum StartCardAction
-    {
-        None,
-        Start,
-        Stop,
-        StartAnyway,
-        Retry,
-        RetryReader,
-        RestartApp,
-        OpenPacks,
-        OpenAccount,
-        OpenBorderlessGuide,
-        OpenLanguageGuide,
-        CheckArea,
-        ResolveGate
-    }
+    None,
+    Start,
+    Stop,
+    StartAnyway,
+    Retry,
+    RetryReader,
+    RestartApp,
+    OpenPacks,
+    OpenAccount,
+    OpenBorderlessGuide,
+    OpenLanguageGuide,
+    CheckArea,
+    ResolveGate
 }
