@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Windows.Threading;
 using GI_Subtitles.Core.Config;
 using GI_Subtitles.Services.Games;
@@ -120,14 +119,7 @@ public partial class App
             OpenSettings(target);
             return;
         }
-        try
-        {
-            Process.Start(new ProcessStartInfo(target) { UseShellExecute = true });
-        }
-        catch (Exception ex)
-        {
-            Log.Warn($"Notice: could not open the browser: {ex.Message}");
-        }
+        SettingsWindow.OpenInBrowser(target);
     }
 
     /// <summary>The start's one news balloon, unless the card told the news meanwhile.</summary>

@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Windows;
 using GI_Subtitles.Core.Config;
 using GI_Subtitles.Services.Cards;
@@ -35,7 +34,7 @@ public partial class SettingsWindow : ICharacterPageHost
             note((string)FindResource("Char_Card_Reading"));
             return Task.Run(() => UidReader.ReadFromGame(game, engine));
         });
-        Process.Start(new ProcessStartInfo(target.Url) { UseShellExecute = true });
+        OpenInBrowser(target.Url);
         note(target.Source switch
         {
             UidSource.Stored => string.Format((string)FindResource("Char_Card_Stored"), target.Uid),

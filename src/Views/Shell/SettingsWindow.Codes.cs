@@ -74,6 +74,7 @@ public partial class SettingsWindow
 
     private string CodesText(string key, string fallback) => TryFindResource(key) as string ?? fallback;
 
+    /// <summary>Opens a link in the browser, or a folder in Explorer; a failure is logged.</summary>
     internal static void OpenInBrowser(string url)
     {
         try
@@ -82,7 +83,7 @@ public partial class SettingsWindow
         }
         catch (Exception ex)
         {
-            Log.Warn($"Codes: could not open the browser: {ex.Message}");
+            Log.Warn($"Could not open {url}: {ex.Message}");
         }
     }
 }

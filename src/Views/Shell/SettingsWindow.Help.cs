@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.IO;
 using System.Windows;
 using System.Windows.Controls;
@@ -77,7 +76,7 @@ public partial class SettingsWindow
     private static void OpenLogFolder()
     {
         var logs = Directory.CreateDirectory(Path.Combine(GameDataPaths.Root, "logs")).FullName;
-        Process.Start(new ProcessStartInfo(logs) { UseShellExecute = true });
+        OpenInBrowser(logs);
     }
 
     private void ShowUpdateCheck(UpdateCheckResult? result)
