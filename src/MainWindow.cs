@@ -72,7 +72,7 @@ public partial class MainWindow : Window, IAutoStartHost
     public LastShownLineTracker LastShown { get; } = new();
 
     /// <summary>What Windows said when asked to keep the overlay out of screen capture.</summary>
-    public WindowsHideAnswer HideAnswer { get; private set; }
+    public WindowsHideAnswer HideAnswer { get; internal set; }
 
     /// <summary>The scale (DPI / 96) of the monitor the card was last placed on.</summary>
     internal double Scale { get; set; } = 1;

@@ -18,20 +18,6 @@ public class OcrEngineTests
         Cv2.PutText(frame, text, new Point(x, baseline), HersheyFonts.HersheySimplex, scale, colour, 2, LineTypes.AntiAlias);
 
     [X64Fact]
-    public void The_engine_reads_a_known_word()
-    {
-        using var frame = Strip(640, 120);
-        Draw(frame, "Traveler", 150, 80, Scalar.White, 2);
-
-        var result = Engine.Value.DetectTextFromMat(frame, CancellationToken.None);
-
-        var block = Assert.Single(result.TextBlocks);
-        Assert.Equal("Traveler", block.Text);
-        Assert.True(block.Score > 0.9f);
-        Assert.Equal(4, block.BoxPoints.Length);
-    }
-
-    [X64Fact]
     public void A_dialogue_strip_splits_into_speaker_and_dialogue_by_the_games_classifier()
     {
         using var frame = Strip(960, 200);

@@ -39,7 +39,12 @@ public sealed class GamePage : ScrollViewer
     private readonly TextBlock _autoNote = Text("game_Region_AutoNote", muted: true);
     private readonly StackPanel _widened;
     private readonly TextBlock _captureStatus = Text("", muted: true);
-    private WindowsHideAnswer _hideAnswer;
+    /// <summary>Windows' answer is the overlay's: it asked at the start, and this page asks again for it.</summary>
+    private static WindowsHideAnswer HideAnswer
+    {
+        get => (Application.Current?.MainWindow as MainWindow)?.HideAnswer ?? WindowsHideAnswer.NotAsked;
+        set { if (Application.Current?.MainWindow is MainWindow overlay) overlay.HideAnswer = value; }
+    }
 
     public GamePage(SettingsWindow owner)
     {
@@ -222,15 +227,15 @@ public sealed class GamePage : ScrollViewer
     {
         Config.Set(CaptureVisibility.ShowInRecordingsKey, on);
         var overlay = Application.Current.MainWindow is MainWindow window ? new WindowInteropHelper(window).Handle : IntPtr.Zero;
-        _hideAnswer = CaptureVisibility.AsksWindowsToHide(on)
+        HideAnswer = CaptureVisibility.AsksWindowsToHide(on)
             ? MainWindow.TryExcludeFromCapture(overlay) ? WindowsHideAnswer.Hidden : WindowsHideAnswer.Refused
-            : CaptureVisibility.AfterAskingToShow(MainWindow.TryIncludeInCapture(overlay), _hideAnswer);
+            : CaptureVisibility.AfterAskingToShow(MainWindow.TryIncludeInCapture(overlay), HideAnswer);
         ShowCaptureStatus();
     }
 
     private void ShowCaptureStatus()
     {
-        var status = CaptureVisibility.Status(CaptureVisibility.ShowInRecordings, _hideAnswer);
+        var status = CaptureVisibility.Status(CaptureVisibility.ShowInRecordings, HideAnswer);
         _captureStatus.Text = CaptureVisibility.StatusKey(status) is { } key ? L(key, CaptureVisibility.StatusFallback(status)) : string.Empty;
     }
 

@@ -58,6 +58,20 @@ public partial class SettingsWindow
         _cardTimer.Start();
     }
 
+    /// <summary>Every part of the dashboard again, in the UI language now in force.</summary>
+    private void ShowDashboard()
+    {
+        _shownCard = null;
+        ShowStartCard();
+        ShowUpdate();
+        if (_feedsRead) ShowSpotlight();
+        ShowPacks();
+        ShowCodes();
+        ShowAssist();
+        ShowNews();
+        ShowToday();
+    }
+
     private string Res(string key, string? fallback = null) => TryFindResource(key) as string ?? fallback ?? key;
 
     private string ResF(string key, params object?[] args) => string.Format(CultureInfo.CurrentCulture, Res(key), args);

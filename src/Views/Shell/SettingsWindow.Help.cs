@@ -20,6 +20,18 @@ public partial class SettingsWindow
 
     private void AddHelp()
     {
+        SuggestionSubmitter.Shared.QueueChanged += OnQueueChanged;
+        Closed += (_, _) => SuggestionSubmitter.Shared.QueueChanged -= OnQueueChanged;
+        ShowHelp();
+    }
+
+    /// <summary>Builds the page; again when the UI language changes.</summary>
+    private void ShowHelp()
+    {
+        var page = Page(SettingsNavigation.Help);
+        // The parts kept in fields leave the old page before the new one takes them.
+        if (page.Children.OfType<ScrollViewer>().FirstOrDefault()?.Content is Panel old) old.Children.Clear();
+        page.Children.Clear();
         var help = Column();
         help.Children.Add(Heading(Res("Help_HowItWorks")));
         var stages = Row();
@@ -34,8 +46,6 @@ public partial class SettingsWindow
 
         help.Children.Add(Heading(Res("Help_Community")));
         help.Children.Add(_helpCommunity);
-        SuggestionSubmitter.Shared.QueueChanged += OnQueueChanged;
-        Closed += (_, _) => SuggestionSubmitter.Shared.QueueChanged -= OnQueueChanged;
         ShowCommunity();
 
         // The log and the lines a support report is asked for, selectable so they can be copied.
@@ -58,7 +68,7 @@ public partial class SettingsWindow
 
         help.Children.Add(Heading(Res("Help_Setup")));
         help.Children.Add(Row(Act(Res("Help_Setup_Rerun"), () => new OnboardingWindow(OnboardingMode.Rerun) { Owner = this }.Show())));
-        Page(SettingsNavigation.Help).Children.Add(Scroll(help));
+        page.Children.Add(Scroll(help));
     }
 
     /// <summary>Raised on a worker thread.</summary>

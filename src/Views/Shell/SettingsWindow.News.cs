@@ -18,16 +18,27 @@ namespace GI_Subtitles.Views.Shell;
 public partial class SettingsWindow
 {
     private readonly StackPanel _newsCard = new();
+    /// <summary>The rows the card opened with, less those closed; those done keep their done text.</summary>
+    private List<WhatsNewEntry> _news = [];
+    private readonly HashSet<WhatsNewEntry> _newsDone = [];
 
     private void AddNewsCard()
     {
         Dashboard.Children.Add(_newsCard);
-        var rows = News(ConfigWhatsNewMemory.Default, SelectedGame(), newOnly: false);
-        if (rows.Count == 0) return;
-        _newsCard.Children.Add(Heading(Res("News_Title")));
-        foreach (var entry in rows) AddNewsRow(entry);
+        _news = News(ConfigWhatsNewMemory.Default, SelectedGame(), newOnly: false);
+        if (_news.Count == 0) return;
+        ShowNews();
         // Shown in the window, the news is told: the tray has nothing to add.
         ConfigWhatsNewMemory.Default.SeenThrough = WhatsNewCatalog.Default.Level;
+    }
+
+    /// <summary>Builds the card's rows; again when the UI language changes.</summary>
+    private void ShowNews()
+    {
+        _newsCard.Children.Clear();
+        if (_news.Count == 0) return;
+        _newsCard.Children.Add(Heading(Res("News_Title")));
+        foreach (var entry in _news) AddNewsRow(entry);
     }
 
     /// <summary>A question answers on, later or never; a note with an action has its one button.</summary>
@@ -43,11 +54,13 @@ public partial class SettingsWindow
 
         void Done()
         {
+            _newsDone.Add(entry);
             buttons.Children.Clear();
             if (text.Done is { } done) body.Text = done;
         }
         void Gone()
         {
+            _news.Remove(entry);
             _newsCard.Children.Remove(row);
             // Only the heading left: the card goes with it.
             if (_newsCard.Children.Count == 1) _newsCard.Children.Clear();
@@ -60,6 +73,7 @@ public partial class SettingsWindow
         }
         else if (text.Action is { } label)
             buttons.Children.Add(Act(label, () => { DoNewsAction(entry.Action); Done(); }));
+        if (_newsDone.Contains(entry)) Done();
     }
 
     /// <summary>The answer is remembered; "on" switches the feature on and does the entry's action.</summary>

@@ -48,7 +48,13 @@ public partial class SettingsWindow : Window
         Closed += (_, _) => UiLanguage.Changed -= OnLanguageChanged;
     }
 
-    private void OnLanguageChanged(object? sender, EventArgs e) => NameTabs();
+    /// <summary>The rail, and the pages built in code, whose texts are read as they are built, are shown again.</summary>
+    private void OnLanguageChanged(object? sender, EventArgs e)
+    {
+        NameTabs();
+        ShowDashboard();
+        ShowHelp();
+    }
 
     private void NameTabs()
     {
@@ -62,9 +68,6 @@ public partial class SettingsWindow : Window
 
     /// <summary>Selects a page by id or legacy tab name; an unknown one leaves the page as it is.</summary>
     public void ShowPage(string id) => Select(SettingsNavigation.Resolve(id));
-
-    /// <summary>Selects a page by the legacy numeric tab index.</summary>
-    public void ShowPage(int legacyIndex) => Select(SettingsNavigation.ResolveLegacyIndex(legacyIndex));
 
     private void Select((string Page, string? Section) target)
     {
