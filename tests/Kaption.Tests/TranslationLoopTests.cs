@@ -1,4 +1,7 @@
 using System.Drawing;
+using GI_Subtitles;
+using GI_Subtitles.Core.Config;
+using GI_Subtitles.Services.Answers;
 using GI_Subtitles.Services.Automation;
 using GI_Subtitles.Services.Capture;
 using GI_Subtitles.Services.Community;
@@ -58,18 +61,40 @@ public class SubtitleSessionTests
     }
 
     [X64Fact]
-    public void Each_option_of_a_dialogue_gets_its_translation()
+    public void A_line_with_the_players_name_is_matched_and_shown_with_the_name()
     {
-        var answers = new GameAnswers { OptionRoles = ["player"], Ink = new GameAnswersInk { Level = 150, LineHeight = 30 }, PillPad = 8 };
+        Config.Set(MainWindow.PlayerNameKey, "Aria");
+        try
+        {
+            // Built as the overlay loads the pack, with the setting in force.
+            var session = new SubtitleSession(Pack.Game, "pl", Engine.Value, new OptimizedMatcher(Pack.En, Pack.Pl), Pack.Graph(), Pack.Pl,
+                null, Config.Get<string>(MainWindow.PlayerNameKey), new LastShownLineTracker());
+            using var frame = Frame(("Paimon", 60, new Scalar(75, 184, 242)), ("Aria, wait for me by the old bridge!", 140, Scalar.White));
+
+            Assert.Equal("Aria, zaczekaj na mnie przy starym moście!", session.Read(frame, 0)!.Value.Content);
+        }
+        finally
+        {
+            Config.Remove(MainWindow.PlayerNameKey);
+        }
+    }
+
+    [X64Fact]
+    public void The_shipped_manifest_places_the_answer_box_and_each_option_gets_its_translation_in_order()
+    {
+        var answers = GameRegistry.Current.Find(Pack.Game)!.Desktop.Answers;
+        Assert.True(AnswerGeometry.TryPlace(answers, new Rectangle(0, 0, 1920, 1080), out var box, out var scale));
         var session = Session(new LastShownLineTracker(), answers);
         using var dialogue = Frame(("Guard", 60, new Scalar(75, 184, 242)), ("Who are you, and what brings you here?", 140, Scalar.White));
-        using var options = Frame(("I'm just a traveler passing through.", 60, Scalar.White), ("I came looking for my sibling.", 180, Scalar.White));
+        using var options = new Mat(box.Height, box.Width, MatType.CV_8UC3, new Scalar(40, 40, 40));
+        Cv2.PutText(options, "I'm just a traveler passing through.", new Point(20, 150), HersheyFonts.HersheySimplex, 0.9, Scalar.White, 2, LineTypes.AntiAlias);
+        Cv2.PutText(options, "I came looking for my sibling.", new Point(20, 240), HersheyFonts.HersheySimplex, 0.9, Scalar.White, 2, LineTypes.AntiAlias);
         session.Read(dialogue, 0);
 
-        var matches = session.ReadAnswers(options, new Rectangle(500, 300, 960, 200), 1, [])!;
+        var matches = session.ReadAnswers(options, box, scale, [])!;
 
         Assert.Equal(new[] { Pack.Pl["103"], Pack.Pl["104"] }, matches.Select(m => m.Translation));
-        Assert.Null(session.ReadAnswers(options, new Rectangle(500, 300, 960, 200), 1, []));
+        Assert.Null(session.ReadAnswers(options, box, scale, []));
     }
 
     [X64Fact]

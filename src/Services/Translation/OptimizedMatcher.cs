@@ -68,14 +68,19 @@ public sealed class OptimizedMatcher
 
     /// <summary>
     /// Text reduced to what OCR can be trusted with: the pack's display marks gone, whitespace gone,
-    /// lower case, and with <paramref name="lettersOnly"/> punctuation and symbols gone too.
+    /// lower case, and with <paramref name="lettersOnly"/> punctuation and symbols gone too. The pack's
+    /// <c>{NICKNAME}</c> is where the game shows the player's name: the <c>PlayerName</c> setting, else nothing.
     /// </summary>
     public static string NormalizeInput(string? text, bool lettersOnly)
     {
         if (string.IsNullOrEmpty(text))
             return "";
         if (PackKeyText.MayDiffer(text))
+        {
             text = PackKeyText.Clean(text);
+            if (text.Contains("{NICKNAME}", StringComparison.Ordinal))
+                text = text.Replace("{NICKNAME}", Core.Config.Config.Get<string>(MainWindow.PlayerNameKey) ?? "", StringComparison.Ordinal);
+        }
         var sb = new StringBuilder(text.Length);
         foreach (char c in text)
         {
