@@ -1,3 +1,4 @@
+using GI_Subtitles.Services.Community;
 using GI_Subtitles.Services.Detection;
 using GI_Subtitles.Views.Shell;
 
@@ -29,8 +30,17 @@ public partial class MainWindow
     /// <summary>True while the loaded translation's index is being built.</summary>
     public bool IndexBuilding => Matcher is null;
 
-    /// <summary>Nothing in the loop holds a note on placing the area yet, nor holds its reading.</summary>
-    public RegionAutoFillNote RegionNote => RegionAutoFillNote.None;
+    /// <summary>The loop's note on placing the area, and why it can't read it.</summary>
+    public RegionAutoFillNote RegionNote => _loop.RegionNote;
 
-    public AreaHold AreaHold => AreaHold.None;
+    public AreaHold AreaHold => _loop.Hold;
+
+    /// <summary>A pack download changed these files: the loaded game and language are loaded again, and a running translation goes on with them.</summary>
+    public void OnPackDownloaded(string game, string lang)
+    {
+        if (!string.Equals(game, _game, StringComparison.OrdinalIgnoreCase)
+            || TranslationLayerRegistry.LangOf(lang) != TranslationLayerRegistry.LangOf(_lang)) return;
+        Matcher = null;
+        _loop.Reload(LoadPack());
+    }
 }

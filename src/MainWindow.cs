@@ -50,6 +50,7 @@ public partial class MainWindow : Window, IAutoStartHost
     private struct POINT { public int X, Y; }
 
     private readonly string _game = Config.Get("Game", "Genshin");
+    private readonly string _lang;
     private readonly GameRegionProfile _profile;
     private readonly TranslationLoop _loop;
     private readonly AutoStartController _autoStart;
@@ -99,18 +100,11 @@ public partial class MainWindow : Window, IAutoStartHost
         };
 
         _profile = GameRegionProfile.Get(_game);
-        string lang = Config.Get<string>(GamePage.LanguageKey)
-                      ?? GameRegistry.Current.Find(_game)?.Translation?.Targets?.FirstOrDefault() ?? "pl";
-        var pack = Task.Run(() =>
-        {
-            var english = GameText.Read(GameText.TextFile(_game, "en"));
-            var translations = GameText.Read(GameText.TextFile(_game, lang));
-            var loaded = new GamePack(new OptimizedMatcher(english, translations),
-                GameDialogueContext.Load(GameText.GraphFile(_game), english), translations);
-            Matcher = loaded.Matcher;
-            return loaded;
-        });
-        _loop = new TranslationLoop(this, _game, lang, pack, () => _autoStart!.OnTranslationStoppedExternally());
+        _lang = Config.Get<string>(GamePage.LanguageKey)
+                ?? GameRegistry.Current.Find(_game)?.Translation?.Targets?.FirstOrDefault() ?? "pl";
+        _loop = new TranslationLoop(this, _game, _lang, LoadPack(), () => _autoStart!.OnTranslationStoppedExternally());
+        // The reader starts with the overlay, so the start card can move on before translation first runs.
+        _ = _loop.EnsureEngine();
         _autoStart = new AutoStartController(this, Config.Get(GamePage.AutoStartTranslationKey, GamePage.AutoStartTranslationDefault));
         _gates = new GateRecheck(_autoStart.OnGatesChanged, post => Dispatcher.BeginInvoke(post));
         // The saved area is a gate; it may be committed from any thread.
@@ -121,6 +115,17 @@ public partial class MainWindow : Window, IAutoStartHost
         Closed += (_, _) => _loop.Stop();
         StartAssist();
     }
+
+    /// <summary>The game's pack in the loaded language, read and indexed on a worker; <see cref="Matcher"/> is set once it is.</summary>
+    private Task<GamePack> LoadPack() => Task.Run(() =>
+    {
+        var english = GameText.Read(GameText.TextFile(_game, "en"));
+        var translations = GameText.Read(GameText.TextFile(_game, _lang));
+        var loaded = new GamePack(new OptimizedMatcher(english, translations),
+            GameDialogueContext.Load(GameText.GraphFile(_game), english), translations);
+        Matcher = loaded.Matcher;
+        return loaded;
+    });
 
     /// <summary>Click-through (transparent + layered), never activated, out of Alt+Tab, and out of capture unless the player asks.</summary>
     private static WindowsHideAnswer OverGame(Window window)

@@ -37,7 +37,7 @@ internal sealed class TranslationLoop
     private readonly MainWindow _window;
     private readonly string _game, _lang;
     private readonly GameRegionProfile _profile;
-    private readonly Task<GamePack> _pack;
+    private Task<GamePack> _pack;
     private readonly Action _stoppedExternally;
     private readonly DispatcherTimer _timer;
     private readonly DialogueAreaFollow _follow = new();
@@ -58,6 +58,10 @@ internal sealed class TranslationLoop
     private bool _busy;
     private SessionCheckState _check;
     private bool _overText;
+    /// <summary>How the last placement on the game's client went; null before one, or with no game window.</summary>
+    private PlacementStatus? _placement;
+    /// <summary>The area the loop placed itself, and the player's area its last decision found away from the dialogue band.</summary>
+    private string? _placedArea, _mismatchedArea;
 
     public TranslationLoop(MainWindow window, string game, string lang, Task<GamePack> pack, Action stoppedExternally)
     {
@@ -96,6 +100,37 @@ internal sealed class TranslationLoop
     {
         if (_engine is not { IsFaulted: true }) return;
         _engine = null;
+        Start();
+    }
+
+    /// <summary>Why the area can't be read on the game's client as it is: too small, or partly off the screen.</summary>
+    public AreaHold Hold => _placement switch
+    {
+        PlacementStatus.Unusable => AreaHold.TooSmall,
+        PlacementStatus.OffScreen => AreaHold.TurnedOff,
+        _ => AreaHold.None,
+    };
+
+    /// <summary>What the start card says of the area, from what the loop last decided about it.</summary>
+    public RegionAutoFillNote RegionNote
+    {
+        get
+        {
+            var region = DialogueAreaStore.Region;
+            if (DialogueAreaStore.IsWidened) return RegionAutoFillNote.Adjusted;
+            if (DialogueArea.Parse(region) is null)
+                return _placement is null or PlacementStatus.Placed ? RegionAutoFillNote.None : RegionAutoFillNote.Failed;
+            if (region == _mismatchedArea && !DialogueAreaStore.IsKeptMine) return RegionAutoFillNote.Mismatch;
+            return region == _placedArea ? RegionAutoFillNote.Set : RegionAutoFillNote.None;
+        }
+    }
+
+    /// <summary>Reads with a pack loaded again; a running translation goes on with it.</summary>
+    public void Reload(Task<GamePack> pack)
+    {
+        _pack = pack;
+        if (!IsRunning) return;
+        Stop();
         Start();
     }
 
@@ -145,7 +180,11 @@ internal sealed class TranslationLoop
     /// <summary>The first gate keeping an automatic start closed: no game window, or no area to read and none to place.</summary>
     public StartGate FirstClosedGate()
     {
-        if (GameWindowDetector.FindGameWindow(_profile) is not { } w) return StartGate.GameRunning;
+        if (GameWindowDetector.FindGameWindow(_profile) is not { } w)
+        {
+            _placement = null;
+            return StartGate.GameRunning;
+        }
         return DialogueArea.Parse(DialogueAreaStore.Region) is null && Place(Client(w)).Status != PlacementStatus.Placed
             ? StartGate.Region : StartGate.None;
     }
@@ -167,6 +206,7 @@ internal sealed class TranslationLoop
         if (GameWindowDetector.FindGameWindow(_profile) is not { } w)
         {
             _watch.Interrupt();
+            _placement = null;
             return;
         }
         var client = Client(w);
@@ -252,6 +292,7 @@ internal sealed class TranslationLoop
         var decision = placed.Status == PlacementStatus.Placed
             ? DialogueAreaReconcile.Decide(saved, mode, client, placed.Area, placed.Text)
             : new AreaDecision(AreaAction.Wait, default, AreaVerdict.None);
+        _mismatchedArea = decision.Verdict is AreaVerdict.Elsewhere or AreaVerdict.OutsideGame ? DialogueAreaStore.Region : null;
         if (decision.Action == AreaAction.Place && DialogueArea.MayPlace(Context(mode, known)))
             Commit(decision.Area, DialogueAreaMode.Auto, saved is null ? AreaOrigin.Placed : AreaOrigin.Followed, client);
         else if (decision.Action == AreaAction.Widen)
@@ -268,11 +309,18 @@ internal sealed class TranslationLoop
     {
         if (origin == AreaOrigin.Followed)
             DialogueAreaCounters.Default.CountPlacedAgain(_game, "moved");
+        if (origin == AreaOrigin.Placed)
+            _placedArea = DialogueArea.Format(area);
         DialogueAreaStore.Commit(area, mode, origin, quiet: true, client);
     }
 
-    private PlacementResult Place(Rectangle client) => DialogueAreaPlacement.Place(_profile, client,
-        System.Windows.Forms.SystemInformation.VirtualScreen, DialogueAreaPlacement.MonitorBounds());
+    private PlacementResult Place(Rectangle client)
+    {
+        var placed = DialogueAreaPlacement.Place(_profile, client,
+            System.Windows.Forms.SystemInformation.VirtualScreen, DialogueAreaPlacement.MonitorBounds());
+        _placement = placed.Status;
+        return placed;
+    }
 
     private static Rectangle Client(GameWindowDetector.WindowInfo w) => new(w.GameX, w.GameY, w.GameW, w.GameH);
 

@@ -7,6 +7,7 @@ using GI_Subtitles.Services.Network;
 using GI_Subtitles.Services.Notices;
 using GI_Subtitles.Services.Security;
 using GI_Subtitles.Services.Translation;
+using GI_Subtitles.Views.Shell;
 using static GI_Subtitles.Services.Translation.PackSyncAction;
 
 namespace Kaption.Tests;
@@ -17,12 +18,15 @@ public class PackSyncTests
 {
     private static string Sha(string text) => Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(text)));
 
-    /// <summary>The server's list of kp-sync/pl, and each file at its own path.</summary>
-    private static void Publish(Loopback server, params (string Name, string Version, string Text)[] files)
+    /// <summary>The server's list of a game's pl files (kp-sync unless named), and each file at its own path.</summary>
+    private static void Publish(Loopback server, params (string Name, string Version, string Text)[] files) =>
+        Publish(server, "kp-sync", files);
+
+    private static void Publish(Loopback server, string game, params (string Name, string Version, string Text)[] files)
     {
-        server.Bodies["/api/packs/kp-sync/pl"] = JsonSerializer.Serialize(files.ToDictionary(f => f.Name,
+        server.Bodies[$"/api/packs/{game}/pl"] = JsonSerializer.Serialize(files.ToDictionary(f => f.Name,
             f => new { version = f.Version, sha256 = Sha(f.Text), size = Encoding.UTF8.GetByteCount(f.Text) }));
-        foreach (var f in files) server.Bodies["/api/packs/kp-sync/pl/" + f.Name] = f.Text;
+        foreach (var f in files) server.Bodies[$"/api/packs/{game}/pl/" + f.Name] = f.Text;
     }
 
     [Fact]
@@ -50,6 +54,23 @@ public class PackSyncTests
         run = await DictionarySyncService.SyncAsync("session-1", "kp-sync", "pl");
         Assert.Equal((1, 2, 0), (run.Relabelled, run.UpToDate, run.Downloaded));
         Assert.Single(server.Got);
+    }
+
+    [Fact]
+    public async Task The_installed_version_is_the_syncs_record_read_against_the_listed_one()
+    {
+        using var server = new Loopback();
+        Publish(server, "kp-dash", ("text.pl.json", "6.5", """{"1":"Cześć"}"""));
+        await DictionarySyncService.SyncAsync("session-1", "kp-dash", "pl");
+        var installed = DictionarySyncService.InstalledVersion(GameText.TextFile("kp-dash", "pl"));
+
+        Assert.Equal(PackFreshness.UpdateAvailable, PackStatus.Compare(installed, "6.6"));
+        Assert.Equal(PackFreshness.UpToDate, PackStatus.Compare(installed, "6.5"));
+        // A pack put on disk by hand has no record.
+        var byHand = GameText.TextFile("kp-hand", "pl");
+        Directory.CreateDirectory(Path.GetDirectoryName(byHand)!);
+        File.WriteAllText(byHand, "{}");
+        Assert.Null(DictionarySyncService.InstalledVersion(byHand));
     }
 
     [Fact]

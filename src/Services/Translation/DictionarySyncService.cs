@@ -111,6 +111,10 @@ public static class DictionarySyncService
         return Finish(result, result.Failed > 0 ? DictionarySyncStatus.Failed : DictionarySyncStatus.Ok, game, lang);
     }
 
+    /// <summary>The version the sync installed a pack file as, from the record beside it; null for a file it never installed.</summary>
+    public static string? InstalledVersion(string path) =>
+        ReadManifest(Path.Combine(Path.GetDirectoryName(path)!, ManifestFile)).GetValueOrDefault(Path.GetFileName(path))?.Version;
+
     /// <summary>A missing or unreadable record reads as empty: every listed file then counts as new.</summary>
     private static Dictionary<string, ManifestEntry> ReadManifest(string path)
     {

@@ -36,6 +36,7 @@ public partial class SettingsWindow
     private ReleaseNote? _note;
     /// <summary>How the player's last download asked from the packs ended; null before one.</summary>
     private DictionarySyncStatus? _packDownload;
+    private bool _downloading;
 
     private static MainWindow? Loop => Application.Current?.MainWindow as MainWindow;
 
@@ -114,6 +115,7 @@ public partial class SettingsWindow
         {
             Translating = translating,
             LinesThisSession = evidence.MatchedReads,
+            Downloading = _downloading,
             IndexBuilding = overlay?.IndexBuilding == true,
             Reader = overlay?.Reader ?? ReaderState.Unknown,
             ReaderOnCpu = overlay?.ReaderOnCpu == true,
@@ -299,9 +301,9 @@ public partial class SettingsWindow
         var coming = PackAvailability.IsComing(game.Id, lang);
         var latest = _latestPacks?.FirstOrDefault(p => string.Equals(p.Game, game.Id, StringComparison.OrdinalIgnoreCase)
             && string.Equals(p.Language, lang, StringComparison.OrdinalIgnoreCase));
-        // The installed version is the pack sync's record (DictionarySyncService keeps it, not in this build):
-        // a pack on disk without one is of unknown freshness.
-        string? installed = null;
+        // The installed version is the pack sync's record: a pack on disk without one (put there by hand) is of
+        // unknown freshness.
+        string? installed = onDisk ? DictionarySyncService.InstalledVersion(file) : null;
         var freshness = onDisk && installed is null ? PackFreshness.Unknown : PackStatus.Compare(installed, latest?.PackVersion);
 
         _dashPacks.Children.Clear();
@@ -344,10 +346,15 @@ public partial class SettingsWindow
         _packDownload = PackSyncStatus(SelectedGame());
         ShowPacks();
         if (_packDownload != DictionarySyncStatus.Ok || SelectedGame() is not { } game) return;
+        var lang = PackLanguage(game);
+        _downloading = true;
         var result = await DictionarySyncService.SyncAsync(App.LicenseService.CurrentActivation?.DeviceSessionJwt,
-            game.GameId, PackLanguage(game));
+            game.GameId, lang);
+        _downloading = false;
         _packDownload = result.Status;
         GI_Subtitles.Services.Notices.NewStoryNotices.Default.Offer(result.VersionChanges, DateTimeOffset.Now);
+        // The overlay reads a changed pack of its game and language from the next line on.
+        if (result.Downloaded > 0) Loop?.OnPackDownloaded(game.GameId, lang);
         ShowPacks();
     }
 }
