@@ -66,7 +66,7 @@ public class CharacterPageTests
         Assert.Equal(["SPD", "ATK Percentage"], model.SubStats);
         Assert.Equal(("Cicha Przysięga", "Quiet Oath", "https://img.example/w/w1.png"),
             (model.Weapons[0].Name, model.Weapons[0].EnglishName, model.Weapons[0].IconUrl));
-        Assert.Equal("SPD", model.StatGoals.Single().Stat);
+        Assert.Equal(["SPD", "ATK"], model.StatGoals.Select(g => g.Stat));
         Assert.Equal(["Char_Tip_Set", "Char_Tip_MainStats", "Char_Tip_Weapon", "Char_Tip_Leveling"], model.Highlights.Select(h => h.LabelKey));
         Assert.Equal(("Frost Shard", 12), (model.MaterialsAscension[0].Name, model.MaterialsAscension[0].Count));
         Assert.Equal("Lead with Winter Hymn (Ult).", model.Guide[0].Body);

@@ -196,9 +196,9 @@ public sealed class CharacterCatalog
     }
 
     /// <summary>The shape a short stat value must take: a letter, then 0-23
-    /// more letters, spaces, dots or hyphens, then a mandatory "%".</summary>
+    /// more letters, spaces, dots or hyphens, then an optional "%".</summary>
     private static readonly System.Text.RegularExpressions.Regex ShortStat = new(
-        @"^[A-Za-z][A-Za-z .-]{0,23}%\z",
+        @"^[A-Za-z][A-Za-z .-]{0,23}%?\z",
         System.Text.RegularExpressions.RegexOptions.CultureInvariant);
 
     /// <summary>Icon sources: each role's base lives under `icon_base` with its
