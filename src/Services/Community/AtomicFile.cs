@@ -197,6 +197,9 @@ namespace GI_Subtitles.Services.Community
             }
             catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
             {
+                // A save that created the target in the meantime is newer and is kept as it is.
+                if (File.Exists(full))
+                    return RestoreResult.NothingToRestore;
                 // The leftover could not be moved - its content is written anew instead.
                 try
                 {
