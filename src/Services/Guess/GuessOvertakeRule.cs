@@ -68,8 +68,8 @@ public sealed class GuessBaselines
                     continue;
                 var period = prop.Value.TryGetProperty("period", out var p) && p.ValueKind == JsonValueKind.String ? p.GetString() : null;
                 // A missing or non-integer rank becomes 0 and the entry is then dropped below.
-                var rank = prop.Value.TryGetProperty("rank", out var r) && r.TryGetInt32(out var ri) ? ri : 0;
-                var pts = prop.Value.TryGetProperty("points", out var q) && q.TryGetInt32(out var qi) ? qi : 0;
+                var rank = prop.Value.TryGetProperty("rank", out var r) && r.ValueKind == JsonValueKind.Number && r.TryGetInt32(out var ri) ? ri : 0;
+                var pts = prop.Value.TryGetProperty("points", out var q) && q.ValueKind == JsonValueKind.Number && q.TryGetInt32(out var qi) ? qi : 0;
                 // A timestamp with no offset is read as UTC; an unparsable one leaves At null
                 // without dropping the entry.
                 var at = prop.Value.TryGetProperty("at", out var a) && a.ValueKind == JsonValueKind.String && DateTimeOffset.TryParse(a.GetString(), CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out var d) ? d : (DateTimeOffset?)null;
