@@ -58,6 +58,7 @@ public class HintPlannerTests
     {
         var run = HintRun.Start(T0);
         Assert.Equal(HintDecision.Keep, HintPlanner.Next(Playing() with { SecondsSinceLine = 1 }, NewInstall(), run, T0.AddSeconds(5)));
+        Assert.Equal(HintDecision.Keep, HintPlanner.Next(Playing() with { LineUp = true, SecondsSinceLine = 0 }, NewInstall(), run, T0.AddSeconds(5)));
         Assert.Equal(HintDecision.Keep, HintPlanner.Next(Playing(default(HintBindings)), NewInstall(), run, T0.AddSeconds(5)));
         Assert.Equal(HintDecision.Keep, HintPlanner.Next(Playing(), NewInstall(), run, T0.AddSeconds(HintPlanner.WelcomeWaitSeconds + 1)));
     }

@@ -133,9 +133,9 @@ public static class HintPlanner
             HiddenTipAllowed(s, run, now))
             return HintDecision.Show(HintShowing.Tip, HintCatalog.TipSubtitlesHidden);
 
-        // Right after a line leaves, wait QuietSeconds before anything else, so a tip does not
-        // land between two lines.
-        if (!s.LineUp && s.SecondsSinceLine is < QuietSeconds) return null;
+        // While a line is up, and for QuietSeconds after it leaves, nothing else starts, so a tip
+        // does not land between two lines.
+        if (s.LineUp || s.SecondsSinceLine is < QuietSeconds) return null;
 
         // The subtitle area being held back outranks what the Check found.
         if (HeldTip(s, run) is { } held)
