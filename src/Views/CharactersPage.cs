@@ -132,8 +132,8 @@ namespace GI_Subtitles.Views
         /// </summary>
         private void WatchForPack()
         {
-            // Only one watcher at a time, and none when a pack is already usable.
-            if (_packWatch != null || IsPackReady) return;
+            // Only one watcher at a time; a pack that became usable mid-load is picked up on the first tick.
+            if (_packWatch != null) return;
             _packWatch = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
             _packWatch.Tick += (s, e) =>
             {
