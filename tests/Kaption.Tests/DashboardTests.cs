@@ -22,8 +22,8 @@ public class DashboardTests
             (Ready, Kind.Stopped, Act.Start),
             (new() { Reader = ReaderState.Ready, WaitingForGame = true, AutoStartBlockedBy = StartGate.GameRunning }, Kind.WaitingForGame, Act.StartAnyway),
             (new() { Reader = ReaderState.Ready, AutoStartBlockedBy = StartGate.Region }, Kind.AutoStartBlocked, Act.ResolveGate),
-            (new() { Translating = true }, Kind.Translating, Act.Stop),
-            (new() { Translating = true, FirstLineShown = true }, Kind.FirstLinesPending, Act.Stop),
+            (new() { Translating = true }, Kind.FirstLinesPending, Act.Stop),
+            (new() { Translating = true, FirstLineShown = true }, Kind.Translating, Act.Stop),
             (new() { Translating = true, SessionCheck = SessionCheckKind.FullScreen }, Kind.SessionFullScreen, Act.OpenBorderlessGuide),
             (new() { Translating = true, SessionCheck = SessionCheckKind.NoMatch }, Kind.SessionNoMatch, Act.OpenLanguageGuide),
             (new() { Translating = true, SessionCheck = SessionCheckKind.NoDialogue }, Kind.SessionNoDialogue, Act.CheckArea),
@@ -53,7 +53,7 @@ public class DashboardTests
     public void A_known_problem_or_the_automatic_area_overrules_the_session_verdict_and_the_first_problem_wins()
     {
         var noMatch = StartCardModel.Compute(new() { Translating = true, SessionCheck = SessionCheckKind.NoMatch, PackMissing = true });
-        Assert.Equal((Kind.Translating, Act.Stop), (noMatch.Kind, noMatch.Action));
+        Assert.Equal((Kind.FirstLinesPending, Act.Stop), (noMatch.Kind, noMatch.Action));
         var automatic = StartCardModel.Compute(new() { Translating = true, SessionCheck = SessionCheckKind.NoDialogue, AreaAutomatic = true });
         Assert.Equal((Kind.SessionNoDialogue, Act.Stop), (automatic.Kind, automatic.Action));
         Assert.False(StartCardModel.OffersAreaAsSecondFix(Kind.SessionNoMatch, areaAutomatic: true));

@@ -85,7 +85,7 @@ namespace GI_Subtitles.Views.Shell
                     SessionCheckKind.FullScreen => (StartCardKind.SessionFullScreen, StartCardAction.OpenBorderlessGuide),
                     SessionCheckKind.NoMatch => (StartCardKind.SessionNoMatch, StartCardAction.OpenLanguageGuide),
                     SessionCheckKind.NoDialogue => (StartCardKind.SessionNoDialogue, StartCardAction.CheckArea),
-                    _ => (i.FirstLineShown ? StartCardKind.FirstLinesPending : StartCardKind.Translating, StartCardAction.Stop),
+                    _ => (i.FirstLineShown ? StartCardKind.Translating : StartCardKind.FirstLinesPending, StartCardAction.Stop),
                 };
                 // Automatic mode: there is no per-game region to fix — the next step is to wait or
                 // switch the reader off, not Alt+drag.
