@@ -180,11 +180,11 @@ namespace GI_Subtitles.Views.Shell
                 }
                 // A missing or non-integer published_at becomes 0. That maps to
                 // DateTimeOffset.MinValue below, which stands for "unknown date".
-                var publishedAt = item.TryGetProperty("published_at", out var ts) && ts.TryGetInt64(out var unix)
+                var publishedAt = item.TryGetProperty("published_at", out var ts) && ts.ValueKind == JsonValueKind.Number && ts.TryGetInt64(out var unix)
                     ? unix : 0L;
                 // new_lines is read only from a "facts" object; anything else counts as 0.
                 var newLines = item.TryGetProperty("facts", out var facts) && facts.ValueKind == JsonValueKind.Object
-                               && facts.TryGetProperty("new_lines", out var nl) && nl.TryGetInt64(out var count) ? count : 0L;
+                               && facts.TryGetProperty("new_lines", out var nl) && nl.ValueKind == JsonValueKind.Number && nl.TryGetInt64(out var count) ? count : 0L;
                 var tagline = item.TryGetProperty("content", out var content) && content.ValueKind == JsonValueKind.Object
                     ? Str(content, "tagline") : null;
 
