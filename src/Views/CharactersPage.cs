@@ -32,7 +32,7 @@ namespace GI_Subtitles.Views
         private string _loadedFor;
         private int _loadVersion;
         private int _selectionVersion;
-        private string _shownId;          // the overview actually on screen (#285)
+        private string _shownId;          // the overview actually on screen
         private bool _hooked;             // the window's Closed is hooked once
         private object _translatedWith;
 
@@ -104,7 +104,7 @@ namespace GI_Subtitles.Views
 
         /// <summary>
         /// A pack that lands after the list was built leaves untranslated tooltips
-        /// behind (#290).
+        /// behind.
         /// </summary>
         internal static bool NeedsRetranslation(object translatedWith, object current, bool currentReady) =>
             currentReady && !ReferenceEquals(translatedWith, current);
@@ -128,7 +128,7 @@ namespace GI_Subtitles.Views
 
         /// <summary>
         /// Checks once a second while the pack is missing, and rebuilds the list
-        /// once it lands so the tooltips get translated (#291).
+        /// once it lands so the tooltips get translated.
         /// </summary>
         private void WatchForPack()
         {
@@ -278,7 +278,7 @@ namespace GI_Subtitles.Views
             // No visibility animation on any of them: looping a DoubleAnimation on a
             // skeleton element keeps it dirty, and an active clock holds
             // UIElement.Visibility — every assignment below would be silently
-            // reverted. Remove() clears the clock as well as the flag (#284).
+            // reverted. Remove() clears the clock as well as the flag.
             var browser = state is PageState.Ready or PageState.Loading;
             Browser.Visibility  = browser ? Visibility.Visible : Visibility.Collapsed;
             EmptyState.Visibility = state == PageState.Empty ? Visibility.Visible : Visibility.Collapsed;
@@ -316,7 +316,7 @@ namespace GI_Subtitles.Views
         private static CharacterListItem MakeItem(CharacterRecord c, CharacterCatalog catalog,
                                                   ITranslationLookup lookup, CharacterImageCache icons)
         {
-            // One art style, so every character wears its element's colour (#285).
+            // One art style, so every character wears its element's colour.
             var gloss = CharacterNames.Gloss(c.Name, s => lookup.TryTranslateExact(s, out var h) ? h : null);
             var art = ElementPalette.For(catalog.Game, c.Element);
             var rarity = CharacterOverviewBuilder.RarityText(catalog.Game, c.Rarity);
@@ -335,12 +335,12 @@ namespace GI_Subtitles.Views
                 ElementFill = ElementPalette.Brush(art, 0xFF),
                 ElementInk  = ElementPalette.Brush(ElementPalette.InkOn(art), 0xFF),
                 ElementSoft = ElementPalette.Brush(art, 0x40),
-                // The chip's rest tint — the hover's at half strength (#291).
+                // The chip's rest tint — the hover's at half strength.
                 ElementWash = ElementPalette.Brush(art, 0x1F),
                 IconUrl = iconUrl,
                 // Synchronous: icons already on disk show on first paint.
                 IconPath = icons.CachedPathOrNull(iconUrl),
-                // Fold once (#289): ApplyFilter runs on every keystroke.
+                // Fold once: ApplyFilter runs on every keystroke.
                 SearchKey = CharacterNames.FoldForSearch(c.Name + " " + gloss),
             };
         }
@@ -462,7 +462,7 @@ namespace GI_Subtitles.Views
         }
 
         /// <summary>
-        /// Back to the full list (#285): both filters go, and the cursor goes back
+        /// Back to the full list: both filters go, and the cursor goes back
         /// in search so typing can start again at once.
         /// </summary>
         private void ClearAll_Click(object sender, RoutedEventArgs e)
@@ -561,7 +561,7 @@ namespace GI_Subtitles.Views
                 var icons = CharacterImageCache.ForGame(CurrentGame());
                 var model = await Task.Run(() =>
                 {
-                    // NO build card (#267): fetching one means waiting on a network
+                    // NO build card: fetching one means waiting on a network
                     // the user never asked for. The card comes only when they click.
                     var m = CharacterOverviewBuilder.Build(record, catalog, lookup, null);
                     CharacterIcons.ApplyCached(m, icons);
@@ -576,13 +576,13 @@ namespace GI_Subtitles.Views
                 OverviewHost.Content = Overview(model);
                 SetSkeleton(DetailSkeleton, false);
 
-                // Rebuild only when missing icons were actually fetched (#290).
+                // Rebuild only when missing icons were actually fetched.
                 if (!FetchImages) return;
                 if (!await CharacterIcons.FetchMissingAsync(model, icons)) return;
                 if (version != _selectionVersion) return;
 
                 // Icons changed — the prepared visuals go too, or the panel keeps the
-                // pre-fetch images. One worker hop covers every panel (#245).
+                // pre-fetch images. One worker hop covers every panel.
                 await Task.Run(() => CharacterOverviewViewModel.PrepareVisuals(model));
                 if (version != _selectionVersion) return;
                 // The rebuilt view starts at the top, so the old scroll offset is read before the
@@ -623,7 +623,7 @@ namespace GI_Subtitles.Views
 
         /// <summary>
         /// The card job reports here rather than to a view instance, so the note
-        /// lands on whichever overview is on screen (#291); an overview built later
+        /// lands on whichever overview is on screen; an overview built later
         /// shows the stored note.
         /// </summary>
         private void ShowBuildCardNote(string text)
@@ -633,7 +633,7 @@ namespace GI_Subtitles.Views
         }
 
         /// <summary>
-        /// Jump to a character by id (#241) — a tile inside another character's
+        /// Jump to a character by id — a tile inside another character's
         /// overview navigates here. Search and the element filter are lifted so
         /// the target is always in the list. Returns false for an id with no record.
         /// </summary>
@@ -659,7 +659,7 @@ namespace GI_Subtitles.Views
             return true;
         }
 
-        // ---- colours (#292) ---------------------------------------------------
+        // ---- colours ---------------------------------------------------
 
         /// <summary>
         /// Picks the light or dark character palette to match the app's background
@@ -672,7 +672,7 @@ namespace GI_Subtitles.Views
         }
 
         /// <summary>
-        /// THE test for "dark" (#294): Rec. 709 luma of the surface below mid-grey.
+        /// THE test for "dark": Rec. 709 luma of the surface below mid-grey.
         /// </summary>
         internal static bool IsDarkSurface(Color c) =>
             c.R * 0.2126 + c.G * 0.7152 + c.B * 0.0722 < 128;
@@ -687,7 +687,7 @@ namespace GI_Subtitles.Views
 
         /// <summary>
         /// Swaps the character palette dictionary and rebuilds the open overview,
-        /// whose brushes are resolved when it is built (#291).
+        /// whose brushes are resolved when it is built.
         /// </summary>
         public void UsePalette(bool dark)
         {

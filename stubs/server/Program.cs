@@ -136,7 +136,7 @@ app.MapGet("/api/guess/standing", (HttpRequest req) =>
     var file = Path.Combine(data, "guess", "standing.json");
     return Results.Text(File.Exists(file) ? File.ReadAllText(file) : "{}", "application/json");
 });
-// The today and farm cards (issue 9): the files the site serves at AppUrl, data/today/<name> as it is
+// The today and farm cards: the files the site serves at AppUrl, data/today/<name> as it is
 // (genshin.json, the domain schedule; week.json, the periods), and a player's showcase at ApiUrl from
 // cards/genshin/<uid>.json; a UID with no file gets the 404 unknown_uid answer the program sorts.
 app.MapGet("/data/today/{name}", (string name) =>

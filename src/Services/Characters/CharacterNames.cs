@@ -33,7 +33,7 @@ public static class CharacterNames
 
     /// <summary>
     /// The Characters page's search key and query: trim, lower-case, Polish ł→l, NFD and strip
-    /// combining marks, so accented and plain spellings meet (#274): "Café" → "cafe", "Łódź" → "lodz".
+    /// combining marks, so accented and plain spellings meet: "Café" → "cafe", "Łódź" → "lodz".
     /// </summary>
     public static string FoldForSearch(string s)
     {
