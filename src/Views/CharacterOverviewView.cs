@@ -160,12 +160,12 @@ namespace GI_Subtitles.Views
             double minX = art * 0.55;
 
             var insets = this.TitleRow.Margin.Left + this.TitleRow.Margin.Right;
-            var pivot = new Size(double.PositiveInfinity, double.PositiveInfinity);
+            var unbounded = new Size(double.PositiveInfinity, double.PositiveInfinity);
             // Measuring with infinite space yields each child's natural, unwrapped width. This
             // lower bound keeps the WrapPanel from squeezing a child.
-            this.SitePageButton.Measure(pivot);
-            this.BuildCardButton.Measure(pivot);
-            this.TitleBlock.Measure(pivot);
+            this.SitePageButton.Measure(unbounded);
+            this.BuildCardButton.Measure(unbounded);
+            this.TitleBlock.Measure(unbounded);
 
             double bound = System.Math.Max(
                 System.Math.Max(this.SitePageButton.DesiredSize.Width, this.BuildCardButton.DesiredSize.Width),

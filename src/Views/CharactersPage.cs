@@ -318,7 +318,7 @@ namespace GI_Subtitles.Views
         {
             // One art style, so every character wears its element's colour.
             var gloss = CharacterNames.Gloss(c.Name, s => lookup.TryTranslateExact(s, out var h) ? h : null);
-            var art = ElementPalette.For(catalog.Game, c.Element);
+            var hue = ElementPalette.For(catalog.Game, c.Element);
             var rarity = CharacterOverviewBuilder.RarityText(catalog.Game, c.Rarity);
             var iconUrl = catalog.IconUrl(IconKind.Character, c.Icon);
             return new CharacterListItem
@@ -332,11 +332,11 @@ namespace GI_Subtitles.Views
                        : c.Rarity > 0 ? $"{c.Rarity}★" : "",
                 RarityTier = CharacterOverviewViewModel.Tier(catalog.Game, c.Rarity),
                 ElementKey = c.Element ?? "",
-                ElementFill = ElementPalette.Brush(art, 0xFF),
-                ElementInk  = ElementPalette.Brush(ElementPalette.InkOn(art), 0xFF),
-                ElementSoft = ElementPalette.Brush(art, 0x40),
+                ElementFill = ElementPalette.Brush(hue, 0xFF),
+                ElementInk  = ElementPalette.Brush(ElementPalette.InkOn(hue), 0xFF),
+                ElementSoft = ElementPalette.Brush(hue, 0x40),
                 // The chip's rest tint — the hover's at half strength.
-                ElementWash = ElementPalette.Brush(art, 0x1F),
+                ElementWash = ElementPalette.Brush(hue, 0x1F),
                 IconUrl = iconUrl,
                 // Synchronous: icons already on disk show on first paint.
                 IconPath = icons.CachedPathOrNull(iconUrl),

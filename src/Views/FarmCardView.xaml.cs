@@ -54,9 +54,9 @@ namespace GI_Subtitles.Views
             // A null Eyebrow leaves the previous text in place.
             if (vm?.Eyebrow != null) EyebrowText.Text = vm.Eyebrow;
 
-            var hasFarm = vm?.HasFarm == true ? Visibility.Visible : Visibility.Collapsed;
-            WeekStrip.Visibility = hasFarm;
-            WeekBlock.Visibility = hasFarm;
+            var farmVisibility = vm?.HasFarm == true ? Visibility.Visible : Visibility.Collapsed;
+            WeekStrip.Visibility = farmVisibility;
+            WeekBlock.Visibility = farmVisibility;
             // With no view model the chip stays visible.
             ResetChip.Visibility = vm == null || vm.HasReset ? Visibility.Visible : Visibility.Collapsed;
             TipLine.Visibility = string.IsNullOrEmpty(vm?.Tip) ? Visibility.Collapsed : Visibility.Visible;

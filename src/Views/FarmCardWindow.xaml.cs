@@ -102,10 +102,10 @@ namespace GI_Subtitles.Views
             {
                 _hwnd = new WindowInteropHelper(this).Handle;
                 // The card opens without focus and never enters the task switcher.
-                int ex = GetWindowLong(_hwnd, GWL_EXSTYLE);
+                int exStyle = GetWindowLong(_hwnd, GWL_EXSTYLE);
                 // WS_EX_NOACTIVATE keeps clicks from taking focus from the game; WS_EX_TOOLWINDOW
                 // hides it from Alt+Tab.
-                SetWindowLong(_hwnd, GWL_EXSTYLE, ex | WS_EX_NOACTIVATE | WS_EX_TOOLWINDOW);
+                SetWindowLong(_hwnd, GWL_EXSTYLE, exStyle | WS_EX_NOACTIVATE | WS_EX_TOOLWINDOW);
                 // Keep the card out of screen captures.
                 MainWindow.TryExcludeFromCapture(_hwnd);
                 // Parks the window at the work area's right edge before its first render, ahead of
@@ -118,11 +118,11 @@ namespace GI_Subtitles.Views
         private void OnLoaded(object? sender, RoutedEventArgs e)
         {
             Place();
-            bool reduced = SystemParameters.ClientAreaAnimation;
+            bool animate = SystemParameters.ClientAreaAnimation;
             CubicEase ease = new() { EasingMode = EasingMode.EaseOut };
             // With client-area animation off, the fade lasts 1 ms, so the card appears at once.
-            BeginAnimation(OpacityProperty, new DoubleAnimation(0, 1, TimeSpan.FromMilliseconds(reduced ? 200 : 1)));
-            if (reduced)
+            BeginAnimation(OpacityProperty, new DoubleAnimation(0, 1, TimeSpan.FromMilliseconds(animate ? 200 : 1)));
+            if (animate)
             {
                 // Slide in from the right with an ease-out.
                 TranslateTransform t = new(28, 0);
@@ -157,13 +157,13 @@ namespace GI_Subtitles.Views
         {
             try
             {
-                TimeSpan now = _clock.Elapsed;
+                TimeSpan elapsed = _clock.Elapsed;
                 // Restarting after each read makes every tick pass only the time since the last
                 // one, not the total.
                 _clock.Restart();
                 // Once the dismissal reports expiry the card fades out and no countdown update
                 // follows.
-                if (_dismissal.Tick(now)) { BeginFadeClose(); return; }
+                if (_dismissal.Tick(elapsed)) { BeginFadeClose(); return; }
                 // A pinned card keeps its countdown ring cleared.
                 if (!_dismissal.IsPinned) Card.SetCountdown(_dismissal.RemainingFraction);
             }

@@ -28,7 +28,7 @@ namespace GI_Subtitles.Views
         /// Ticket counter. Each new load takes the next number, and a load stops after any await
         /// once its number is no longer the latest, so an older load can't overwrite newer tiles.
         /// </summary>
-        private int _refresh;
+        private int _loadTicket;
 
         public FarmTodayBlock()
         {
@@ -50,7 +50,7 @@ namespace GI_Subtitles.Views
 
             FillSettings();
 
-            var ticket = ++_refresh;
+            var ticket = ++_loadTicket;
             // Not awaited. LoadBooksAsync catches its own exceptions, so nothing goes unobserved.
             _ = LoadBooksAsync(ticket);
         }
@@ -129,7 +129,7 @@ namespace GI_Subtitles.Views
 
                 var schedule = await FarmTodayData.ScheduleAsync(day);
                 // A newer load started during the await, so this one drops its result.
-                if (ticket != _refresh)
+                if (ticket != _loadTicket)
                 {
                     return;
                 }
@@ -173,7 +173,7 @@ namespace GI_Subtitles.Views
 
                 // The wait above can take seconds, so a newer Refresh or region change may have
                 // started meanwhile.
-                if (ticket != _refresh)
+                if (ticket != _loadTicket)
                 {
                     return;
                 }
@@ -273,7 +273,7 @@ namespace GI_Subtitles.Views
 
             FarmCardSettings.Region = ServerDay.Parse(item.Tag as string);
 
-            var ticket = ++_refresh;
+            var ticket = ++_loadTicket;
             _ = LoadBooksAsync(ticket);
         }
 

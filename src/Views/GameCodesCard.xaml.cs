@@ -224,11 +224,11 @@ public partial class GameCodesCard : UserControl {
 
 		// A brand-new button isn't in the visual tree until layout runs.
 		Rows.UpdateLayout();
-		CodeRowView keysRow = shown.FirstOrDefault(r => r.Code == code);
-		CodeRowView row = keysRow ?? shown.FirstOrDefault();
+		CodeRowView focusRow = shown.FirstOrDefault(r => r.Code == code);
+		CodeRowView row = focusRow ?? shown.FirstOrDefault();
 		// A surviving row tries its old button first, then copy if that one is hidden; a gone code
 		// falls to the first row's copy button.
-		var button = row is null ? null : keysRow is null ? RowButton(row, CopyPart) : RowButton(row, part) ?? RowButton(row, CopyPart);
+		var button = row is null ? null : focusRow is null ? RowButton(row, CopyPart) : RowButton(row, part) ?? RowButton(row, CopyPart);
 		// If the host's FocusControl refuses, the old memory stays as it was.
 		if (!FocusControl(button ?? AllCodesButton)) {
 			return;
@@ -268,10 +268,10 @@ public partial class GameCodesCard : UserControl {
 
 	/// <summary>The user folded or unfolded the list: the panel hears of it to remember it.</summary>
 	private void FoldToggle_Click(object sender, RoutedEventArgs e) {
-		var changed = FoldToggle.IsChecked != true;              // checked means unfolded
+		var folded = FoldToggle.IsChecked != true;               // checked means unfolded
 		// Text reads labels from resources, since the click has no L from the last Apply.
-		SetFolded(changed, Text);
-		FoldChanged?.Invoke(changed);
+		SetFolded(folded, Text);
+		FoldChanged?.Invoke(folded);
 	}
 
 	/// <summary>Opens the full list on the host site: only if Apply gave it one.</summary>
