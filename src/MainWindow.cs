@@ -146,11 +146,11 @@ public partial class MainWindow : Window, IAutoStartHost
         var processes = Process.GetProcesses();
         var byName = processes.Where(p => GameProcessMatch.NameMatches(_profile, p.ProcessName)).Select(p => (uint)p.Id).ToList();
         foreach (var p in processes) p.Dispose();
-        var game = GameProcessMatch.GameProcesses(_profile, byName);
-        if (game.Count > 0 != _autoStart.IsGameRunning)
-            _autoStart.OnGameRunningChanged(game.Count > 0);
+        var gamePids = GameProcessMatch.GameProcesses(_profile, byName);
+        if (gamePids.Count > 0 != _autoStart.IsGameRunning)
+            _autoStart.OnGameRunningChanged(gamePids.Count > 0);
         GetWindowThreadProcessId(GetForegroundWindow(), out uint front);
-        GameInFront = game.Contains(front);
+        GameInFront = gamePids.Contains(front);
         _autoStart.OnGameForeground(GameInFront);
         WatchToday(GameInFront && !switchPending);
         // A closed gate opens without telling anyone; the re-check finds it.

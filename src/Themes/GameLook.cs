@@ -17,7 +17,7 @@ namespace GI_Subtitles.Themes;
 public static class GameLook
 {
     /// <summary>Fallback accent when a game declares no <c>look.accent</c>.</summary>
-    private static readonly Color GoldPalette = Color.FromRgb(0xF2, 0xB8, 0x4B);
+    private static readonly Color FallbackAccent = Color.FromRgb(0xF2, 0xB8, 0x4B);
 
     /// <summary>
     /// Generates the per-game resources on <paramref name="target"/> from the registry's listed
@@ -77,13 +77,13 @@ public static class GameLook
         return palette;
     }
 
-    /// <summary>The accent color for a game id (cascading resolver); falls back to the gold palette.</summary>
+    /// <summary>The accent color for a game id (cascading resolver); falls back to the gold accent.</summary>
     public static Color AccentOf(string game) =>
         TryParse(
             (GameRegistry.Current.FindLoose(game) ?? GameRegistry.Current.Default)?.Look?.Accent,
             out var color)
             ? color
-            : GoldPalette;
+            : FallbackAccent;
 
     /// <summary>Key stem for the <c>Game{Stem}…</c> resources: <c>Genshin</c>, <c>Starrail</c>, …</summary>
     /// <remarks>

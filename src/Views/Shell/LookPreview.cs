@@ -262,17 +262,17 @@ public class SubtitlePreview : Border
         _area.Width = Math.Max(0, area.Width * scale);
         _area.Height = Math.Max(0, area.Height * scale);
         // Each bar's Tag holds its share of the area width; bars never shrink below 8 pixels.
-        if (_area.Child is StackPanel stop)
-            foreach (Border bar in stop.Children)
+        if (_area.Child is StackPanel bars)
+            foreach (Border bar in bars.Children)
                 bar.Width = Math.Max(8, _area.Width * (double)bar.Tag);
 
         // The card is measured unconstrained so its natural size, at scene scale, feeds the panel
         // rectangle.
         _card.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
-        var blockHeight = _card.DesiredSize;
+        var cardSize = _card.DesiredSize;
         // The lift is the card's reference height at scale 1 plus 10 scene pixels.
         var lift = SubtitleCard.ReferenceHeight(look, 1.0) + 10;
-        var panel = LookGeometry.PanelRect(scene, _livePadV, _livePadH, blockHeight, lift);
+        var panel = LookGeometry.PanelRect(scene, _livePadV, _livePadH, cardSize, lift);
         _card.GrowsUpward = OverlayPlacement.GrowsUpward(area.Top, area.Height, _livePadV, lift);
 
         // The card is laid out in scene pixels and scaled as a whole, so text keeps its

@@ -65,10 +65,10 @@ public static class RegionPreview
         CaptureRegionValidator.TryParse(region, out var left, out var top, out var width, out var height);
         var screen = System.Windows.Forms.Screen.FromPoint(
             new System.Drawing.Point(left + width / 2, top + height / 2));
-        var monitor = SettingsWindow.PreviewArea(
+        var previewArea = SettingsWindow.PreviewArea(
             new System.Drawing.Rectangle(left, top, width, height), screen.Bounds);
         // An empty preview area returns the monitor-only shot, whose Image is null.
-        if (monitor.Width <= 0 || monitor.Height <= 0) return shot;
+        if (previewArea.Width <= 0 || previewArea.Height <= 0) return shot;
 
         var hwnd = owner is not null ? new System.Windows.Interop.WindowInteropHelper(owner).Handle : IntPtr.Zero;
         try
@@ -82,14 +82,14 @@ public static class RegionPreview
             // owns the window.
             await Task.Delay(80).ConfigureAwait(true);
 
-            if (Screenshot.Screenshot.CaptureRegion(new Rect(monitor.X, monitor.Y, monitor.Width, monitor.Height)) is not { } bitmap)
+            if (Screenshot.Screenshot.CaptureRegion(new Rect(previewArea.X, previewArea.Y, previewArea.Width, previewArea.Height)) is not { } bitmap)
                 return shot;
 
             // The rectangle is passed relative to the captured area's origin, not to the screen.
             return new Shot
             {
                 Image = SettingsWindow.ComposeRegionPreview(
-                    bitmap, new Rect(left - monitor.X, top - monitor.Y, width, height), accent ?? Brushes.White),
+                    bitmap, new Rect(left - previewArea.X, top - previewArea.Y, width, height), accent ?? Brushes.White),
                 MonitorNumber = shot.MonitorNumber,
                 MonitorWidth = shot.MonitorWidth,
                 MonitorHeight = shot.MonitorHeight,

@@ -38,8 +38,6 @@ public partial class SettingsWindow
     private DictionarySyncStatus? _packDownload;
     private bool _downloading;
 
-    private static MainWindow? Loop => Application.Current?.MainWindow as MainWindow;
-
     private void AddDashboard()
     {
         foreach (var part in new[] { _startCard, _dashUpdate, _dashSpotlight, _dashPacks })
@@ -98,7 +96,7 @@ public partial class SettingsWindow
 
     private StartCardInputs CardInputs()
     {
-        var overlay = Loop;
+        var overlay = Overlay;
         var game = DashGame();
         var lang = PackLanguage(game);
         var translating = overlay?.IsTranslationRunning == true;
@@ -183,10 +181,10 @@ public partial class SettingsWindow
     {
         switch (action)
         {
-            case StartCardAction.Start or StartCardAction.StartAnyway: Loop?.StartTranslation(); break;
-            case StartCardAction.Stop: Loop?.StopTranslation(); break;
+            case StartCardAction.Start or StartCardAction.StartAnyway: Overlay?.StartTranslation(); break;
+            case StartCardAction.Stop: Overlay?.StopTranslation(); break;
             case StartCardAction.Retry: DownloadPacks(); break;
-            case StartCardAction.RetryReader: Loop?.RetryReader(); break;
+            case StartCardAction.RetryReader: Overlay?.RetryReader(); break;
             case StartCardAction.RestartApp:
                 Process.Start(Environment.ProcessPath!);
                 Application.Current.Shutdown();
@@ -265,7 +263,7 @@ public partial class SettingsWindow
         if (rows.WuWa)
             Spot(ResF("Dash_Spot_Polish", GameRegistry.Current.FindByWireId("wuwa")?.Name, rows.WuWaVersion), 0,
                 Res("Dash_Spot_" + rows.WuWaAction),
-                () => { if (rows.WuWaAction == SpotlightWuWaAction.Play) Loop?.StartTranslation(); else ShowPage(SettingsNavigation.Game); },
+                () => { if (rows.WuWaAction == SpotlightWuWaAction.Play) Overlay?.StartTranslation(); else ShowPage(SettingsNavigation.Game); },
                 () => SpotlightRules.MarkSeen(wuwa: true, guess: false));
         if (rows.Endfield)
             Spot(ResF("Dash_Spot_Polish", GameRegistry.Current.FindByWireId("endfield")?.Name, rows.EndfieldVersion), gaps.Keys,
@@ -292,7 +290,7 @@ public partial class SettingsWindow
 
     private void ShowPacks()
     {
-        var overlay = Loop;
+        var overlay = Overlay;
         var game = DashGame();
         var lang = PackLanguage(game);
         var file = GameText.TextFile(game.Id, lang);
@@ -354,7 +352,7 @@ public partial class SettingsWindow
         _packDownload = result.Status;
         GI_Subtitles.Services.Notices.NewStoryNotices.Default.Offer(result.VersionChanges, DateTimeOffset.Now);
         // The overlay reads a changed pack of its game and language from the next line on.
-        if (result.Downloaded > 0) Loop?.OnPackDownloaded(game.GameId, lang);
+        if (result.Downloaded > 0) Overlay?.OnPackDownloaded(game.GameId, lang);
         ShowPacks();
     }
 }

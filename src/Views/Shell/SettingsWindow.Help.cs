@@ -52,7 +52,7 @@ public partial class SettingsWindow
         help.Children.Add(Heading(Res("Help_Log")));
         help.Children.Add(Row(Act(Res("Help_Log_Open"), OpenLogFolder)));
         var adapter = DxgiScreenCapture.TryGetAdapterName(0, out var name) ? EngineLabels.ProductName(name) : null;
-        var engine = ResF("Help_Engine_Format", EngineLabels.Chip(Loop?.ReaderOnCpu != true, Res), adapter ?? "—");
+        var engine = ResF("Help_Engine_Format", EngineLabels.Chip(Overlay?.ReaderOnCpu != true, Res), adapter ?? "—");
         var support = new TextBox
         {
             Text = CpuBaseline.DescribeCurrent() + Environment.NewLine + engine,

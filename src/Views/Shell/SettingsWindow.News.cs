@@ -130,7 +130,7 @@ public partial class SettingsWindow
         WhatsNewFeatures.ShowInRecordings => (() => CaptureVisibility.ShowInRecordings, () =>
         {
             Config.Set(CaptureVisibility.ShowInRecordingsKey, true);
-            if (Loop is { } overlay) MainWindow.TryIncludeInCapture(new WindowInteropHelper(overlay).Handle);
+            if (Overlay is { } overlay) MainWindow.TryIncludeInCapture(new WindowInteropHelper(overlay).Handle);
         }),
         WhatsNewFeatures.DayNotice => (() => DayNoticeSettings.Enabled, () => DayNoticeSettings.Enabled = true),
         WhatsNewFeatures.InGameHints => (() => HintSettings.Enabled, () => HintSettings.Enabled = true),

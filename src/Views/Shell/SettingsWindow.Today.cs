@@ -15,7 +15,7 @@ public partial class SettingsWindow
     private void AddToday()
     {
         Dashboard.Children.Add(_todayBlock);
-        OnShowFarmCard = () => _ = Loop?.ShowTodayCardAsync(onDemand: true);
+        OnShowFarmCard = () => _ = Overlay?.ShowTodayCardAsync(onDemand: true);
         _todayBlock.ShowCardRequested += () => OnShowFarmCard?.Invoke();
         _todayBlock.OpenUrl += OpenInBrowser;
         _todayBlock.ServerChanged += id =>

@@ -46,23 +46,23 @@ public static class ShellWindow
         win.StateChanged += (s, _) => ApplyMaximizedInset((Window)s);
         win.SourceInitialized += (s, _) =>
         {
-            var sane = (Window)s;
+            var window = (Window)s;
             // Runs in SourceInitialized because the window handle, needed to find the monitor, is
             // zero before that.
-            FitToWorkArea(sane);
+            FitToWorkArea(window);
             // StateChanged bywa już po pierwszym Maximized — wymuszenie tu nakłada inset od razu.
-            ApplyMaximizedInset(sane);
-            ApplyTextScale(sane);
+            ApplyMaximizedInset(window);
+            ApplyTextScale(window);
             // SystemEvents holds a strong reference to the handler; unsubscribing on Closed lets
             // the window be collected.
             SystemEvents.UserPreferenceChanged += OnPrefs;
-            sane.Closed += (_, _) => SystemEvents.UserPreferenceChanged -= OnPrefs;
+            window.Closed += (_, _) => SystemEvents.UserPreferenceChanged -= OnPrefs;
 
             void OnPrefs(object? o, UserPreferenceChangedEventArgs a)
             {
                 if (a.Category is UserPreferenceCategory.General or UserPreferenceCategory.Window
                     or UserPreferenceCategory.Accessibility)
-                    sane.Dispatcher.BeginInvoke(new Action(() => ApplyTextScale(sane)));
+                    window.Dispatcher.BeginInvoke(new Action(() => ApplyTextScale(window)));
             }
         };
     }
