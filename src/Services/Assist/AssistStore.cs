@@ -432,20 +432,20 @@ namespace GI_Subtitles.Services.Assist
             }
             foreach (var health in since.Health)
             {
-                if (!onDisk.Health.TryGetValue(health.Key, out var held))
-                    onDisk.Health[health.Key] = held = new StoredHealth();
+                if (!onDisk.Health.TryGetValue(health.Key, out var stored))
+                    onDisk.Health[health.Key] = stored = new StoredHealth();
                 // A sighting recorded in memory is newer than anything in the unreadable file, so
-                // its date and zero count replace what was held. Without one, only sessions were
+                // its date and zero count replace what was stored. Without one, only sessions were
                 // counted in memory; these add to the stored count, so 3 on disk plus 1 in memory
                 // gives 4.
                 if (health.Value.LastSeenUtc.HasValue)
                 {
-                    held.LastSeenUtc = health.Value.LastSeenUtc;
-                    held.SessionsSinceSeen = health.Value.SessionsSinceSeen;
+                    stored.LastSeenUtc = health.Value.LastSeenUtc;
+                    stored.SessionsSinceSeen = health.Value.SessionsSinceSeen;
                 }
                 else
                 {
-                    held.SessionsSinceSeen += health.Value.SessionsSinceSeen;
+                    stored.SessionsSinceSeen += health.Value.SessionsSinceSeen;
                 }
             }
             return onDisk;

@@ -676,17 +676,17 @@ public sealed class AssistWatch : IThreadPoolWorkItem, IDisposable
         {
             var area = _regions[region];
             int bytes = FrameRegions.BytesFor(area);
-            var fragment = screen.Anchors[k];
-            double score = s.Probe.Match(fragment.Template, new ReadOnlySpan<byte>(pixels + offset, bytes), area.Width, area.Height);
+            var anchor = screen.Anchors[k];
+            double score = s.Probe.Match(anchor.Template, new ReadOnlySpan<byte>(pixels + offset, bytes), area.Width, area.Height);
             // One failed anchor decides the screen is not seen, but the loop goes on so the
             // offsets stay aligned.
-            if (score < fragment.Spec.Threshold)
+            if (score < anchor.Spec.Threshold)
             {
                 seen = false;
                 // For example, with threshold 0.9 a score from 0.72 up to just under 0.9 is saved
                 // when samples are on.
-                if (_saveSamples && score >= fragment.Spec.Threshold * NearMissShare)
-                    SaveAnchorSample(s, screen, fragment, score, new AssistPixels((nint)(pixels + offset), area.Width, area.Height));
+                if (_saveSamples && score >= anchor.Spec.Threshold * NearMissShare)
+                    SaveAnchorSample(s, screen, anchor, score, new AssistPixels((nint)(pixels + offset), area.Width, area.Height));
             }
             offset += bytes;
             region++;

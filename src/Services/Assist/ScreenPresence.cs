@@ -23,12 +23,12 @@ public sealed class ScreenPresence
     /// <summary>
     /// An out-of-range index reads as absent and does not throw.
     /// </summary>
-    public bool IsPresent(int screen) => (uint)screen < (uint)_present.Length && Volatile(screen);
+    public bool IsPresent(int screen) => (uint)screen < (uint)_present.Length && ReadPresent(screen);
 
     /// <summary>
     /// A volatile read, so a thread reading presence sees values published by the probing thread.
     /// </summary>
-    private bool Volatile(int screen) => System.Threading.Volatile.Read(in _present[screen]);
+    private bool ReadPresent(int screen) => System.Threading.Volatile.Read(in _present[screen]);
 
     public bool Observe(int screen, bool seen)
     {

@@ -88,15 +88,15 @@ public sealed class ScreenProbe
                         continue;
                     // The dot product uses the raw window values. Mean removal has to be part of
                     // template.Planes for this to be a true correlation.
-                    double bgr = 0;
+                    double dot = 0;
                     for (int c = 0; c < 3; c++)
                     {
                         float* from = windows + c * area + oy * gw + ox;
                         float* to = components + c * windowArea;
                         for (int y = 0; y < th; y++, from += gw, to += tw)
-                            bgr += Dot(from, to, tw);
+                            dot += Dot(from, to, tw);
                     }
-                    double score = bgr / (Math.Sqrt(energy) * template.Norm);
+                    double score = dot / (Math.Sqrt(energy) * template.Norm);
                     if (score > best)
                         best = score;
                 }

@@ -154,9 +154,9 @@ public static class RotationNotation
     {
         // The count is worked out from the same action, icon and alternative as the label, so a
         // basic with no icon carries it in the label and not a second time.
-        var name = Count(action, count, hasIcon, alt);
+        var countText = Count(action, count, hasIcon, alt);
         var body = Label(action, count, hasIcon, alt) + (hold ? " hold" : "") +
-            (name.Length > 0 ? " " + name : "");
+            (countText.Length > 0 ? " " + countText : "");
         // The brackets wrap the label, hold and count but not the marker, so "(N3)*" keeps its
         // asterisk outside.
         return (optional ? "(" + body + ")" : body) + marker;

@@ -118,8 +118,8 @@ public sealed class RedeemCodeList
 
             // Only the length of "expired" is read; its entries are never validated, so any array
             // content counts.
-            int expired = root.TryGetProperty("expired", out var ex2)
-                && ex2.ValueKind == JsonValueKind.Array ? ex2.GetArrayLength() : 0;
+            int expired = root.TryGetProperty("expired", out var expiredList)
+                && expiredList.ValueKind == JsonValueKind.Array ? expiredList.GetArrayLength() : 0;
             // Unlike checkedAt, a malformed listedSince quietly becomes null instead of throwing.
             DateTimeOffset? listedSince = root.TryGetProperty("listedSince", out var ls)
                 ? Time(ls) : null;

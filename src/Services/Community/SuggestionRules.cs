@@ -117,8 +117,8 @@ public static class SuggestionRules
     {
         // Comparison is ordinal after collapsing, so "Hello  world\n" and "Hello world" are one
         // proposal but a change of case is not.
-        static string F(string? s) => Whitespace.Replace(s ?? "", " ").Trim();
-        return string.Equals(F(a), F(b), StringComparison.Ordinal);
+        static string Collapse(string? s) => Whitespace.Replace(s ?? "", " ").Trim();
+        return string.Equals(Collapse(a), Collapse(b), StringComparison.Ordinal);
     }
 
     /// <summary>

@@ -396,7 +396,7 @@ public sealed class TranslationLayers
         {
             // This returns true only when this call did the first read and found entries; that
             // alone is enough to force a publish later.
-            bool wasLoaded = LoadCommunityLocked();
+            bool firstReadFoundEntries = LoadCommunityLocked();
             if (!_communityLoaded)
                 throw new IOException(Path.GetFileName(_communityPath) + " could not be read; the cached overlay was left as it is.");
 
@@ -434,7 +434,7 @@ public sealed class TranslationLayers
 
             // The snapshot is rebuilt when lines changed or the first read happened here, since
             // either one alters what lookups see.
-            published = changed > 0 || wasLoaded;
+            published = changed > 0 || firstReadFoundEntries;
             if (published)
                 PublishLocked();
         }
