@@ -28,7 +28,7 @@ namespace GI_Subtitles.Services.Detection
 
             int rows = frame.Rows, cols = frame.Cols;
             // At most three channels are tested, so a fourth is ignored.
-            int plane = channels < 3 ? channels : 3;
+            int testedChannels = channels < 3 ? channels : 3;
             long stride = frame.Step();
             byte* data = frame.DataPointer;
 
@@ -43,7 +43,7 @@ namespace GI_Subtitles.Services.Detection
                 for (int x = colStep / 2; x < cols; x += colStep)
                 {
                     byte* px = row + (long)x * channels;
-                    for (int c = 0; c < plane; c++)
+                    for (int c = 0; c < testedChannels; c++)
                         if (px[c] > BlackLevel)
                             return false;
                 }

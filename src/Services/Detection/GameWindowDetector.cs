@@ -20,10 +20,10 @@ public static class GameWindowDetector
         {
             var byName = processes.Where(p => GameProcessMatch.NameMatches(profile, p.ProcessName))
                 .Select(p => (uint)p.Id).ToList();
-            var game = GameProcessMatch.GameProcesses(profile, byName);
+            var gamePids = GameProcessMatch.GameProcesses(profile, byName);
             foreach (var process in processes)
             {
-                if (!game.Contains((uint)process.Id)) continue;
+                if (!gamePids.Contains((uint)process.Id)) continue;
                 IntPtr window = process.MainWindowHandle;
                 if (window == IntPtr.Zero || IsIconic(window) || !GetClientRect(window, out var client)) continue;
                 var origin = new NativePoint();

@@ -74,7 +74,7 @@ namespace GI_Subtitles.Services.Guess
                 }
 
                 // A last score the reference has not counted becomes the reference to compare against.
-                GuessPlace? lastScored = UsesLastScore(current, reference, standing.Period, lastShownDay, localDay);
+                GuessPlace? lastScored = LastScoreToUse(current, reference, standing.Period, lastShownDay, localDay);
                 bool fromLastScore = lastScored != null;
                 if (lastScored != null)
                 {
@@ -137,7 +137,7 @@ namespace GI_Subtitles.Services.Guess
                 // On tie-breaks only the reference stays; it takes this read's time when it had none.
                 if (result == GuessCheckResult.TieBreak)
                 {
-                    // A reference with no time picks up this read's time, so UsesLastScore can
+                    // A reference with no time picks up this read's time, so LastScoreToUse can
                     // compare by time on later reads.
                     if (reference.At == null && standing.At is { } at)
                     {
@@ -159,7 +159,7 @@ namespace GI_Subtitles.Services.Guess
         ///     Whether the fresh last score is a real update to compare against the stored reference. Without a
         ///     reference it is always used.
         /// </summary>
-        private static GuessPlace? UsesLastScore(GuessBoardStanding current, GuessBaseline? stored,
+        private static GuessPlace? LastScoreToUse(GuessBoardStanding current, GuessBaseline? stored,
             string period, string? lastShownDay, Func<DateTimeOffset, string> localDay)
         {
             GuessPlace? lastScore = current.LastScored;

@@ -104,7 +104,7 @@ public sealed class GuessStanding
         // Ordinal is enough because every key is trimmed and lower-cased before it is stored.
         var games = new Dictionary<string, GuessBoardStanding>(StringComparer.Ordinal);
         // A play on the global board or on any game board counts as a play this month.
-        var playedGlobal = root.TryGetProperty(GlobalBoard, out var globalEl) && Played(globalEl);
+        var playedAny = root.TryGetProperty(GlobalBoard, out var globalEl) && Played(globalEl);
         // When a "games" object is present the older "game" object is ignored entirely, even if
         // both are sent.
         if (root.TryGetProperty("games", out var boards) && boards.ValueKind == JsonValueKind.Object)
@@ -123,7 +123,7 @@ public sealed class GuessStanding
                 games[name] = ParseBoard(board.Value);
                 // Plays on any game board count toward PlayedThisMonth even when that board has no
                 // rank.
-                playedGlobal |= Played(board.Value);
+                playedAny |= Played(board.Value);
             }
         }
         else if (root.TryGetProperty("game", out var gameEl) && gameEl.ValueKind == JsonValueKind.Object)
@@ -158,7 +158,7 @@ public sealed class GuessStanding
             pollIdle = idleMinutes > 0 ? TimeSpan.FromMinutes(idleMinutes) : null;
         }
 
-        // Global is parsed independently of playedGlobal: a played count with no rank yields a
+        // Global is parsed independently of playedAny: a played count with no rank yields a
         // null Global but still sets PlayedThisMonth.
         return new GuessStanding
         {
@@ -169,7 +169,7 @@ public sealed class GuessStanding
             TodayPlayed = todayPlayed,
             TodayOf = todayOf,
             At = Time(Str(root, "at")),
-            PlayedThisMonth = playedGlobal || todayPlayed > 0,
+            PlayedThisMonth = playedAny || todayPlayed > 0,
             PollEvery = pollEvery,
             PollIdle = pollIdle,
         };

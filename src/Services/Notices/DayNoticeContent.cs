@@ -41,7 +41,7 @@ public static class DayNoticeContent
             if (selected) { games.Insert(0, g); continue; }
             // Reads stamped after now are left out, as are reads older than RecentlyPlayed. A read
             // exactly 14 days ago still counts.
-            if (read is DateTimeOffset read_ && read_ <= now && now - read_ <= RecentlyPlayed)
+            if (read is DateTimeOffset readAt && readAt <= now && now - readAt <= RecentlyPlayed)
                 games.Add(g);
         }
         return games;
@@ -235,10 +235,10 @@ public static class DayNoticeBuilder
         for (var g = 0; g < said.Count; g++)
         {
             if (lines[g].Count == 0) continue;
-            var said_ = string.Join(" ", lines[g]);
+            var joined = string.Join(" ", lines[g]);
             // Game-name prefixes appear only when there is more than one section. A single game's
             // name is already in the title.
-            parts.Add(one ? said_ : said[g].GameName + ": " + said_);
+            parts.Add(one ? joined : said[g].GameName + ": " + joined);
         }
         return string.Join("\n", parts);
     }

@@ -76,20 +76,20 @@ public static class NewStoryRules
         if (string.IsNullOrWhiteSpace(entry)) return false;
 
         // The last '@' is taken so the timestamp is always the final segment.
-        var split = entry.LastIndexOf('@');
+        var at = entry.LastIndexOf('@');
         // The first '/' ends the game name; the game must be non-empty and the version must sit
         // between the slash and the '@'.
         var slash = entry.IndexOf('/');
-        // Example: "g/1@5" has slash at 1 and split at 3, which passes; "g/@5" has split equal to
+        // Example: "g/1@5" has slash = 1 and at = 3, which passes; "g/@5" has at equal to
         // slash + 1 and is rejected.
-        if (slash <= 0 || split <= slash + 1) return false;
+        if (slash <= 0 || at <= slash + 1) return false;
 
         var game = entry[..slash].Trim().ToLowerInvariant();
-        if (game.Length == 0 || !GameVersion.TryParse(entry[(slash + 1)..split], out var version))
+        if (game.Length == 0 || !GameVersion.TryParse(entry[(slash + 1)..at], out var version))
             return false;
         // NumberStyles.None refuses a sign, spaces and separators, so negative seconds never
         // parse.
-        if (!long.TryParse(entry.AsSpan(split + 1), NumberStyles.None, CultureInfo.InvariantCulture,
+        if (!long.TryParse(entry.AsSpan(at + 1), NumberStyles.None, CultureInfo.InvariantCulture,
                 out var seconds))
             return false;
 

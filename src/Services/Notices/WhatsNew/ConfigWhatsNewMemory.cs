@@ -116,7 +116,7 @@ public sealed class ConfigWhatsNewMemory : IWhatsNewMemory
     public static string[] With(IEnumerable<string> answers, string feature, WhatsNewAnswer answer)
     {
         // Any value outside On and Later is stored as "never".
-        var answer1 = answer switch
+        var word = answer switch
         {
             WhatsNewAnswer.On => "on",
             WhatsNewAnswer.Later => "later",
@@ -128,7 +128,7 @@ public sealed class ConfigWhatsNewMemory : IWhatsNewMemory
         // removed, but null lines would make StartsWith throw.
         var kept = (answers ?? [])
             .Where(x => !string.IsNullOrEmpty(x) && !x.StartsWith(feature + "=", StringComparison.Ordinal))
-            .Append(feature + "=" + answer1)
+            .Append(feature + "=" + word)
             .ToList();
 
         return (kept.Count > Cap ? kept.Skip(kept.Count - Cap) : kept).ToArray();
