@@ -34,11 +34,11 @@ namespace GI_Subtitles.Services.QuickTranslate
             var top = ClampY(selection.Top, h, workArea);
             // Free width between the selection's right edge plus gap and the work area's right
             // edge.
-            var rightLeft = workArea.Right - (selection.Right + gap);
+            var rightRoom = workArea.Right - (selection.Right + gap);
             var leftRoom = selection.Left - gap - workArea.Left;
             // The right side wins ties, and it also wins whenever it has at least as much room as
             // the left.
-            if (rightLeft >= w && rightLeft >= leftRoom)
+            if (rightRoom >= w && rightRoom >= leftRoom)
             {
                 return new Rect(selection.Right + gap, top, w, h);
             }

@@ -71,11 +71,11 @@ public static class OverlayFonts
         {
             if (!IsBundled(key))
                 return new FontFamily(key);
-            string primary = string.Equals(key, SourceSans, StringComparison.OrdinalIgnoreCase) ? InterTight : SourceSans;
-            string fallback = string.Equals(key, SourceSans, StringComparison.OrdinalIgnoreCase) ? SourceSans : InterTight;
+            string other = string.Equals(key, SourceSans, StringComparison.OrdinalIgnoreCase) ? InterTight : SourceSans;
+            string requested = string.Equals(key, SourceSans, StringComparison.OrdinalIgnoreCase) ? SourceSans : InterTight;
             // The requested face leads the chain, the other bundled face follows it, then Segoe
             // UI.
-            try { return new FontFamily(PackBase, $"./Assets/Fonts/#{fallback}, ./Assets/Fonts/#{primary}, Segoe UI"); }
+            try { return new FontFamily(PackBase, $"./Assets/Fonts/#{requested}, ./Assets/Fonts/#{other}, Segoe UI"); }
             catch (Exception)
             {
                 // A corrupt/missing pack must degrade to a Windows face, never

@@ -320,7 +320,7 @@ public static class OverlayTextLayout
     static FormattedText Make(string text, Typeface tf, double em, double wrap, double ppd, CultureInfo culture)
     {
         // Alignment is applied per line in Draw; a justified FormattedText would stretch every non-final wrapped line to the box width.
-        var text0 = new FormattedText(text, culture, FlowDirection.LeftToRight, tf, em, Brushes.White, ppd)
+        var formatted = new FormattedText(text, culture, FlowDirection.LeftToRight, tf, em, Brushes.White, ppd)
         {
             TextAlignment = TextAlignment.Left,
             Trimming = TextTrimming.None,
@@ -330,10 +330,10 @@ public static class OverlayTextLayout
         {
             // MaxTextWidth is kept at least 1 so that a tiny positive wrap still produces a valid
             // column.
-            text0.MaxTextWidth = Math.Max(1, wrap);
+            formatted.MaxTextWidth = Math.Max(1, wrap);
         }
 
-        return text0;
+        return formatted;
     }
 
     sealed class Line

@@ -75,7 +75,7 @@ public static class StaminaCardModel
         // Invariant so the count reads "120/160" in every culture, with no group separators.
         var count = string.Create(CultureInfo.InvariantCulture, $"{value}/{stamina.Max}");
         // At or above the maximum the card says when it filled, using the same full time.
-        var fullAt = value >= stamina.Max
+        var fullLine = value >= stamina.Max
             ? string.Format(culture, l("Stamina_FullSince", "Full. It filled {0}."), StaminaText.Moment(full, now, l, culture))
             : string.Format(culture, l("Stamina_FullAt", "Full {0}, in {1}."), StaminaText.Moment(full, now, l, culture), StaminaText.Duration(full - now, l));
 
@@ -90,7 +90,7 @@ public static class StaminaCardModel
 
         // The timer link here carries the reading and sighting, unlike the plain link shown while
         // waiting.
-        return new StaminaCardView(StaminaCardState.Tracking, stamina.Name, count, fullAt, fresh, StaminaLinks.TimerUrl(game, uiLanguage, reading, seenAt), toggle, noticeOn, noticeHint);
+        return new StaminaCardView(StaminaCardState.Tracking, stamina.Name, count, fullLine, fresh, StaminaLinks.TimerUrl(game, uiLanguage, reading, seenAt), toggle, noticeOn, noticeHint);
     }
 }
 

@@ -45,9 +45,9 @@ public sealed class StaminaTracker
     /// <summary>Offer a recognised value.</summary>
     public StaminaVerdict Offer(int value, DateTimeOffset now)
     {
-        int? ivCurrent = Reading is null ? null : StaminaClock.ValueAt(_stamina, Reading, now);
+        int? expected = Reading is null ? null : StaminaClock.ValueAt(_stamina, Reading, now);
         // A read matching the clock drops any pending candidate.
-        if (ivCurrent == value)
+        if (expected == value)
         {
             _candidateLooks = 0;
             Saw(value, now);
@@ -79,13 +79,13 @@ public sealed class StaminaTracker
 
         // Only a jump of two or more counts as a refill: expecting 150, a read of 152 is a refill,
         // but 151 is an ordinary change.
-        bool refill = ivCurrent.HasValue && value > ivCurrent.Value + 1;
+        bool refill = expected.HasValue && value > expected.Value + 1;
         if (_candidateLooks < (refill ? _refillConfirmations : _confirmations))
             return StaminaVerdict.Waiting;
 
-        LastChange = ivCurrent is null ? StaminaChange.Discovered
+        LastChange = expected is null ? StaminaChange.Discovered
             : refill ? StaminaChange.Refilled
-            : value < ivCurrent.Value - 1 ? StaminaChange.Spent
+            : value < expected.Value - 1 ? StaminaChange.Spent
             : StaminaChange.Changed;
 
         // After a seen tick this is RegenSeconds minus the time since the tick, clamped to

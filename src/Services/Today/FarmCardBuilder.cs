@@ -95,14 +95,14 @@ public static class FarmCardBuilder
             .OrderByDescending(b => b.Mine > 0)];
 
         // Keyed by character id; ToDictionary throws if the showcase lists the same id twice.
-        Dictionary<string, ShowcaseCharacter> roster2 = roster == null
+        Dictionary<string, ShowcaseCharacter> showcaseById = roster == null
             ? [] : roster.Characters.ToDictionary(c => c.Id, StringComparer.Ordinal);
 
         // Names and icons come from the catalog where it has the character,
         // otherwise from the showcase.
         List<FarmRow> farmRows = [.. rows.Take(5).Select(r =>
         {
-            roster2.TryGetValue(r.Id, out ShowcaseCharacter? showcase);
+            showcaseById.TryGetValue(r.Id, out ShowcaseCharacter? showcase);
             CharacterRecord? entry = catalog.Find(r.Id);
             // A catalog entry with no resolvable icon still falls back to the showcase icon.
             string? icon = entry is not null

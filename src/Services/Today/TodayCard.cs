@@ -131,12 +131,12 @@ public static class TodayCardBuilder
         DateTimeOffset seen =
             seenAt is {} at && at > reading.At && at <= now + ClockSkew ? at : reading.At;
         // At the cap, a sighting older than a whole refill from zero judges the value differently.
-        var bonus = TimeSpan.FromSeconds((double)cfg.Max * cfg.RegenSeconds);
+        var fullRefill = TimeSpan.FromSeconds((double)cfg.Max * cfg.RegenSeconds);
         // Below the cap the stat is regenerating. At the cap, if it was last seen at least Max ×
         // RegenSeconds ago (for example 200 × 480 s ≈ 26.7 h), the state is FullLongAgo, otherwise
         // Full.
         var state = live < cfg.Max ? TodayStaminaState.Filling
-            : now - seen >= bonus ? TodayStaminaState.FullLongAgo
+            : now - seen >= fullRefill ? TodayStaminaState.FullLongAgo
             : TodayStaminaState.Full;
 
         // At the cap a reserve pool, if the game has one, fills from the moment the stat was full.

@@ -33,10 +33,10 @@ public sealed class PackRecord
     {
         try
         {
-            var record = PathFor(packPath);
-            if (string.IsNullOrEmpty(packPath) || !File.Exists(record) || !File.Exists(packPath))
+            var recordPath = PathFor(packPath);
+            if (string.IsNullOrEmpty(packPath) || !File.Exists(recordPath) || !File.Exists(packPath))
                 return null;
-            var r = JsonSerializer.Deserialize<PackRecord>(File.ReadAllText(record), JsonDefaults.Options);
+            var r = JsonSerializer.Deserialize<PackRecord>(File.ReadAllText(recordPath), JsonDefaults.Options);
             var info = new FileInfo(packPath);
             return r is not null && r.LocalSize == info.Length
                                  && r.LocalWriteUtcTicks == info.LastWriteTimeUtc.Ticks
@@ -64,11 +64,11 @@ public sealed class PackRecord
                 PackSha256 = packSha256, DistSha256 = distSha256, DistSize = distSize,
                 LocalSize = info.Length, LocalWriteUtcTicks = info.LastWriteTimeUtc.Ticks,
             };
-            var record = PathFor(packPath);
+            var recordPath = PathFor(packPath);
             // Writing to a temporary file and moving it over means a reader sees either the old
             // record or the complete new one.
-            File.WriteAllText(record + ".tmp", JsonSerializer.Serialize(r, JsonDefaults.Indented));
-            File.Move(record + ".tmp", record, overwrite: true);
+            File.WriteAllText(recordPath + ".tmp", JsonSerializer.Serialize(r, JsonDefaults.Indented));
+            File.Move(recordPath + ".tmp", recordPath, overwrite: true);
         }
         catch (Exception ex) { Log.Warn($"PackRecord: could not write {packPath}{Suffix}: {ex.Message}"); }
     }
