@@ -6,7 +6,7 @@ using System.Linq;
 namespace GI_Subtitles.Services.Notices;
 
 /// <summary>
-/// The notice's storage over the shared config (docs/NEW-STORY-NOTICE.md, §7): the off switch is
+/// The notice's storage over the shared config: the off switch is
 /// read from the live settings file (an edit to it is taken at once); the seen-marks and the
 /// queue of balloons still pending live under their own keys.
 /// </summary>

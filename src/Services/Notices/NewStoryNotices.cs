@@ -6,7 +6,7 @@ using System.Linq;
 namespace GI_Subtitles.Services.Notices;
 
 /// <summary>
-/// The seen-marks for new story (docs/NEW-STORY-NOTICE.md, §7): one entry per game. A mark is
+/// The seen-marks for new story: one entry per game. A mark is
 /// compared against that game's own newest version, never one value across every game.
 /// </summary>
 public sealed class NewStoryNotices
@@ -76,7 +76,7 @@ public sealed class NewStoryNotices
                     continue;
 
                 // Off: the mark is recorded so the store says nothing is owed, but no balloon is
-                // raised, queued, or handed to the next read (docs/NEW-STORY-NOTICE.md, §4).
+                // raised, queued, or handed to the next read.
                 var raise = _store.Enabled;
                 // The pending list is written before the mark. A crash between the two leaves the
                 // mark unraised, so the version is offered again rather than lost.
@@ -125,7 +125,7 @@ public sealed class NewStoryNotices
     /// The balloon that should be on screen right now — the one raised most recently among those
     /// still fresh — or <see langword="null"/> while nothing is pending or the notice is off. An
     /// entry this build cannot read, or one whose moment has passed, reads back as nothing rather
-    /// than as a notice about it (docs/NEW-STORY-NOTICE.md, §7).
+    /// than as a notice about it.
     /// </summary>
     public NewStoryNotice Current(DateTimeOffset now)
     {
@@ -173,7 +173,7 @@ public sealed class NewStoryNotices
 
     /// <summary>
     /// True when a "new_version" release note names a game version that has already been
-    /// acknowledged for that game (docs/NEW-STORY-NOTICE.md, §5).
+    /// acknowledged for that game.
     /// </summary>
     public bool Acknowledges(string noteGame, string noteGameVersion, string noteKind)
     {

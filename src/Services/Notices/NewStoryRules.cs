@@ -7,13 +7,13 @@ namespace GI_Subtitles.Services.Notices;
 
 /// <summary>
 /// Picking out which manifest entries are brand-new game versions, and keeping each one inside
-/// its fourteen days (docs/NEW-STORY-NOTICE.md). This is a pure function on a value already in
+/// its fourteen days. This is a pure function on a value already in
 /// memory — no UI, no config file, no network — so it is exercised directly by the test project
 /// rather than behind a fake.
 /// </summary>
 public static class NewStoryRules
 {
-    /// <summary>The only language the notice is usable in today (docs/NEW-STORY-NOTICE.md, §4).</summary>
+    /// <summary>The only language the notice is usable in today.</summary>
     public const string NoticeLanguage = "pl";
 
     /// <summary>The notice's own window: a version raised today stays fresh for fourteen days.</summary>
@@ -113,7 +113,7 @@ public static class NewStoryRules
 /// <summary>
 /// The seen-marks: for each game, the newest version already raised. A new version of a game is
 /// any version newer than <em>that game's</em> mark — a mark is compared against that game's own
-/// newest, never one value across every game (docs/NEW-STORY-NOTICE.md, §8).
+/// newest, never one value across every game.
 /// </summary>
 public static class NewStoryMarks
 {

@@ -4,7 +4,7 @@ using System.Globalization;
 namespace GI_Subtitles.Services.Notices;
 
 /// <summary>
-/// The new story notice's text helpers (docs/NEW-STORY-NOTICE.md §2): the balloon's line, the
+/// The new story notice's text helpers: the balloon's line, the
 /// story page's address, and which release notes speak of the same story.
 /// </summary>
 public static class NewStoryText
@@ -65,8 +65,8 @@ public static class NewStoryText
     /// <summary>
     /// True when a release note is <em>about</em> the story a balloon is about — same game, same
     /// version, and the same kind ("new_version"). A note for another game, a note for an older
-    /// version of this game, or a note that is a change rather than the arrival does not match
-    /// (docs/NEW-STORY-NOTICE.md, §5). Pure — the one place the matching is done.
+    /// version of this game, or a note that is a change rather than the arrival does not match.
+    /// Pure — the one place the matching is done.
     /// </summary>
     public static bool CoversReleaseNote(NewStoryNotice notice, string noteGame,
         string noteGameVersion, string noteKind)
