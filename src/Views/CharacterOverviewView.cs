@@ -512,9 +512,9 @@ namespace GI_Subtitles.Views
             this.Dispatcher.BeginInvoke(new Action(() =>
             {
                 var hosts = Descendants<ButtonBase>(this.TeamHostsList).Where(b => b.IsVisible).ToList();
-                // Index 6 is the seventh visible host. When six or fewer are visible, focus is
-                // left where it is.
-                if (hosts.Count > 6) hosts[6].Focus();
+                // Index TeamHostCap is the first host past the cap. When TeamHostCap or fewer are
+                // visible, focus is left where it is.
+                if (hosts.Count > CharacterOverviewViewModel.TeamHostCap) hosts[CharacterOverviewViewModel.TeamHostCap].Focus();
             }), DispatcherPriority.Loaded);
         }
     }

@@ -62,7 +62,7 @@ namespace GI_Subtitles.Views
             Card.ApplyAccent(string.IsNullOrEmpty(vm.Model.GameId) ? "Genshin" : vm.Model.GameId);
             Card.UsePalette(dark);
             Card.Show(vm);
-            QuickTranslateSettings settings = QuickTranslateSettings.FromValues("Auto", 8, 16);
+            QuickTranslateSettings settings = QuickTranslateSettings.FromValues("Auto", QuickTranslateSettings.DefaultSeconds, QuickTranslateSettings.DefaultFontSize);
             // The dismissal time comes from the card's character count, so longer cards stay up
             // longer.
             _dismissal = new QuickTranslateDismissal(ReadingTime.Compute(vm.Model.ReadingChars, settings));

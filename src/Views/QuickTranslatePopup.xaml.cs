@@ -74,8 +74,8 @@ namespace GI_Subtitles.Views
             ApplyGameAccent(Config.Get("Game", "Genshin"));
 
             _segments = segments ?? Array.Empty<QuickTranslateSegment>();
-            // With no settings, the defaults are built from the values 8 and 16.
-            _settings = settings ?? QuickTranslateSettings.FromValues(null, 8, 16);
+            // With no settings, the default seconds and font size are used.
+            _settings = settings ?? QuickTranslateSettings.FromValues(null, QuickTranslateSettings.DefaultSeconds, QuickTranslateSettings.DefaultFontSize);
             _selectionPx = selectionPx;
 
             var screen = Screen.FromRectangle(selectionPx);

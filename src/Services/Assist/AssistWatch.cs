@@ -303,9 +303,9 @@ public sealed class AssistWatch : IThreadPoolWorkItem, IDisposable
             bool placed = true;
             foreach (var anchor in screen.Anchors)
             {
-                // The 2 is passed to TryPlace as is; any anchor over our own windows skips the
+                // ScreenProbe.Slack is passed to TryPlace as is; any anchor over our own windows skips the
                 // whole screen, since a covered anchor cannot match.
-                if (!AssistGeometry.TryPlace(anchor.Spec, session.Canvas, client, 2, out Rectangle anchorArea) || Touches(anchorArea, own))
+                if (!AssistGeometry.TryPlace(anchor.Spec, session.Canvas, client, ScreenProbe.Slack, out Rectangle anchorArea) || Touches(anchorArea, own))
                 {
                     placed = false;
                     break;
@@ -533,11 +533,11 @@ public sealed class AssistWatch : IThreadPoolWorkItem, IDisposable
                     {
                         // Regions are packed back to back at 4 bytes per pixel; the offset is the
                         // hit's row and column inside this region.
-                        var row = buffer.AsSpan(start + ((y - region.Top) * region.Width + hit.Left - region.Left) * 4,
-                            hit.Width * 4);
+                        var row = buffer.AsSpan(start + ((y - region.Top) * region.Width + hit.Left - region.Left) * FrameRegions.BytesPerPixel,
+                            hit.Width * FrameRegions.BytesPerPixel);
                         row.Clear();               // B,G,R = 0, A = 0
                         // Alpha is set to 255 so the blanked pixels are opaque black.
-                        for (int b = 3; b < row.Length; b += 4)
+                        for (int b = 3; b < row.Length; b += FrameRegions.BytesPerPixel)
                             row[b] = 255;
                     }
                 }

@@ -12,8 +12,8 @@ namespace GI_Subtitles.Services.Characters
         /// <summary>
         /// Size caps passed to the cache: 2 MiB for icons, 4 MiB for splash and ambience pictures.
         /// </summary>
-        private const int IconMaxBytes = 2097152;
-        private const int SplashMaxBytes = 4194304;
+        private const int IconMaxBytes = CharacterImageCache.MaxBytes;
+        private const int SplashMaxBytes = CharacterImageCache.LargeMaxBytes;
 
         /// <summary>
         /// Overwrites every path, so an entry whose picture is not cached is set back to null.

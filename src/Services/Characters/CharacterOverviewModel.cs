@@ -295,7 +295,7 @@ public sealed class CharacterOverviewModel
 
     /// 0.42, not 0.5: a focal point exported as zero is ordinary ("drawn at the very top") and
     /// reads the same as the field never existing at all, so it cannot be trusted as recorded.
-    public double AmbienceFocalY { get; set; } = 0.42;
+    public double AmbienceFocalY { get; set; } = DefaultFocalY;
 
     public string CharacterId { get; set; } = "";
     public string Game { get; set; } = "";

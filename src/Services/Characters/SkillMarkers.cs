@@ -124,7 +124,7 @@ public static class SkillMarkers
     {
         var letter = RankLetter(game);
         // Ranks outside 0 to 6, or a game that is not known, give empty.
-        return letter.Length > 0 && rank is >= 0 and <= 6 ? letter + rank : "";
+        return letter.Length > 0 && rank is >= 0 and <= CharacterCatalog.MaxRank ? letter + rank : "";
     }
 
     /// <summary>A move's name with its glyph appended the way a name is written anywhere:

@@ -65,7 +65,7 @@ public static class GuessNoticeText
         var body = who is not null ? Format(L("GuessNotify_Body_Format", "You're now #{1} on this month's {0} board, down from #{2}. Just ahead of you: {3}."), "You're now #{1} on this month's {0} board, down from #{2}. Just ahead of you: {3}.", board, o.To, o.From, who) : Format(L("GuessNotify_Body_NoName_Format", "You're now #{1} on this month's {0} board, down from #{2}."), "You're now #{1} on this month's {0} board, down from #{2}.", board, o.To, o.From);
         // The title is clipped to 63 characters and the body to 255, with the ellipsis counted in
         // the limit.
-        return new GuessNotice(Clip(title, 63), Clip(body, 255), o.Board);
+        return new GuessNotice(Clip(title, Notices.DayNoticeBuilder.MaxTitle), Clip(body, Notices.DayNoticeBuilder.MaxBody), o.Board);
     }
 
     /// <summary>

@@ -107,8 +107,8 @@ public static class HintSettings
         // The ids added must match the KeyId of the teaching tips they mark as used, so those tips
         // are never taught.
         if (Config.Has("QuickTranslateLastArea"))
-            used.Add(9005);
-        if (AnyOwnFixes()) used.Add(9007);
+            used.Add(HintCatalog.KeyQuickTranslate);
+        if (AnyOwnFixes()) used.Add(HintCatalog.KeyFixLine);
         return used;
     }
 

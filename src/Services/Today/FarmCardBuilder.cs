@@ -100,7 +100,7 @@ public static class FarmCardBuilder
 
         // Names and icons come from the catalog where it has the character,
         // otherwise from the showcase.
-        List<FarmRow> farmRows = [.. rows.Take(5).Select(r =>
+        List<FarmRow> farmRows = [.. rows.Take(FarmCardModel.MaxRows).Select(r =>
         {
             showcaseById.TryGetValue(r.Id, out ShowcaseCharacter? showcase);
             CharacterRecord? entry = catalog.Find(r.Id);
@@ -116,7 +116,7 @@ public static class FarmCardBuilder
                 Element = entry?.Element ?? showcase?.Element ?? "",
                 Level = r.Level,
                 IconUrl = icon,
-                Steps = [.. r.Steps.Take(2).Select(ToStep)]
+                Steps = [.. r.Steps.Take(FarmCardModel.MaxStepsPerRow).Select(ToStep)]
             };
         })];
         return new FarmCardModel

@@ -122,7 +122,7 @@ public static class TodayWeekData
     /// treated as stale. Example: written 10:00, now 15:59 is fresh, 16:00 is not.
     /// </summary>
     public static bool IsFresh(DateTime? writtenUtc, DateTime nowUtc) =>
-        writtenUtc is { } w && w <= nowUtc.AddMinutes(5) && nowUtc - w < FreshFor;
+        writtenUtc is { } w && w <= nowUtc + TodayCardBuilder.ClockSkew && nowUtc - w < FreshFor;
 
     /// <summary>Null when the file is missing or cannot be statted.</summary>
     private static DateTime? WrittenUtc()

@@ -310,8 +310,8 @@ public class SubtitlePreview : Border
         // Pixel offsets are divided by the frame scale to turn them into scene pixels; 1 is used
         // before the first placement.
         var scale = FrameScale > 0 ? FrameScale : 1;
-        _livePadV = Clamp(_dragPadV + (int)Math.Round((pos.Y - start.Y) / scale), -500, 500);
-        _livePadH = Clamp(_dragPadH + (int)Math.Round((pos.X - start.X) / scale), -500, 500);
+        _livePadV = Clamp(_dragPadV + (int)Math.Round((pos.Y - start.Y) / scale), OverlayStyle.MinPad, OverlayStyle.MaxPad);
+        _livePadH = Clamp(_dragPadH + (int)Math.Round((pos.X - start.X) / scale), OverlayStyle.MinPad, OverlayStyle.MaxPad);
         InvalidateArrange();
     }
 
@@ -343,8 +343,8 @@ public class SubtitlePreview : Border
         var dh = e.Key switch { System.Windows.Input.Key.Left => -step, System.Windows.Input.Key.Right => step, _ => 0 };
         if (dv == 0 && dh == 0) return;
 
-        _livePadV = Clamp(_livePadV + dv, -500, 500);
-        _livePadH = Clamp(_livePadH + dh, -500, 500);
+        _livePadV = Clamp(_livePadV + dv, OverlayStyle.MinPad, OverlayStyle.MaxPad);
+        _livePadH = Clamp(_livePadH + dh, OverlayStyle.MinPad, OverlayStyle.MaxPad);
         InvalidateArrange();
         // Unlike a drag, each key press reports its new position at once.
         PositionChanged?.Invoke(_livePadV, _livePadH);
