@@ -248,8 +248,7 @@ public class SubtitleCard : Border
     public void SetSpeakerHue(Color? hue)
     {
         _hasSpeakerHue = hue is not null;
-        // The cast is safe because the ?? operand is never null.
-        _speakerHue = (Color)(hue ?? Colors.Transparent);
+        _speakerHue = hue ?? Colors.Transparent;
         ApplySpeakerTint();
     }
 

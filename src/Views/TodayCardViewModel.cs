@@ -66,7 +66,7 @@ public sealed class TodayCardViewModel {
             ? L("FarmCard_Eyebrow", "What to farm today")
             : string.Format(culture, L("TodayCard_Eyebrow_Format", "Today in {0}"), model.GameName);
 
-        var weekday = culture.DateTimeFormat.GetDayName((DayOfWeek)model.Weekday);
+        var weekday = culture.DateTimeFormat.GetDayName(model.Weekday);
         // Only the first character is raised, with the card's culture, because Polish day names
         // come in lower case; the length check keeps an empty name from failing on the index.
         DayTitle = Farm?.DayTitle ?? (weekday.Length > 0 ? char.ToUpper(weekday[0], culture) + weekday[1..] : weekday);
@@ -185,7 +185,7 @@ public sealed class TodayCardViewModel {
 
     private static SectionVm ThisWeek(TodayResets r, DateTimeOffset now, Func<string, string, string> L, CultureInfo culture, bool withDaily) {
         string In(DateTimeOffset at) => string.Format(culture, L("TodayCard_In_Format", "in {0}"), StaminaText.Duration(at - now, L));
-        var weekday = culture.DateTimeFormat.GetDayName((DayOfWeek)r.WeeklyDay);
+        var weekday = culture.DateTimeFormat.GetDayName(r.WeeklyDay);
         var timing = new List<LineVm>();
         // The card's own sections leave the daily out; it is already the ResetText subline.
         if (withDaily) timing.Add(new("", L("TodayCard_Daily", "Daily reset"), In(r.Daily), ""));

@@ -330,8 +330,7 @@ namespace GI_Subtitles.Services.Cards
                 allowed,
                 cancel);
             // Elapsed is replaced so it covers the window search as well as Read's own time.
-            result = result with { Elapsed = clock.Elapsed };
-            return result;
+            return result with { Elapsed = clock.Elapsed };
         }
     }
 }

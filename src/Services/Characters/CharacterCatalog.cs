@@ -439,8 +439,7 @@ public sealed class CharacterCatalog
                 ? origEl.GetString()?.Trim() ?? "" : "";
             if (!RotationNotation.IsOrigin(origin)) return null;
         }
-        const string adaptedKey = "adapted";
-        if (!Flag(r, adaptedKey, out var adapted)) return null;
+        if (!Flag(r, "adapted", out var adapted)) return null;
 
         if (!r.TryGetProperty("steps", out var stepsEl)
             || stepsEl.ValueKind != JsonValueKind.Array) return null;

@@ -55,8 +55,7 @@ public sealed record GuessPollSchedule(TimeSpan FirstDelay, TimeSpan Interval,
             : schedule.Retry;
         // A null pin means unset; any value present, zero or negative included, is clamped, so 0
         // seconds becomes 10.
-        TimeSpan? first = Seconds(pins.FirstDelaySeconds);
-        var firstDelay = Clamp(first ?? schedule.FirstDelay, MinFirstDelay, MaxFirstDelay);
+        var firstDelay = Clamp(Seconds(pins.FirstDelaySeconds) ?? schedule.FirstDelay, MinFirstDelay, MaxFirstDelay);
         TimeSpan? idle = Minutes(pins.IdlePollMinutes);
         // The user's pin wins over the server's interval, which wins over the default; a pin of 5
         // minutes still comes out as 15.
@@ -66,11 +65,9 @@ public sealed record GuessPollSchedule(TimeSpan FirstDelay, TimeSpan Interval,
         // hours instead of 24.
         var idleInterval = Clamp(idle ?? serverIdle
             ?? schedule.IdleInterval, MinInterval, MaxIdleInterval);
-        TimeSpan? recheck = Minutes(pins.NoSessionRecheckMinutes);
         var noSessionRecheck = Clamp(
-            recheck ?? schedule.NoSessionRecheck, MinNoSessionRecheck, MaxNoSessionRecheck);
-        TimeSpan? gate = Seconds(pins.GateRetrySeconds);
-        var gateRetry = Clamp(gate ?? schedule.GateRetry, MinGateRetry, MaxGateRetry);
+            Minutes(pins.NoSessionRecheckMinutes) ?? schedule.NoSessionRecheck, MinNoSessionRecheck, MaxNoSessionRecheck);
+        var gateRetry = Clamp(Seconds(pins.GateRetrySeconds) ?? schedule.GateRetry, MinGateRetry, MaxGateRetry);
         return new GuessPollSchedule(firstDelay, interval, idleInterval,
             noSessionRecheck, retry, gateRetry);
     }

@@ -382,8 +382,7 @@ public static class HintInteractivity
         {
             // Armed is kept true here. The leave clock is dropped, so a cursor that reaches the
             // strip and leaves again starts a fresh 600 ms.
-            var away = HintPointerState.Away with { StripOpen = state.StripOpen };
-            return away;
+            return HintPointerState.Away with { StripOpen = state.StripOpen };
         }
 
         // Off the strip and off the card: running out the leave clock.
@@ -392,12 +391,11 @@ public static class HintInteractivity
         // and 400 ms keep the strip, and the one at 600 ms retires it.
         if (nowMs - outsideSince < HintInteractivity.LeaveMs)
         {
-            var leaving = HintPointerState.Away with
+            return HintPointerState.Away with
             {
                 StripOpen = true,
                 OutsideSinceMs = outsideSince,
             };
-            return leaving;
         }
 
         // Closed but still armed, so a new rest on the card can reopen the strip without leaving

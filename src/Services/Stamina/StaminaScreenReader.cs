@@ -120,10 +120,9 @@ public sealed class StaminaScreenReader : IDisposable
         if (anchors.Count == 0)
             return Forget(new StaminaSample(StaminaSampleOutcome.NoIcon, 0, 0, 0, default, null, false));
 
-        var level = StaminaSampleOutcome.NoIcon;
         // Starts as a miss carrying the best icon score; it becomes Refused only once a candidate
         // actually had a number cut.
-        StaminaSample numberless = new StaminaSample(level, 0, anchors[0].Score, 0, default, null, false);
+        StaminaSample numberless = new StaminaSample(StaminaSampleOutcome.NoIcon, 0, anchors[0].Score, 0, default, null, false);
         foreach (var candidate in anchors)
         {
             // An icon with no room for a number beside it is skipped, not refused.
@@ -134,8 +133,7 @@ public sealed class StaminaScreenReader : IDisposable
             // place is re-remembered, since it was already kept.
             if (SameAsLast(line))
             {
-                var reused = _lastResult with { Reused = true, Line = box, IconScore = candidate.Score };
-                return reused;
+                return _lastResult with { Reused = true, Line = box, IconScore = candidate.Score };
             }
 
             string text;
@@ -190,11 +188,10 @@ public sealed class StaminaScreenReader : IDisposable
 
             if (SameAsLast(line))
             {
-                var reused = _lastResult with
+                sample = _lastResult with
                 {
                     Reused = true, Line = box, IconScore = anchor.Score, KnownPlace = true,
                 };
-                sample = reused;
                 return true;
             }
 

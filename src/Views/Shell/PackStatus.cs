@@ -54,8 +54,7 @@ namespace GI_Subtitles.Views.Shell
             }
             // Build and Revision are -1 when absent. Clamping them to 0 makes "1.2" compare equal
             // to "1.2.0".
-            var vv = new Version(mainV.Major, mainV.Minor, Math.Max(0, mainV.Build), Math.Max(0, mainV.Revision));
-            v = (vv, rev);
+            v = (new Version(mainV.Major, mainV.Minor, Math.Max(0, mainV.Build), Math.Max(0, mainV.Revision)), rev);
             return true;
         }
 

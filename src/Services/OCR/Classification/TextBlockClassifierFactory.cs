@@ -19,7 +19,7 @@ namespace GI_Subtitles.Services.OCR.Classification
             if (profile.UsesSpeakerRowClassifier)
                 return profile.FiltersOcrJunk
                     ? SpeakerRowTextBlockClassifier.WithJunkFilter
-                    : (ITextBlockClassifier)SpeakerRowTextBlockClassifier.Instance;
+                    : SpeakerRowTextBlockClassifier.Instance;
 
             // DropsSideRows is read only here, so the speaker-row classifier never sees it.
             return AccentColorTextBlockClassifier.For(profile.FiltersOcrJunk, profile.DropsSideRows);

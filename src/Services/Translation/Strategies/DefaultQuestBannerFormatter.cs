@@ -16,7 +16,6 @@ public sealed class DefaultQuestBannerFormatter : IQuestBannerFormatter
         if (!graph.TryGetTextMapValue(info.Item1.ToString(), out var title) || string.IsNullOrEmpty(title))
             return null;
 
-        var description = info.Item2 ?? string.Empty;
-        return (title, description);
+        return (title, info.Item2 ?? string.Empty);
     }
 }
