@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using GI_Subtitles.Services.Notices;
 
 namespace GI_Subtitles.Services.Guess;
 
@@ -65,7 +66,7 @@ public static class GuessNoticeText
         var body = who is not null ? Format(L("GuessNotify_Body_Format", "You're now #{1} on this month's {0} board, down from #{2}. Just ahead of you: {3}."), "You're now #{1} on this month's {0} board, down from #{2}. Just ahead of you: {3}.", board, o.To, o.From, who) : Format(L("GuessNotify_Body_NoName_Format", "You're now #{1} on this month's {0} board, down from #{2}."), "You're now #{1} on this month's {0} board, down from #{2}.", board, o.To, o.From);
         // The title is clipped to 63 characters and the body to 255, with the ellipsis counted in
         // the limit.
-        return new GuessNotice(Clip(title, Notices.DayNoticeBuilder.MaxTitle), Clip(body, Notices.DayNoticeBuilder.MaxBody), o.Board);
+        return new GuessNotice(Clip(title, DayNoticeBuilder.MaxTitle), Clip(body, DayNoticeBuilder.MaxBody), o.Board);
     }
 
     /// <summary>
