@@ -89,6 +89,9 @@ public class DialogueRegionTests
         Assert.Equal(DialogueAreaMode.Auto, DialogueAreaStore.Mode);
         Assert.True(DialogueAreaStore.KeepExact(true));
         Assert.Equal((DialogueAreaMode.Exact, "-1920,900,320,180"), (DialogueAreaStore.Mode, DialogueAreaStore.Region));
+        // Back in hand mode, a region that was never widened offers no undo.
+        Assert.True(DialogueAreaStore.KeepExact(false));
+        Assert.False(DialogueAreaStore.IsWidened);
     }
 
     [Fact]
